@@ -42,7 +42,7 @@ namespace NivalisPhone
         }
 
         // a gold diamond with a number in it
-        internal static void Diamond(Transform parent, string label, float size, bool filled)
+        internal static void Diamond(Transform parent, string label, float size, bool filled = false)
         {
             var bg = UiKit.Rect("Diamond", parent);
             UiKit.Size(bg.gameObject, size + 8f, size + 8f);

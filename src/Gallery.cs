@@ -102,11 +102,11 @@ internal static class Gallery
         {
             var row = UiKit.Rect("Row", content);
             UiKit.HLayout(row.gameObject, spacing: 6, expand: true);
-            UiKit.Size(row.gameObject, h: 128);
+            UiKit.Size(row.gameObject, height: 128);
             for (int c = i; c < i + 3; c++)
             {
                 var cell = UiKit.Img(row, "Cell", UiKit.Cell, c < files.Count);
-                UiKit.Size(cell.gameObject, h: 128, flex: 1);
+                UiKit.Size(cell.gameObject, height: 128, flex: 1);
                 if (c >= files.Count) { cell.color = new Color(0, 0, 0, 0); continue; }
                 string path = files[c];
 
@@ -142,7 +142,7 @@ internal static class Gallery
     private static void NavBtn(Transform row, string label, bool enabled, Action a)
     {
         var b = UiKit.Img(row, "Nav" + label, enabled ? UiKit.Cell : new Color(0, 0, 0, 0.2f), enabled);
-        UiKit.Size(b.gameObject, flex: 1, h: 34);
+        UiKit.Size(b.gameObject, flex: 1, height: 34);
         UiKit.Stretch(UiKit.Text(b.transform, label, 13, enabled ? UiKit.Gold : UiKit.TextDim,
             TextAlignmentOptions.Center, FontStyles.Bold).rectTransform);
         if (enabled) UiKit.MakeButton(b.gameObject, b, a);
@@ -163,7 +163,7 @@ internal static class Gallery
         // Newer / grid / older bar.
         var nav = UiKit.Rect("Nav", content);
         UiKit.HLayout(nav.gameObject, spacing: 4, expand: true);
-        UiKit.Size(nav.gameObject, h: 34);
+        UiKit.Size(nav.gameObject, height: 34);
         NavBtn(nav, "< NEWER", Open > 0, () => { Open--; ui.RefreshNow(true); });
         NavBtn(nav, "GRID", true, () => { Open = -1; ui.RefreshNow(true); });
         NavBtn(nav, "OLDER >", Open < files.Count - 1, () => { Open++; ui.RefreshNow(true); });
@@ -172,7 +172,7 @@ internal static class Gallery
         string name0 = Path.GetFileNameWithoutExtension(path);
         bool isWall = string.Equals(Plugin.Wallpaper.Value, path, StringComparison.OrdinalIgnoreCase);
         var setBtn = UiKit.Img(content, "SetWall", isWall ? UiKit.CardHi : UiKit.Cell, !isWall);
-        UiKit.Size(setBtn.gameObject, h: 34);
+        UiKit.Size(setBtn.gameObject, height: 34);
         UiKit.Stretch(UiKit.Text(setBtn.transform, isWall ? "THIS IS YOUR WALLPAPER" : "SET AS WALLPAPER", 14,
             isWall ? UiKit.TextDim : UiKit.Gold, TextAlignmentOptions.Center, FontStyles.Bold).rectTransform);
         if (!isWall) UiKit.MakeButton(setBtn.gameObject, setBtn, () =>
@@ -186,7 +186,7 @@ internal static class Gallery
         var frame = UiKit.Img(content, "Frame", Color.black);
         float maxW = 402f;
         float showH = _full != null ? Mathf.Min(430, maxW * _full.height / _full.width) : 300;
-        UiKit.Size(frame.gameObject, h: showH);
+        UiKit.Size(frame.gameObject, height: showH);
         if (_full != null)
         {
             var rawI = UiKit.Rect("Photo", frame.transform).gameObject.AddComponent<RawImage>();

@@ -26,8 +26,8 @@ internal static class MapApp
         // The area you're in, as the game names it; failing that guessed
         // from the vendors around you.
         string whereAmI = Travel.CurrentAreaName()
-                          ?? vendors.Where(v => !string.IsNullOrEmpty(v.area))
-                                    .GroupBy(v => v.area).OrderByDescending(g => g.Count())
+                          ?? vendors.Where(v => !string.IsNullOrEmpty(v.where))
+                                    .GroupBy(v => v.where).OrderByDescending(g => g.Count())
                                     .Select(g => g.Key).FirstOrDefault()
                           ?? "THIS AREA";
 
@@ -60,11 +60,11 @@ internal static class MapApp
         Apartments(content, ui);
 
         // Your own venues, nearest first.
-        var mine = venues.Where(v => v.mine).ToList();
+        var mine = venues.Where(v => v.owned).ToList();
         if (mine.Count > 0)
         {
             Label(content, "YOUR VENUES HERE");
-            foreach (var (sign, name, _) in mine.OrderBy(v => Waypoint.Distance(v.sign.transform)))
+            foreach (var (sign, name, _) in mine.OrderBy(v => Waypoint.Distance(v.vs.transform)))
                 Place(content, ui, sign.transform, name.ToUpper(), "Your venue", NavigationMarkerType.Store);
         }
 
@@ -85,7 +85,7 @@ internal static class MapApp
         }
 
         Label(content, "VENDORS HERE");
-        foreach (var (vi, name, _) in vendors.OrderBy(v => Waypoint.Distance(v.vendor.transform)))
+        foreach (var (vi, name, _) in vendors.OrderBy(v => Waypoint.Distance(v.vi.transform)))
         {
             // Which items on your shopping list its shelf offers and has
             // in stock; failing that, what kind of vendor it is.
@@ -109,11 +109,11 @@ internal static class MapApp
         }
 
         // Rivals, last and few: where other people's venues are.
-        var rivals = venues.Where(v => !v.mine).ToList();
+        var rivals = venues.Where(v => !v.owned).ToList();
         if (rivals.Count > 0)
         {
             Label(content, "OTHER VENUES");
-            foreach (var (sign, name, _) in rivals.OrderBy(v => Waypoint.Distance(v.sign.transform)).Take(10))
+            foreach (var (sign, name, _) in rivals.OrderBy(v => Waypoint.Distance(v.vs.transform)).Take(10))
                 Place(content, ui, sign.transform, name, "Rival venue", NavigationMarkerType.Store);
         }
     }
@@ -177,7 +177,7 @@ internal static class MapApp
 
         // Other buildings with somewhere to go in this area, for anything
         // you don't own.
-        var others = Waypoint.Homes().Where(h => !h.mine).ToList();
+        var others = Waypoint.Homes().Where(h => !h.owned).ToList();
         if (others.Count > 0)
         {
             Label(content, "APARTMENTS HERE");

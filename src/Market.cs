@@ -120,7 +120,9 @@ namespace NivalisPhone
             }
         }
 
-        public static void Build(RectTransform content, PhoneUI ui)
+        /// <summary>The market page; restockOnly (the SHOP app's section) keeps just the rows for the
+        /// shopping list and the ingredients your unmanaged venues are low on.</summary>
+        public static void Build(RectTransform content, PhoneUI ui, bool restockOnly = false)
         {
             _ui = ui;
             Compute();
@@ -129,6 +131,8 @@ namespace NivalisPhone
                 Apps.Note(content, $"<color={UiKit.DimHex}>Market data not ready yet.</color>");
                 return;
             }
+
+            if (restockOnly) { RestockRows(content); return; }
 
             // Header
             var head = Apps.Card(content);
@@ -183,6 +187,17 @@ namespace NivalisPhone
             }
         }
 
+        // The best price for each item on the shopping list or low in a venue without a manager.
+        private static void RestockRows(RectTransform content)
+        {
+            var want = new HashSet<IntPtr>();
+            try { var list = S.Get<ShoppingListManager>(); if (list?.ShoppingList != null) foreach (var kv in list.ShoppingList) if (kv.Key != null) want.Add(kv.Key.Pointer); } catch { }
+            foreach (var r in Shop.GetRestock(true)) foreach (var (it, _) in r.Types) if (it != null) want.Add(it.Pointer);
+            var rows = _cache.Where(d => want.Contains(d.Item.Pointer)).OrderBy(d => d.Name).ToList();
+            if (rows.Count == 0) Apps.Note(content, $"<color={UiKit.DimHex}>Nothing on your list is on sale in the areas you've visited.</color>");
+            foreach (var d in rows) Row(content, d);
+        }
+
         private static void Section(Transform card, string t)
         {
             var x = UiKit.Text(card, t, 12f, UiKit.TextDim, TextAlignmentOptions.Left, FontStyles.Bold);
@@ -202,7 +217,7 @@ namespace NivalisPhone
             string vendor = d.Best.Vendor; var loc = d.Best.Loc;
             UiKit.MakeButton(row.gameObject, row, () => { if (_ui != null) Travel.GoToVendor(vendor, loc, _ui); });
             var rt = row.rectTransform;
-            var hl = UiKit.HLayout(rt.gameObject, 10, childFill: false);
+            var hl = UiKit.HLayout(rt.gameObject, 10, expand: false);
             hl.padding = new RectOffset(10, 12, 7, 7);
             hl.childAlignment = TextAnchor.MiddleLeft;
             var icon = UiKit.Img(rt, "Icon", UiKit.IconTint, false);

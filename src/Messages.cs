@@ -337,7 +337,7 @@ namespace NivalisPhone
                 {
                     Convo last = group.Last();
                     string who = group.Key;
-                    RectTransform card = Apps.Card(content, () => { OpenCaller = who; ui.RefreshNow(force: true); }, who == "LUX" ? Apps.SecPink : Apps.SecCyan);
+                    RectTransform card = Apps.Card(content, () => { OpenCaller = who; ui.RefreshNow(true); }, who == "LUX" ? Apps.SecPink : Apps.SecCyan);
                     RectTransform row = Apps.Row(card, 10f);
                     // Callers with a cached portrait show it with the icon tint; others get the
                     // off tint with no sprite.
@@ -346,7 +346,7 @@ namespace NivalisPhone
                     UiKit.Size(port.gameObject, 46, 46);
                     RectTransform col = UiKit.Rect("Col", row);
                     UiKit.VLayout(col.gameObject, 0, 0, 0, 0, 2);
-                    UiKit.Size(col.gameObject, flexW: 1);
+                    UiKit.Size(col.gameObject, flex: 1);
                     UiKit.Text(col, $"<color={UiKit.GoldHex}><b>{who}</b></color>  <color={UiKit.DimHex}>{group.Count()} call{(group.Count() == 1 ? "" : "s")}</color>", 16f, UiKit.TextMain, TextAlignmentOptions.TopLeft);
                     string preview = last.Lines.Count > 0 ? last.Lines.Last().text : "";
                     // The preview is the newest entry's last line, cut to 80 characters plus
@@ -358,7 +358,7 @@ namespace NivalisPhone
                 return;
             }
 
-            RectTransform back = Apps.Card(content, () => { OpenCaller = null; ui.RefreshNow(force: true); }, false);
+            RectTransform back = Apps.Card(content, () => { OpenCaller = null; ui.RefreshNow(true); }, false);
             UiKit.Text(back, $"<color={UiKit.GoldHex}>< BACK</color>   <b>{OpenCaller}</b>", 15f, UiKit.TextMain, TextAlignmentOptions.TopLeft);
             List<Convo> mine = all.Where(c => c.Caller == OpenCaller).ToList();
             // Only the newest ten entries are drawn, oldest first; e.g. with 14 entries the first

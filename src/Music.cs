@@ -911,7 +911,7 @@ while ($true) {
                     Plugin.MediaVolume.Value = v;
                     XTubeApp.SetGainNow();
                 });
-                var sec = Apps.Section(content, "FILTER", Apps.SecPurple,
+                Apps.Section(content, "FILTER", Apps.SecPurple,
                     XTubeApp.FxIndex == 0 ? "off" : XTubeApp.Fx.Name.ToLowerInvariant());
                 var fp = Apps.Card(content, null, Apps.SecPurple);
                 // two to a row

@@ -9,6 +9,9 @@
  */
 namespace NivalisPhone;
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using TMPro;
 using UnityEngine;

@@ -6,6 +6,8 @@
  */
 namespace NivalisPhone;
 
+using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

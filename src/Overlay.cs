@@ -7,6 +7,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using static NivalisPhone.UiKit;
+using Screen = UnityEngine.Screen;
 
 namespace NivalisPhone;
 

@@ -16,7 +16,7 @@ namespace NivalisPhone
     internal static partial class Apps
     {
         // value read
-        internal static T Safe<T>(Func<T> f, T fallback)
+        internal static T Safe<T>(Func<T> f, T fallback = default)
         {
             // Returns the fallback when the getter throws or gives null. SafeInt, SafeFloat and
             // SafeBool give 0, 0 and false when the getter throws.

@@ -61,6 +61,14 @@ namespace NivalisPhone
             return tr;
         }
 
+        // plain card without a click action: highlighted, or themed in color; padding false drops the inner padding
+        internal static RectTransform Card(RectTransform parent, bool highlight = false, Color? color = null, bool padding = true)
+        {
+            var tr = color.HasValue ? Card(parent, null, color.Value) : Card(parent, null, highlight);
+            if (!padding) tr.GetComponent<VerticalLayoutGroup>().padding = new RectOffset(0, 0, 0, 0);
+            return tr;
+        }
+
         // themed card
         internal static RectTransform Card(RectTransform parent, Action onClick, Color accent)
         {

@@ -113,5 +113,13 @@ namespace NivalisPhone
             try { File.WriteAllLines(FilePath, List); }
             catch (System.Exception e) { Plugin.L.LogWarning("Saving pins failed: " + e.Message); }
         }
+
+        /// <summary>Drops pins whose quest is no longer active, and saves when any went.</summary>
+        public static void Prune(ICollection<string> live)
+        {
+            if (List.RemoveAll(g => !live.Contains(g)) == 0) return;
+            try { File.WriteAllLines(FilePath, List); }
+            catch (System.Exception e) { Plugin.L.LogWarning("Saving pins failed: " + e.Message); }
+        }
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using Nivalis;
 using Nivalis.GhostSystem.CustomerLoop;
 using Nivalis.InventorySystem;
-using Nivalis.Player;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -98,8 +97,17 @@ namespace NivalisPhone
                 VenueAreaGhost rt = null;
                 try { rt = vm.GetRuntimeData(v); } catch { }
                 n++;
+                BuildOne(content, v, rt, today, true);
+            }
+            if (n == 0) Apps.Note(content, "<color=" + DimHex + ">You don't own any venues yet.</color>");
+        }
+
+        /// <summary>One venue's stats card: 14-day profit chart, 7-day meals and sales, best
+        /// sellers, busiest hour and rating. title adds the venue's name on top.</summary>
+        public static void BuildOne(RectTransform content, Venue v, VenueAreaGhost rt, int today, bool title)
+        {
                 var c = Apps.Card(content);
-                Text(c, "<color=" + GoldHex + "><b>" + Apps.Safe(() => v.GetName(), "Venue").ToUpper() + "</b></color>",
+                if (title) Text(c, "<color=" + GoldHex + "><b>" + Apps.Safe(() => v.GetName(), "Venue").ToUpper() + "</b></color>",
                      19f, TextMain, TextAlignmentOptions.TopLeft);
 
                 var days = new List<(int day, float profit)>();
@@ -157,8 +165,6 @@ namespace NivalisPhone
                     Text(c, "<color=" + DimHex + ">Rating</color> " + rating.ToString("0.0")
                         + " <color=" + DimHex + ">from " + reviews + " reviews</color>", 13f, TextMain, TextAlignmentOptions.TopLeft);
                 }
-            }
-            if (n == 0) Apps.Note(content, "<color=" + DimHex + ">You don't own any venues yet.</color>");
         }
 
         private static void Stat(Transform row, string label, string value)
@@ -183,7 +189,7 @@ namespace NivalisPhone
         {
             float max = Math.Max(1f, days.Max(d => Math.Abs(d.profit)));
             var img = Img(card, "Chart", Cell);
-            Size(img.gameObject, prefH: 96f);
+            Size(img.gameObject, height: 96f);
             var chart = img.rectTransform;
             int n = days.Count;
             for (int i = 0; i < n; i++)

@@ -145,7 +145,7 @@ internal static class Waypoint
 
     public static List<(VendorInteraction vi, string name, string where)> Vendors()
     {
-        var result = new List<(VendorInteraction, string, string)>();
+        var result = new List<(VendorInteraction vi, string name, string where)>();
         try
         {
             foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<VendorInteraction>()))
@@ -170,7 +170,7 @@ internal static class Waypoint
     /// <summary>Apartment entrances in the loaded scene, with their names and whether the player owns them.</summary>
     public static List<(Transform door, string name, bool owned)> Homes()
     {
-        var result = new List<(Transform, string, bool)>();
+        var result = new List<(Transform door, string name, bool owned)>();
         try
         {
             foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<ApartmentKeyMarkerController>()))
@@ -226,7 +226,7 @@ internal static class Waypoint
     /// <summary>Venue signs in the scene, one per venue, with its name and whether the player owns it.</summary>
     public static List<(VenueSignInteraction vs, string name, bool owned)> Venues()
     {
-        var l = new List<(VenueSignInteraction, string, bool)>();
+        var l = new List<(VenueSignInteraction vs, string name, bool owned)>();
         try
         {
             foreach (var o in UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<VenueSignInteraction>()))

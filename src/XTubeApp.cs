@@ -635,7 +635,7 @@ internal static class XTubeApp
     private static Image Btn(Transform parent, string label, Color bg, Action a,
         float w = -1f, float h = 36f, float flex = -1f, Color? fg = null, float size = 13f)
     {
-        Image img = UiKit.Img(parent, "Btn", bg, interact: a != null);
+        Image img = UiKit.Img(parent, "Btn", bg, raycast: a != null);
         UiKit.Size(img.gameObject, w, h, flex);
         UiKit.Stretch(UiKit.Text(img.transform, label, size, fg ?? UiKit.TextMain,
             TextAlignmentOptions.Center, FontStyles.Bold).rectTransform, 0, 0, 0, 0);

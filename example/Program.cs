@@ -1,0 +1,44 @@
+// The host's part around the plug-in, and no more: the loader's (a config folder of its own, Plugin.Load),
+// the engine's (the frame loop through the engine stand-in), the game's (the sample save) and the player's
+// (keys, taps, pad and the screen, one command a line from standard input).
+using System;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+BepInEx.Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
+Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+System.Reflection.Assembly.Load("XenoBreach");            // the second plug-in, found by reflection
+new NivalisPhone.Plugin().Load();
+StandIn.Frame();
+Nivalis.SampleSave.Load();
+StandIn.Run(1f);
+
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+    if (parts.Length == 0) continue;
+    string arg = parts.Length > 1 ? parts[1].Trim() : "";
+    switch (parts[0])
+    {
+        case "key": StandIn.Press(Enum.Parse<Key>(arg, true)); StandIn.Frame(); break;
+        case "tap":
+            if (!StandIn.Tap(arg)) Console.WriteLine($"(nothing labelled '{arg}' on screen)");
+            StandIn.Frame();
+            break;
+        case "pad":
+            // "pad <button>" presses it for a frame; "pad <button> <seconds>" holds it that long.
+            var p = arg.Split(' ');
+            if (p.Length > 1) { StandIn.HoldPad(p[0], true); StandIn.Run(float.Parse(p[1], CultureInfo.InvariantCulture)); StandIn.HoldPad(p[0], false); }
+            else StandIn.PressPad(p[0]);
+            StandIn.Frame();
+            break;
+        case "wait": StandIn.Run(float.Parse(arg, CultureInfo.InvariantCulture)); break;
+        case "screen": Console.WriteLine(StandIn.Screen()); break;
+        case "quit": StandIn.Quit(); return;
+        default: Console.WriteLine("commands: key <Key>, tap <label>, pad <button> [seconds], wait <seconds>, screen, quit"); break;
+    }
+}
+StandIn.Quit();
