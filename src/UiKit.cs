@@ -225,6 +225,8 @@ namespace NivalisPhone
                 Action = action,
                 InContent = BuildingContent,
             };
+            // A control catches the pointer, so clicks on it don't fall through to the game.
+            if (target != null) target.raycastTarget = true;
             Clickables.Add(c);
             return c;
         }

@@ -19,7 +19,7 @@ namespace NivalisPhone.Tests
         {
             StandIn.Reset();
             Nivalis.SampleSave.Unload();
-            new HarmonyLib.Harmony(Plugin.Guid).UnpatchSelf();
+            new HarmonyLib.Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
             ConfigDir = configDir ?? Directory.CreateTempSubdirectory("nivalis-test-").FullName;
             BepInEx.Paths.ConfigPath = ConfigDir;
             new Plugin().Load();

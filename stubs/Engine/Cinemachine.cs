@@ -9,7 +9,6 @@ namespace Cinemachine
     {
         /// <summary>Look axis values (0 = X, 1 = Y, 2 = Z) as the game last fed them.</summary>
         public readonly float[] Axes = new float[3];
-        public int PlayerIndex = -1;
         public CinemachineInputProvider() { }
         public CinemachineInputProvider(IntPtr pointer) : base(pointer) { }
 

@@ -44,7 +44,6 @@ namespace UnityEngine.Rendering.PostProcessing
         public FloatParameter ldrLutContribution = new() { value = 1f };
         public FloatParameter postExposure = new(), brightness = new(), contrast = new(), saturation = new();
         public FloatParameter temperature = new(), tint = new(), hueShift = new();
-        public ColorParameter colorFilter = new() { value = Color.white };
         public ColorGrading() { }
         public ColorGrading(IntPtr pointer) : base(pointer) { }
     }
@@ -95,7 +94,6 @@ namespace UnityEngine.Rendering.PostProcessing
         public bool isGlobal;
         public float weight = 1f;
         public float priority;
-        public float blendDistance;
         public PostProcessProfile profile;
         public PostProcessProfile sharedProfile;
         public PostProcessVolume() { }
@@ -105,7 +103,6 @@ namespace UnityEngine.Rendering.PostProcessing
     public sealed class PostProcessLayer : MonoBehaviour
     {
         public LayerMask volumeLayer;
-        public Transform volumeTrigger;
         public PostProcessLayer() { }
         public PostProcessLayer(IntPtr pointer) : base(pointer) { }
     }

@@ -331,9 +331,34 @@ namespace UnityEngine
         {
             var go = FindVisible(label);
             if (go == null) return false;
-            _pointTo = go;
+            _pointTo = ControlOf(go);
             _clickNext = true;
             return true;
+        }
+
+        /// <summary>Points the mouse at an object (e.g. an unlabelled control) and clicks, as Tap(label) does.</summary>
+        public static bool Tap(GameObject target)
+        {
+            if (target == null || !target.activeInHierarchy) return false;
+            _pointTo = target;
+            _clickNext = true;
+            return true;
+        }
+
+        /// <summary>
+        /// What a tap on a label lands on: going up from the label, the first group that holds exactly one
+        /// raycast-target graphic gives that graphic (the control the label belongs to, or the label's own
+        /// button); a group holding several means the label stands alone, and the tap lands on the label.
+        /// </summary>
+        private static GameObject ControlOf(GameObject label)
+        {
+            for (var t = label.transform; t != null; t = t.parent)
+            {
+                var targets = t.GetComponentsInChildren<UI.Graphic>().Where(g => g.raycastTarget && g.enabled).Take(2).ToList();
+                if (targets.Count == 1) return targets[0].gameObject;
+                if (targets.Count > 1) break;
+            }
+            return label;
         }
 
         internal static void BeginInput()
@@ -371,13 +396,23 @@ namespace UnityEngine
             if (Mouse.current != null) Mouse.current.scroll.Value = Vector2.zero;
         }
 
-        /// <summary>True when the mouse sits at <paramref name="point"/> and points at rt or something inside it.</summary>
+        /// <summary>
+        /// True when the mouse sits at <paramref name="point"/> and points at rt or something inside it. With no
+        /// layout, the one piece of geometry kept is that a rect stretched over its parent (anchors 0..1, not
+        /// placed by a layout group) covers the parent, so it holds every point the parent holds.
+        /// </summary>
         internal static bool PointerIn(RectTransform rt, Vector2 point)
         {
             var mouse = Mouse.current;
-            if (rt == null || mouse == null || Pointed == null || Pointed.Destroyed) return false;
+            if (rt == null || rt.Destroyed || mouse == null || Pointed == null || Pointed.Destroyed) return false;
             if (mouse.position.Value != point) return false;
-            return Pointed.transform.IsChildOf(rt);
+            if (Pointed.transform.IsChildOf(rt)) return true;
+            bool stretched = rt.anchorMin == Vector2.zero && rt.anchorMax == Vector2.one;
+            var p = rt.parent as RectTransform;
+            if (!stretched || p == null) return false;
+            var le = rt.GetComponent<UI.LayoutElement>();
+            if (p.GetComponent<UI.LayoutGroup>() != null && (le == null || !le.ignoreLayout)) return false;
+            return PointerIn(p, point);
         }
 
         // ---------------------------------------------------------------- the renderer's stand-in

@@ -26,7 +26,6 @@ namespace TMPro
     {
         public Font sourceFontFile;
         public Material material;
-        public static TMP_FontAsset CreateFontAsset(Font font) => new() { name = font?.name ?? "", sourceFontFile = font };
     }
 
     public class TMP_SpriteAsset : ScriptableObject { }
@@ -36,34 +35,21 @@ namespace TMPro
         private string _text = "";
         public virtual string text { get => _text; set => _text = value ?? ""; }
         public TMP_FontAsset font;
-        public Material fontSharedMaterial;
-        public Material fontMaterial;
         public float fontSize = 36f;
         public float fontSizeMin = 18f, fontSizeMax = 72f;
         public bool enableAutoSizing;
         public FontStyles fontStyle;
-        public FontWeight fontWeight = FontWeight.Regular;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public bool enableWordWrapping = true;
-        public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode;
         public bool richText = true;
-        public bool isRightToLeftText;
-        public float characterSpacing, wordSpacing, lineSpacing, paragraphSpacing;
         public Vector4 margin;
-        public int maxVisibleCharacters = 99999;
         public int maxVisibleLines = 99999;
-        public bool enableKerning = true;
-        public bool extraPadding;
-        public bool parseCtrlCharacters = true;
-        public Color faceColor = Color.white;
         public Color outlineColor = Color.black;
         public float outlineWidth;
-        public TMP_SpriteAsset spriteAsset;
         protected TMP_Text() { }
         protected TMP_Text(IntPtr pointer) : base(pointer) { }
 
-        public void SetText(string s) => text = s;
         public string GetParsedText() => StandIn.Strip(text);
         public void ForceMeshUpdate() { }
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) { }
@@ -74,7 +60,6 @@ namespace TMPro
         public Vector2 GetPreferredValues() => new(preferredWidth, preferredHeight);
         public Vector2 GetPreferredValues(string s) => new(StandIn.Strip(s).Length * fontSize * 0.55f, fontSize * 1.2f);
         public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues();
-        public int textInfoLineCount => GetParsedText().Split('\n').Length;
     }
 
     internal static class Ext
@@ -97,14 +82,10 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         public string text = "";
-        public TMP_Text textComponent;
         public Graphic placeholder;
-        public int characterLimit;
         public bool isFocused => EventSystem_Selected == gameObject;
         private GameObject EventSystem_Selected => UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject;
         public TMP_InputField() { }
         public TMP_InputField(IntPtr pointer) : base(pointer) { }
-        public void ActivateInputField() => Select();
-        public void DeactivateInputField() { }
     }
 }

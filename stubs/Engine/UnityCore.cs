@@ -11,12 +11,8 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double timeAsDouble => time;
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static int frameCount { get; private set; }
         public static float timeScale = 1f;
-        public static float fixedDeltaTime = 0.02f;
-        public static float smoothDeltaTime => deltaTime;
 
         internal static void Advance(float dt)
         {
@@ -51,19 +47,12 @@ namespace UnityEngine
     {
         public static string persistentDataPath = Path.Combine(Path.GetTempPath(), "unity-persistent");
         public static string dataPath = Path.Combine(AppContext.BaseDirectory, "Game_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static bool isFocused = true;
         public static bool isPlaying = true;
-        public static bool runInBackground;
-        public static int targetFrameRate = -1;
         public static string version = "1.0";
-        public static string productName = "Game";
         public static string companyName = "Company";
-        public static string unityVersion = "2022.3";
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static bool QuitRequested { get; private set; }
         public static void Quit() { QuitRequested = true; Engine.Quit(); }
-        public static void OpenURL(string url) => Opened.Add(url);
         /// <summary>URLs the plug-in asked to open, oldest first (nothing is opened).</summary>
         public static readonly System.Collections.Generic.List<string> Opened = new();
     }
@@ -72,9 +61,6 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen = true;
-        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
     }
 
     public struct Resolution { public int width, height, refreshRate; }
@@ -99,7 +85,6 @@ namespace UnityEngine
         public static float shadowDistance = 150f;
         public static int antiAliasing;
         public static ShadowQuality shadows = ShadowQuality.All;
-        public static int GetQualityLevel() => 0;
     }
     public enum ShadowQuality { Disable, HardOnly, All }
 }
@@ -111,9 +96,7 @@ namespace UnityEngine.SceneManagement
         internal string Name;
         internal int Index;
         public string name => Name;
-        public int buildIndex => Index;
         public bool isLoaded => Name != null;
-        public bool IsValid() => Name != null;
     }
 
     public enum LoadSceneMode { Single, Additive }
@@ -125,7 +108,6 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
         public static Scene GetActiveScene() => _active;
-        public static int sceneCount => 1;
 
         /// <summary>Loads a scene: objects not kept by DontDestroyOnLoad go, then sceneLoaded is raised.</summary>
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);

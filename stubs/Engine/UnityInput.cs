@@ -31,15 +31,6 @@ namespace UnityEngine.InputSystem
         private readonly Dictionary<Key, KeyControl> _keys = new();
         public static Keyboard current { get; internal set; } = new Keyboard();
         public KeyControl this[Key key] { get { if (!_keys.TryGetValue(key, out var k)) _keys[key] = k = new KeyControl(key); return k; } }
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl rKey => this[Key.R];
     }
 
     public class Mouse : InputDevice
@@ -50,7 +41,6 @@ namespace UnityEngine.InputSystem
         public readonly Vector2Control scroll = new();
         public readonly ButtonControl leftButton = new();
         public readonly ButtonControl rightButton = new();
-        public readonly ButtonControl middleButton = new();
     }
 
     public class Gamepad : InputDevice
@@ -110,7 +100,6 @@ namespace UnityEngine.InputSystem
         public InputActionMap(string name) { this.name = name ?? ""; }
         public IReadOnlyList<InputAction> actions => _actions;
         public InputAction AddAction(string name) { var a = new InputAction(name) { actionMap = this }; _actions.Add(a); return a; }
-        public InputAction FindAction(string name) => _actions.Find(a => string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
         public bool enabled => _actions.Count > 0 && _actions.TrueForAll(a => a.enabled);
         public void Enable() { foreach (var a in _actions) a.Enable(); }
         public void Disable() { foreach (var a in _actions) a.Disable(); }

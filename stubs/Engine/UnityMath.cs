@@ -26,7 +26,6 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
         public static Vector2 Min(Vector2 a, Vector2 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
         public static Vector2 Max(Vector2 a, Vector2 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-        public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
@@ -79,7 +78,6 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float Angle(Vector3 a, Vector3 b) { float d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0f : MathF.Acos(Math.Clamp(Dot(a, b) / d, -1f, 1f)) * 180f / MathF.PI; }
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * (Dot(axis, Cross(from, to)) < 0 ? -1f : 1f);
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { float s = Dot(n, n); return s < 1e-10f ? v : v - n * (Dot(v, n) / s); }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -184,11 +182,8 @@ namespace UnityEngine
         public static Color blue => new(0, 0, 1, 1);
         public static Color yellow => new(1, 0.92f, 0.016f, 1);
         public static Color cyan => new(0, 1, 1, 1);
-        public static Color magenta => new(1, 0, 1, 1);
         public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
         public static Color grey => gray;
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Math.Max(r, Math.Max(g, b));
         public float this[int i] { get => i switch { 0 => r, 1 => g, 2 => b, _ => a }; set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; default: a = value; break; } } }
         public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(x, y, t); }
         public static Color LerpUnclamped(Color x, Color y, float t) => new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
@@ -247,7 +242,6 @@ namespace UnityEngine
         public float yMax { get => y + height; set => height = value - y; }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
         public bool Contains(Vector3 p) => Contains((Vector2)p);
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
@@ -267,8 +261,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
         public static int NameToLayer(string name) { int i = Array.IndexOf(Names, name); return i; }
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-        public static int GetMask(params string[] names) { int m = 0; foreach (var n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
     }
 
     public static class Mathf
@@ -277,7 +269,6 @@ namespace UnityEngine
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
         public const float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
         public static float Abs(float v) => Math.Abs(v);
         public static int Abs(int v) => Math.Abs(v);
@@ -294,7 +285,6 @@ namespace UnityEngine
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float MoveTowards(float c, float t, float d) => Math.Abs(t - c) <= d ? t : c + Math.Sign(t - c) * d;
-        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
         public static float Sign(float v) => v >= 0f ? 1f : -1f;
         public static float Sqrt(float v) => MathF.Sqrt(v);
         public static float Pow(float a, float b) => MathF.Pow(a, b);
@@ -310,16 +300,13 @@ namespace UnityEngine
         public static float Atan(float v) => MathF.Atan(v);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Floor(float v) => MathF.Floor(v);
-        public static float Ceil(float v) => MathF.Ceiling(v);
         public static float Round(float v) => MathF.Round(v, MidpointRounding.ToEven);
         public static int FloorToInt(float v) => (int)MathF.Floor(v);
         public static int CeilToInt(float v) => (int)MathF.Ceiling(v);
         public static int RoundToInt(float v) => (int)MathF.Round(v, MidpointRounding.ToEven);
         public static float Repeat(float t, float len) => Clamp(t - MathF.Floor(t / len) * len, 0f, len);
-        public static float PingPong(float t, float len) { t = Repeat(t, len * 2f); return len - Math.Abs(t - len); }
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
         public static float DeltaAngle(float c, float t) { float d = Repeat(t - c, 360f); if (d > 180f) d -= 360f; return d; }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static float SmoothDamp(float c, float t, ref float vel, float smoothTime) => SmoothDamp(c, t, ref vel, smoothTime, float.PositiveInfinity, Time.deltaTime);
         public static float SmoothDamp(float c, float t, ref float vel, float smoothTime, float maxSpeed, float dt)
         {
@@ -340,18 +327,14 @@ namespace UnityEngine
             float u = xf * xf * (3 - 2 * xf), v = yf * yf * (3 - 2 * yf);
             return LerpUnclamped(LerpUnclamped(H(xi, yi), H(xi + 1, yi), u), LerpUnclamped(H(xi, yi + 1), H(xi + 1, yi + 1), u), v);
         }
-        public static float GammaToLinearSpace(float v) => MathF.Pow(v, 2.2f);
-        public static float LinearToGammaSpace(float v) => MathF.Pow(v, 1f / 2.2f);
     }
 
     public static class Random
     {
         private static System.Random _rng = new(12345);
         internal static void Reset() => _rng = new System.Random(12345);
-        public static void InitState(int seed) => _rng = new System.Random(seed);
         public static float value => (float)_rng.NextDouble();
         public static float Range(float min, float max) => min + (float)_rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : _rng.Next(min, max);
-        public static Vector2 insideUnitCircle { get { float a = Range(0f, MathF.PI * 2), r = MathF.Sqrt(value); return new Vector2(MathF.Cos(a) * r, MathF.Sin(a) * r); } }
     }
 }

@@ -21,7 +21,6 @@ namespace UnityEngine
         internal Color[] Px;
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode;
-        public int anisoLevel = 1;
         public virtual int width { get => W; set { W = value; } }
         public virtual int height { get => H; set { H = value; } }
 
@@ -50,17 +49,14 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => Px[Math.Clamp(y, 0, H - 1) * W + Math.Clamp(x, 0, W - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < W && y < H) Px[y * W + x] = Keep(c); }
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * W), (int)(v * H));
         public Il2CppStructArray<Color> GetPixels() => (Color[])Px.Clone();
         public void SetPixels(Il2CppStructArray<Color> colors) => SetPixels(colors.ToArray());
         public void SetPixels(Color[] colors) { for (int i = 0; i < Px.Length && i < colors.Length; i++) Px[i] = Keep(colors[i]); }
-        public Il2CppStructArray<Color32> GetPixels32() { var a = new Color32[Px.Length]; for (int i = 0; i < a.Length; i++) a[i] = Px[i]; return a; }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Px.Length && i < colors.Length; i++) Px[i] = Keep(colors[i]); }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int w, int h) { Alloc(w, h); return true; }
-        public bool Resize(int w, int h) => Reinitialize(w, h);
 
         /// <summary>Reads pixels from the active render texture into this texture at (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY)
@@ -90,7 +86,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.depth = depth; this.format = format; Alloc(width, height); }
         public bool Create() { IsCreatedFlag = true; return true; }
-        public bool IsCreated() => IsCreatedFlag;
         public void Release() { IsCreatedFlag = false; }
         public static RenderTexture GetTemporary(int w, int h) => new(w, h, 0);
         public static RenderTexture GetTemporary(int w, int h, int depth) => new(w, h, depth);
@@ -155,7 +150,6 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
-        public Rect textureRect => rect;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
@@ -170,14 +164,9 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f, farClipPlane = 1000f;
         public Color backgroundColor = new(0.19f, 0.3f, 0.47f, 1f);
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public RenderTexture targetTexture;
-        public int cullingMask = -1;
         public float depth;
-        public bool orthographic;
-        public float orthographicSize = 5f;
         public float aspect = 16f / 9f;
         public Camera() { }
         public Camera(IntPtr pointer) : base(pointer) { }
@@ -192,7 +181,6 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera[] allCameras => Array.FindAll(FindObjectsOfType<Camera>(), c => c.enabled);
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public void ResetAspect() => aspect = (float)pixelWidth / pixelHeight;
@@ -239,7 +227,6 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         public static Shader Find(string name) => new() { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -250,19 +237,15 @@ namespace UnityEngine
         public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source._props) _props[kv.Key] = kv.Value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public void SetFloat(string n, float v) => _props[n] = v;
-        public float GetFloat(string n) => _props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetColor(string n, Color v) => _props[n] = v;
         public Color GetColor(string n) => _props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
         public void SetTexture(string n, Texture v) => _props[n] = v;
         public Texture GetTexture(string n) => _props.TryGetValue(n, out var v) ? v as Texture : null;
-        public bool HasProperty(string n) => _props.ContainsKey(n);
     }
 
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         public Collider() { }
         public Collider(IntPtr pointer) : base(pointer) { }
     }
@@ -285,7 +268,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
 
         /// <summary>A clip of <paramref name="lengthSamples"/> frames of <paramref name="channels"/> channels.</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -305,7 +287,6 @@ namespace UnityEngine
             for (long i = 0; i < data.Length && start + i < _data.Length; i++) data[i] = _data[start + i];
             return true;
         }
-        public bool LoadAudioData() => true;
     }
 
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
@@ -319,7 +300,6 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
         public bool playOnAwake = true;
         public float spatialBlend;
         public bool ignoreListenerPause;

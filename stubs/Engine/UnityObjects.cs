@@ -26,7 +26,6 @@ namespace UnityEngine
         public Object(IntPtr pointer) : base(pointer) { Id = ++_nextId; Live[this] = Id; }
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public int GetInstanceID() => (int)Id;
         public override string ToString() => $"{name} ({GetType().Name})";
 
         internal static bool Alive(Object o) => o is not null && !o.Destroyed;
@@ -76,7 +75,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => ActiveSelf;
         public bool activeInHierarchy => ActiveSelf && !Destroyed && (transform.Parent == null || transform.Parent.gameObject.activeInHierarchy);
-        public bool isStatic;
         public UnityEngine.SceneManagement.Scene scene => UnityEngine.SceneManagement.SceneManager.GetActiveScene();
         public bool CompareTag(string t) => tag == t;
 
@@ -122,8 +120,6 @@ namespace UnityEngine
             return Engine.GameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         }
         public static GameObject FindWithTag(string tag) => Engine.GameObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.GameObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
     }
 
     public class Component : Object
@@ -191,12 +187,10 @@ namespace UnityEngine
             p?.Children.Add(this);
             Engine.ActiveChanged(before);
         }
-        public int GetSiblingIndex() => Parent == null ? 0 : Parent.Children.IndexOf(this);
         public void SetSiblingIndex(int i) { if (Parent == null) return; Parent.Children.Remove(this); Parent.Children.Insert(Math.Clamp(i, 0, Parent.Children.Count), this); }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() { if (Parent != null) SetSiblingIndex(Parent.Children.Count); }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.Parent) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (var c in Children.ToList()) c.SetParent(null); }
 
         /// <summary>Finds a direct child by name, or a path "a/b/c" of names.</summary>
         public Transform Find(string path)
@@ -231,15 +225,12 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public void Translate(Vector3 d) => localPosition += localRotation * d;
         public void Rotate(Vector3 e) => localRotation = localRotation * Quaternion.Euler(e);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void LookAt(Vector3 p) => rotation = Quaternion.LookRotation(p - position);
         public void LookAt(Transform t) => LookAt(t.position);
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Vector3 TransformPoint(Vector3 p) => rotation * Vector3.Scale(p, lossyScale) + position;
         public Vector3 InverseTransformPoint(Vector3 p) { var v = Quaternion.Inverse(rotation) * (p - position); var s = lossyScale; return new Vector3(s.x != 0 ? v.x / s.x : 0, s.y != 0 ? v.y / s.y : 0, s.z != 0 ? v.z / s.z : 0); }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
     }
 
     public sealed class RectTransform : Transform
@@ -253,7 +244,6 @@ namespace UnityEngine
         public RectTransform() { }
         public RectTransform(IntPtr pointer) : base(pointer) { }
 
-        public Vector3 anchoredPosition3D { get => new(anchoredPosition.x, anchoredPosition.y, localPosition.z); set { anchoredPosition = value; localPosition.z = value.z; } }
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -306,7 +296,6 @@ namespace UnityEngine
             corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax);
             corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
         }
-        public void ForceUpdateRectTransforms() { }
     }
 
     public class Behaviour : Component
@@ -331,7 +320,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool Awoken, Started;
-        public bool useGUILayout = true;
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr pointer) : base(pointer) { }
 

@@ -18,7 +18,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) => _calls.Add(call);
         public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public void RemoveAllListeners() => _calls.Clear();
-        public int GetPersistentEventCount() => 0;
         public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
     }
 
@@ -40,18 +39,11 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public bool overrideSorting;
-        public bool pixelPerfect;
-        public Camera worldCamera;
-        public float planeDistance = 100f;
         public float scaleFactor = 1f;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
         public Canvas() { }
         public Canvas(IntPtr pointer) : base(pointer) { }
         public Canvas rootCanvas { get { Canvas c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
         public bool isRootCanvas => rootCanvas == this;
-        public static void ForceUpdateCanvases() { }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -59,16 +51,12 @@ namespace UnityEngine
         public float alpha = 1f;
         public bool interactable = true;
         public bool blocksRaycasts = true;
-        public bool ignoreParentGroups;
         public CanvasGroup() { }
         public CanvasGroup(IntPtr pointer) : base(pointer) { }
     }
 
     public sealed class CanvasRenderer : Component
     {
-        public bool cull;
-        public float GetAlpha() => 1f;
-        public void SetAlpha(float a) { }
     }
 
     public static class RectTransformUtility
@@ -93,7 +81,6 @@ namespace UnityEngine.EventSystems
     {
         protected UIBehaviour() { }
         protected UIBehaviour(IntPtr pointer) : base(pointer) { }
-        public bool IsActive() => isActiveAndEnabled;
     }
 
     public class EventSystem : UIBehaviour
@@ -101,12 +88,10 @@ namespace UnityEngine.EventSystems
         private static EventSystem _current;
         public static EventSystem current { get => _current != null ? _current : null; set => _current = value; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public bool sendNavigationEvents = true;
         public EventSystem() { }
         public EventSystem(IntPtr pointer) : base(pointer) { }
         void Awake() { if (current == null) current = this; }
         public void SetSelectedGameObject(GameObject go) => currentSelectedGameObject = go;
-        public bool IsPointerOverGameObject() => StandIn.Pointed != null;
     }
 
     public class BaseEventData
@@ -121,8 +106,6 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left, Right, Middle }
         public InputButton button;
         public Vector2 position;
-        public int clickCount = 1;
-        public GameObject pointerPress;
         public PointerEventData(EventSystem es) : base(es) { }
     }
 
@@ -137,17 +120,10 @@ namespace UnityEngine.UI
         public virtual Color color { get => _color; set => _color = value; }
         public virtual Material material { get; set; }
         public bool raycastTarget = true;
-        public bool maskable = true;
         protected Graphic() { }
         protected Graphic(IntPtr pointer) : base(pointer) { }
         public RectTransform rectTransform => (RectTransform)transform;
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { var c = color; c.a = alpha; color = c; }
-        public void CrossFadeColor(Color target, float duration, bool ignoreTimeScale, bool useAlpha) => color = target;
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -164,16 +140,8 @@ namespace UnityEngine.UI
         public enum OriginVertical { Bottom, Top }
         public enum Origin360 { Bottom, Right, Top, Left }
         public Sprite sprite;
-        public Sprite overrideSprite;
         public Type type;
-        public FillMethod fillMethod;
-        public int fillOrigin;
-        public float fillAmount = 1f;
-        public bool fillClockwise = true;
-        public bool fillCenter = true;
         public bool preserveAspect;
-        public bool useSpriteMesh;
-        public float pixelsPerUnitMultiplier = 1f;
         public Image() { }
         public Image(IntPtr pointer) : base(pointer) { }
         public Texture mainTexture => sprite?.texture;
@@ -196,10 +164,6 @@ namespace UnityEngine.UI
         public int fontSize = 14;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool supportRichText = true;
-        public bool resizeTextForBestFit;
-        public HorizontalWrapMode horizontalOverflow;
-        public VerticalWrapMode verticalOverflow;
         public float lineSpacing = 1f;
         public Text() { }
         public Text(IntPtr pointer) : base(pointer) { }
@@ -226,7 +190,6 @@ namespace UnityEngine.UI
     {
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode;
-        public static Navigation defaultNavigation => new() { mode = Mode.Automatic };
     }
 
     public struct ColorBlock
@@ -260,13 +223,10 @@ namespace UnityEngine.UI
         private float _value;
         public float minValue, maxValue = 1f;
         public bool wholeNumbers;
-        public RectTransform fillRect, handleRect;
         public SliderEvent onValueChanged { get; set; } = new();
         public Slider() { }
         public Slider(IntPtr pointer) : base(pointer) { }
         public float value { get => _value; set { float v = Mathf.Clamp(wholeNumbers ? Mathf.Round(value) : value, minValue, maxValue); if (v == _value) return; _value = v; onValueChanged.Invoke(v); } }
-        public float normalizedValue { get => maxValue == minValue ? 0 : (_value - minValue) / (maxValue - minValue); set => this.value = Mathf.Lerp(minValue, maxValue, value); }
-        public void SetValueWithoutNotify(float v) => _value = Mathf.Clamp(v, minValue, maxValue);
     }
 
     public class ScrollRect : UIBehaviour
@@ -278,23 +238,16 @@ namespace UnityEngine.UI
         public bool horizontal = true;
         public bool vertical = true;
         public MovementType movementType = MovementType.Elastic;
-        public float elasticity = 0.1f;
         public bool inertia = true;
-        public float decelerationRate = 0.135f;
-        public float scrollSensitivity = 1f;
         public Vector2 velocity;
-        public float verticalNormalizedPosition = 1f;
-        public float horizontalNormalizedPosition;
         public ScrollRect() { }
         public ScrollRect(IntPtr pointer) : base(pointer) { }
-        public void StopMovement() => velocity = Vector2.zero;
     }
 
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout;
         public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
-        public int layoutPriority = 1;
         public LayoutElement() { }
         public LayoutElement(IntPtr pointer) : base(pointer) { }
     }
@@ -313,7 +266,6 @@ namespace UnityEngine.UI
         public bool childForceExpandWidth = true, childForceExpandHeight = true;
         public bool childControlWidth = true, childControlHeight = true;
         public bool childScaleWidth, childScaleHeight;
-        public bool reverseArrangement;
         protected HorizontalOrVerticalLayoutGroup() { }
         protected HorizontalOrVerticalLayoutGroup(IntPtr pointer) : base(pointer) { }
     }
@@ -335,8 +287,6 @@ namespace UnityEngine.UI
         public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
         public Vector2 cellSize = new(100, 100);
         public Vector2 spacing;
-        public Constraint constraint;
-        public int constraintCount = 2;
         public GridLayoutGroup() { }
         public GridLayoutGroup(IntPtr pointer) : base(pointer) { }
     }
@@ -361,14 +311,12 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour
     {
         public Vector4 padding;
-        public Vector2Int softness;
         public RectMask2D() { }
         public RectMask2D(IntPtr pointer) : base(pointer) { }
     }
 
     public class Mask : UIBehaviour
     {
-        public bool showMaskGraphic = true;
         public Mask() { }
         public Mask(IntPtr pointer) : base(pointer) { }
     }
@@ -383,7 +331,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor = new(0, 0, 0, 0.5f);
         public Vector2 effectDistance = new(1, -1);
-        public bool useGraphicAlpha = true;
         public Shadow() { }
         public Shadow(IntPtr pointer) : base(pointer) { }
     }
@@ -400,17 +347,14 @@ namespace UnityEngine.UI
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new(800, 600);
-        public ScreenMatchMode screenMatchMode;
         public float matchWidthOrHeight;
         public float scaleFactor = 1f;
-        public float referencePixelsPerUnit = 100f;
         public CanvasScaler() { }
         public CanvasScaler(IntPtr pointer) : base(pointer) { }
     }
 
     public class GraphicRaycaster : UIBehaviour
     {
-        public bool ignoreReversedGraphics = true;
         public GraphicRaycaster() { }
         public GraphicRaycaster(IntPtr pointer) : base(pointer) { }
     }
@@ -418,7 +362,6 @@ namespace UnityEngine.UI
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform rt) { }
-        public static void MarkLayoutForRebuild(RectTransform rt) { }
     }
 }
 
@@ -432,7 +375,5 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public int fontSize = 16;
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial", "Segoe UI" };
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
     }
 }

@@ -117,18 +117,35 @@ namespace Nivalis
         public NivalisCinemachineInputProvider() { }
         public NivalisCinemachineInputProvider(IntPtr pointer) : base(pointer) { }
 
+        // the look axes follow the mouse
+        void Update()
+        {
+            var d = Mouse.current != null ? Mouse.current.delta.ReadValue() : Vector2.zero;
+            Axes[0] = d.x; Axes[1] = d.y;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override float GetAxisValue(int axis) => base.GetAxisValue(axis) * Sensitivity;
     }
 
-    /// <summary>The player's camera: the mouse wheel zooms it in and out.</summary>
+    /// <summary>The player's camera: the look input turns it, the mouse wheel zooms it in and out.</summary>
     public class PlayerCameraController : MonoBehaviour
     {
-        public float Distance = 5f, MinDistance = 1.5f, MaxDistance = 12f;
+        public float Distance = 5f, MinDistance = 1.5f, MaxDistance = 12f, Yaw, Pitch;
         public PlayerCameraController() { }
         public PlayerCameraController(IntPtr pointer) : base(pointer) { }
 
-        void Update() => UpdateCameraZooming();
+        void Update()
+        {
+            var look = GetComponent<Cinemachine.CinemachineInputProvider>();
+            if (look != null)
+            {
+                Yaw += look.GetAxisValue(0) * 0.1f;
+                Pitch = Mathf.Clamp(Pitch - look.GetAxisValue(1) * 0.1f, -80f, 80f);
+                transform.localRotation = Quaternion.Euler(Pitch, Yaw, 0f);
+            }
+            UpdateCameraZooming();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         void UpdateCameraZooming()

@@ -31,6 +31,7 @@ namespace Nivalis
         static readonly List<Object> _worldObjects = new();
         static readonly List<Action> _destroy = new();
         static JsonNode _world;
+        static string _tempSave;
 
         static partial void LoadBusiness(string folder);
         static partial void UnloadBusiness();
@@ -163,7 +164,8 @@ namespace Nivalis
             // photo mode: the photos folder (relative: a fresh folder under the temp folder), its filters
             var photos = Make<PhotoModeManager>();
             string pf = (string)w["photos"]["folder"];
-            photos.PhotoFolder = Path.IsPathRooted(pf) ? pf : Path.Combine(Path.GetTempPath(), "NivalisSave-" + Guid.NewGuid().ToString("N")[..8], pf);
+            _tempSave = Path.IsPathRooted(pf) ? null : Path.Combine(Path.GetTempPath(), "NivalisSave-" + Guid.NewGuid().ToString("N")[..8]);
+            photos.PhotoFolder = _tempSave == null ? pf : Path.Combine(_tempSave, pf);
             Directory.CreateDirectory(photos.PhotoFolder);
             if (w["photos"]["seed"] is JsonNode seed)
                 File.WriteAllBytes(Path.Combine(photos.PhotoFolder, (string)seed), ImageConversion.EncodeToPNG(Poster(new Color(0.3f, 0.55f, 0.8f), 32, 18)));
@@ -216,6 +218,8 @@ namespace Nivalis
             _worldObjects.Clear();
             Calls.Clear();
             _world = null;
+            if (_tempSave != null && Directory.Exists(_tempSave)) Directory.Delete(_tempSave, true);
+            _tempSave = null;
             if (Loaded) SceneManager.LoadScene("MainMenu");
             Loaded = false;
         }
