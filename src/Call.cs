@@ -249,6 +249,7 @@ internal static class Call
         var label = Choices[index].label;
         _pickedStep = _stepNo;
         _lastActionAt = Time.unscaledTime;
+        Messages.Add((true, "You", label));                       // before the click: the game may end the call inside it
         bool sent = PressGameChoice(index);                       // a real click on the game's own button
         if (!sent && Time.unscaledTime - _stepAt > LineLength() + 6f)
         {
@@ -261,9 +262,9 @@ internal static class Call
             catch (Exception e) { Plugin.L.LogWarning("Choice report failed: " + e.Message); }
         }
 
-        if (sent)
+        if (!sent) Messages.RemoveAt(Messages.Count - 1);
+        else
         {
-            Messages.Add((true, "You", label));
             Choices.Clear();
             ReplyReady = false;
             _lastMine = true;

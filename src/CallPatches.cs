@@ -22,7 +22,8 @@ internal static class CallPatches
         {
             if (!phoneMessage) return;
             Call.Begin();
-            PhoneUI.Instance?.PutAwayForCall();
+            if (Plugin.CallPopup.Value) PhoneUI.Instance?.OpenForCall();
+            else PhoneUI.Instance?.PutAwayForCall();
         }
         catch (Exception e) { Plugin.L.LogWarning("Call start hook: " + e.Message); }
     }

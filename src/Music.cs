@@ -367,6 +367,8 @@ while ($true) {
             if (!Plugin.RadioSongInfo.Value)
             {
                 if (_proc != null) Shutdown();
+                // With no helper there is no song info: what it last said goes too.
+                if (Now != null && !XTubeApp.Active) { Now = null; HelperOk = false; Version++; }
                 return;
             }
             // Skips when a helper is running, has failed for good, or the backoff window is still
@@ -829,7 +831,7 @@ while ($true) {
                 var big0 = UiKit.Text(content, "TUNE IN", 24, UiKit.Accent, TextAlignmentOptions.Center, FontStyles.Bold);
                 big0.characterSpacing = 5;
                 UiKit.Text(content, $"<color={UiKit.DimHex}>Start a song or playlist on your PC (Spotify, YouTube, any player). XENO Radio picks it up.</color>", 13, UiKit.TextMain, TextAlignmentOptions.Center);
-                if (HelperFailed)
+                if (HelperFailed || !Plugin.RadioSongInfo.Value)
                     UiKit.Text(content, $"<size=85%><color={UiKit.DimHex}>Song info isn't available on this PC; the buttons still work like media keys.</color></size>", 12, UiKit.TextMain, TextAlignmentOptions.Center);
             }
             else

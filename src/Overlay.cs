@@ -61,6 +61,14 @@ internal class Overlay
         _restockStripe = null;              // old stripe is destroyed; re-set by whichever card spawns
         bool any = false;
 
+        // Restock alert (top of the stack): unmanaged venues low on ingredients
+        if (Plugin.RestockAlerts.Value)
+        {
+            List<Shop.Restock> low = null;
+            try { low = Shop.GetRestock(true); } catch { }
+            if (low != null && low.Count > 0) { RestockCard(low); any = true; }
+        }
+
         // Waypoint card (right above pinned quests)
         if (Waypoint.Active)
         {

@@ -982,6 +982,7 @@ namespace NivalisPhone
                 {
                     try { HudSkin.Tick(); } catch { }
                 }
+                else HudSkin.Pause();
 
                 // Starts/stops with the screen
                 if (_wasReady && _built)
@@ -1019,11 +1020,6 @@ namespace NivalisPhone
                     catch (System.Exception ex)
                     { if (Time.unscaledTime > _skinWarnAt) { _skinWarnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Radio: {ex.Message}"); } }
                 }
-                else
-                {
-                    // Phone not built yet: keep the HUD media paused
-                    HudSkin.Pause();
-                }
 
                 try
                 {
@@ -1047,6 +1043,8 @@ namespace NivalisPhone
                 try { DialogueSkin.Tick(); }
                 catch (System.Exception ex)
                 { if (Time.unscaledTime > _skinWarnAt) { _skinWarnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Dialogue skin: {ex.Message}"); } }
+
+                try { Call.Poll(); if (IsOpen && _app == App.Call) Call.Animate(); SyncDialogueUi(); } catch { }
 
                 // Something new in the call: repaint and follow it to the bottom
                 if (IsOpen && _app == App.Call && Call.Version != _seenCallVersion)

@@ -18,6 +18,7 @@ namespace NivalisPhone.Tests
         public static void Start(bool save = true, string configDir = null)
         {
             StandIn.Reset();
+            PhoneUI.IsOpen = false;  // a new process starts with the phone put away
             Nivalis.SampleSave.Unload();
             new HarmonyLib.Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
             ConfigDir = configDir ?? Directory.CreateTempSubdirectory("nivalis-test-").FullName;
@@ -25,7 +26,7 @@ namespace NivalisPhone.Tests
             new Plugin().Load();
             StandIn.Frame();
             if (save) Nivalis.SampleSave.Load();
-            StandIn.Run(0.5f);
+            StandIn.Run(1f);   // past PhoneUI's 0.5 s readiness poll, so the session has started
         }
 
         public static void Key(Key k) { StandIn.Press(k); StandIn.Frame(); }

@@ -20,10 +20,8 @@ namespace UnityEngine.Rendering.PostProcessing
     }
 
     public sealed class FloatParameter : ParameterOverride<float> { }
-    public sealed class IntParameter : ParameterOverride<int> { }
     public sealed class BoolParameter : ParameterOverride<bool> { }
     public sealed class ColorParameter : ParameterOverride<Color> { }
-    public sealed class Vector4Parameter : ParameterOverride<Vector4> { }
     public sealed class TextureParameter : ParameterOverride<Texture> { }
     public sealed class GradingModeParameter : ParameterOverride<GradingMode> { }
 
@@ -43,14 +41,12 @@ namespace UnityEngine.Rendering.PostProcessing
         public TextureParameter ldrLut = new();
         public FloatParameter ldrLutContribution = new() { value = 1f };
         public FloatParameter postExposure = new(), brightness = new(), contrast = new(), saturation = new();
-        public FloatParameter temperature = new(), tint = new(), hueShift = new();
         public ColorGrading() { }
         public ColorGrading(IntPtr pointer) : base(pointer) { }
     }
 
     public sealed class Grain : PostProcessEffectSettings
     {
-        public BoolParameter colored = new() { value = true };
         public FloatParameter intensity = new(), size = new() { value = 1f }, lumContrib = new() { value = 0.8f };
         public Grain() { }
         public Grain(IntPtr pointer) : base(pointer) { }

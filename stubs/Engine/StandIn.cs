@@ -17,7 +17,6 @@ namespace UnityEngine
     {
         internal static bool InFrame;
         private static readonly HashSet<Object> PendingDestroy = new(ReferenceEqualityComparer.Instance);
-        private static readonly List<(float at, Object o)> Timed = new();
         internal static readonly List<MonoBehaviour> Scripts = new();  // scripts with messages, by creation order
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new();
         private static readonly string[] Messages = { "Awake", "OnEnable", "OnDisable", "Start", "Update", "LateUpdate", "OnDestroy", "OnApplicationQuit" };
@@ -84,7 +83,7 @@ namespace UnityEngine
         }
 
         private static bool NeedsRect(Type t) =>
-            t == typeof(RectTransform) || typeof(EventSystems.UIBehaviour).IsAssignableFrom(t) || t == typeof(Canvas) || t == typeof(CanvasRenderer);
+            t == typeof(RectTransform) || typeof(EventSystems.UIBehaviour).IsAssignableFrom(t) || t == typeof(Canvas);
 
         private static void MakeRect(GameObject go)
         {
@@ -182,8 +181,6 @@ namespace UnityEngine
             if (o is AudioSource s) AudioSource.Playing.Remove(s);
         }
 
-        internal static void DestroyLater(Object o, float t) => Timed.Add((Time.time + t, o));
-
         internal static void Frame(float dt)
         {
             Time.Advance(dt);
@@ -191,9 +188,6 @@ namespace UnityEngine
             try
             {
                 StandIn.BeginInput();
-                var due = Timed.Where(x => x.at <= Time.time).ToList();
-                Timed.RemoveAll(x => x.at <= Time.time);
-                foreach (var (_, o) in due) Destroy(o, false);
                 foreach (var s in Scripts.ToList())
                     if (!s.Destroyed && !s.Started && s.Awoken && s.isActiveAndEnabled) { s.Started = true; Message(s, "Start"); }
                 foreach (var s in Scripts.ToList())
@@ -229,7 +223,7 @@ namespace UnityEngine
             foreach (var go in GameObjects().Where(g => g.transform.Parent == null).ToList()) Destroy(go, true);
             foreach (var o in Object.Live.Keys.ToList()) o.Destroyed = true;
             Object.Live.Clear();
-            Scripts.Clear(); PendingDestroy.Clear(); Timed.Clear();
+            Scripts.Clear(); PendingDestroy.Clear();
             InFrame = false;
         }
     }
@@ -261,7 +255,7 @@ namespace UnityEngine
         public static void Reset()
         {
             Engine.Reset();
-            Time.Reset();
+            Time.timeScale = 1f;   // the clock runs on, as a process's would: the plug-in keeps static timestamps
             Random.Reset();
             PressNext.Clear(); PadNext.Clear(); Typed.Clear(); OneFrame.Clear();
             _pointTo = null; Pointed = null; _clickNext = false; _pointSeq = 0;
@@ -438,7 +432,6 @@ namespace UnityEngine
                     string s = c switch
                     {
                         TMP_Text tt when tt.enabled && tt.color.a > 0.01f => tt.text,
-                        UI.Text ut when ut.enabled && ut.color.a > 0.01f => ut.text,
                         _ => null,
                     };
                     s = Strip(s).Trim();

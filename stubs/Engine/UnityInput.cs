@@ -20,20 +20,14 @@ namespace UnityEngine.InputSystem
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
     }
 
-    public class InputDevice
-    {
-        public bool added = true;
-        public string name => GetType().Name;
-    }
-
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         private readonly Dictionary<Key, KeyControl> _keys = new();
         public static Keyboard current { get; internal set; } = new Keyboard();
-        public KeyControl this[Key key] { get { if (!_keys.TryGetValue(key, out var k)) _keys[key] = k = new KeyControl(key); return k; } }
+        public KeyControl this[Key key] { get { if (!_keys.TryGetValue(key, out var k)) _keys[key] = k = new KeyControl(); return k; } }
     }
 
-    public class Mouse : InputDevice
+    public class Mouse
     {
         public static Mouse current { get; internal set; } = new Mouse();
         public readonly Vector2Control position = new();
@@ -43,14 +37,14 @@ namespace UnityEngine.InputSystem
         public readonly ButtonControl rightButton = new();
     }
 
-    public class Gamepad : InputDevice
+    public class Gamepad
     {
         public static Gamepad current { get; internal set; }
-        public readonly ButtonControl buttonSouth = new(), buttonEast = new(), buttonWest = new(), buttonNorth = new();
+        public readonly ButtonControl buttonSouth = new(), buttonEast = new(), buttonNorth = new();
         public readonly ButtonControl startButton = new(), selectButton = new();
-        public readonly ButtonControl leftShoulder = new(), rightShoulder = new(), leftTrigger = new(), rightTrigger = new();
+        public readonly ButtonControl leftShoulder = new(), rightShoulder = new();
         public readonly ButtonControl leftStickButton = new(), rightStickButton = new();
-        public readonly StickControl leftStick = new(), rightStick = new();
+        public readonly StickControl rightStick = new();
         public readonly DpadControl dpad = new();
 
         /// <summary>A button by its property name ("buttonSouth", "select", "dpadUp", "start", ...).</summary>
@@ -61,14 +55,11 @@ namespace UnityEngine.InputSystem
             {
                 "south" or "a" or "cross" => buttonSouth,
                 "east" or "b" or "circle" => buttonEast,
-                "west" or "x" or "square" => buttonWest,
                 "north" or "y" or "triangle" => buttonNorth,
                 "start" or "menu" => startButton,
                 "select" or "view" => selectButton,
                 "leftshoulder" or "lb" => leftShoulder,
                 "rightshoulder" or "rb" => rightShoulder,
-                "lefttrigger" or "lt" => leftTrigger,
-                "righttrigger" or "rt" => rightTrigger,
                 "leftstick" or "l3" => leftStickButton,
                 "rightstick" or "r3" => rightStickButton,
                 "dpadup" or "up" => dpad.up,
@@ -84,12 +75,10 @@ namespace UnityEngine.InputSystem
     {
         public readonly string name;
         public bool enabled { get; private set; }
-        public InputActionMap actionMap { get; internal set; }
         public InputAction() : this("") { }
         public InputAction(string name) { this.name = name ?? ""; }
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
-        public override string ToString() => actionMap != null ? actionMap.name + "/" + name : name;
     }
 
     public class InputActionMap
@@ -98,8 +87,7 @@ namespace UnityEngine.InputSystem
         private readonly List<InputAction> _actions = new();
         public InputActionMap() : this("") { }
         public InputActionMap(string name) { this.name = name ?? ""; }
-        public IReadOnlyList<InputAction> actions => _actions;
-        public InputAction AddAction(string name) { var a = new InputAction(name) { actionMap = this }; _actions.Add(a); return a; }
+        public InputAction AddAction(string name) { var a = new InputAction(name); _actions.Add(a); return a; }
         public bool enabled => _actions.Count > 0 && _actions.TrueForAll(a => a.enabled);
         public void Enable() { foreach (var a in _actions) a.Enable(); }
         public void Disable() { foreach (var a in _actions) a.Disable(); }
@@ -108,12 +96,7 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public abstract class InputControl
-    {
-        public string name => GetType().Name;
-    }
-
-    public class ButtonControl : InputControl
+    public class ButtonControl
     {
         private int _downFrame = -1, _upFrame = -1;
         public bool isPressed { get; private set; }
@@ -126,21 +109,15 @@ namespace UnityEngine.InputSystem.Controls
         internal void Up() { if (!isPressed) return; isPressed = false; _upFrame = Time.frameCount + 1; }
     }
 
-    public sealed class KeyControl : ButtonControl
-    {
-        public readonly Key keyCode;
-        internal KeyControl(Key k) { keyCode = k; }
-    }
+    public sealed class KeyControl : ButtonControl { }
 
-    public class Vector2Control : InputControl
+    public class Vector2Control
     {
         internal Vector2 Value;
         public Vector2 ReadValue() => Value;
     }
 
-    public sealed class StickControl : Vector2Control
-    {
-    }
+    public sealed class StickControl : Vector2Control { }
 
     public sealed class DpadControl : Vector2Control
     {

@@ -9,23 +9,11 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
-        public static Vector2 up => new(0, 1);
-        public static Vector2 down => new(0, -1);
-        public static Vector2 left => new(-1, 0);
-        public static Vector2 right => new(1, 0);
-        public float this[int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
-        public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-        public void Set(float nx, float ny) { x = nx; y = ny; }
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-        public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => a + (b - a) * t;
-        public static Vector2 MoveTowards(Vector2 c, Vector2 t, float d) { var v = t - c; float m = v.magnitude; return m <= d || m == 0 ? t : c + v / m * d; }
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-        public static Vector2 Min(Vector2 a, Vector2 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-        public static Vector2 Max(Vector2 a, Vector2 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
@@ -44,13 +32,6 @@ namespace UnityEngine
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
-    public struct Vector2Int
-    {
-        public int x, y;
-        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-        public static implicit operator Vector2(Vector2Int v) => new(v.x, v.y);
-    }
-
     public struct Vector3 : IEquatable<Vector3>
     {
         public float x, y, z;
@@ -59,22 +40,12 @@ namespace UnityEngine
         public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 up => new(0, 1, 0);
-        public static Vector3 down => new(0, -1, 0);
-        public static Vector3 left => new(-1, 0, 0);
-        public static Vector3 right => new(1, 0, 0);
         public static Vector3 forward => new(0, 0, 1);
-        public static Vector3 back => new(0, 0, -1);
-        public float this[int i] { get => i == 0 ? x : i == 1 ? y : z; set { if (i == 0) x = value; else if (i == 1) y = value; else z = value; } }
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
-        public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-        public void Set(float nx, float ny, float nz) { x = nx; y = ny; z = nz; }
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-        public static Vector3 MoveTowards(Vector3 c, Vector3 t, float d) { var v = t - c; float m = v.magnitude; return m <= d || m == 0 ? t : c + v / m * d; }
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float Angle(Vector3 a, Vector3 b) { float d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0f : MathF.Acos(Math.Clamp(Dot(a, b) / d, -1f, 1f)) * 180f / MathF.PI; }
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * (Dot(axis, Cross(from, to)) < 0 ? -1f : 1f);
@@ -97,7 +68,6 @@ namespace UnityEngine
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Vector4 zero => new(0, 0, 0, 0);
-        public static Vector4 one => new(1, 1, 1, 1);
         public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
         public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
@@ -120,29 +90,6 @@ namespace UnityEngine
             return qy * qx * qz;
         }
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            axis = axis.normalized; float h = angle * MathF.PI / 360f; float s = MathF.Sin(h);
-            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(h));
-        }
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
-        {
-            forward = forward.normalized;
-            float yaw = MathF.Atan2(forward.x, forward.z) * 180f / MathF.PI;
-            float pitch = -MathF.Asin(Math.Clamp(forward.y, -1f, 1f)) * 180f / MathF.PI;
-            return Euler(pitch, yaw, 0);
-        }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => Slerp(a, b, t);
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float dot = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-            if (dot < 0) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); }
-            var q = new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t);
-            float m = MathF.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-            return m < 1e-6f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
-        }
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
         public static Quaternion operator *(Quaternion a, Quaternion b) => new(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -177,14 +124,6 @@ namespace UnityEngine
         public static Color white => new(1, 1, 1, 1);
         public static Color black => new(0, 0, 0, 1);
         public static Color clear => new(0, 0, 0, 0);
-        public static Color red => new(1, 0, 0, 1);
-        public static Color green => new(0, 1, 0, 1);
-        public static Color blue => new(0, 0, 1, 1);
-        public static Color yellow => new(1, 0.92f, 0.016f, 1);
-        public static Color cyan => new(0, 1, 1, 1);
-        public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
-        public static Color grey => gray;
-        public float this[int i] { get => i switch { 0 => r, 1 => g, 2 => b, _ => a }; set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; default: a = value; break; } } }
         public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(x, y, t); }
         public static Color LerpUnclamped(Color x, Color y, float t) => new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         public static void RGBToHSV(Color c, out float h, out float s, out float v)
@@ -194,12 +133,6 @@ namespace UnityEngine
             if (d <= 0) { h = 0; return; }
             if (max == c.r) h = (c.g - c.b) / d; else if (max == c.g) h = 2 + (c.b - c.r) / d; else h = 4 + (c.r - c.g) / d;
             h /= 6f; if (h < 0) h += 1;
-        }
-        public static Color HSVToRGB(float h, float s, float v)
-        {
-            h = Mathf.Repeat(h, 1f) * 6f; int i = (int)MathF.Floor(h) % 6; float f = h - MathF.Floor(h);
-            float p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
-            return i switch { 0 => new(v, t, p), 1 => new(q, v, p), 2 => new(p, v, t), 3 => new(p, q, v), 4 => new(t, p, v), _ => new(v, p, q) };
         }
         public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
@@ -259,8 +192,6 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        public static int NameToLayer(string name) { int i = Array.IndexOf(Names, name); return i; }
     }
 
     public static class Mathf
@@ -268,8 +199,6 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Epsilon = float.Epsilon;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public static float Abs(float v) => Math.Abs(v);
         public static int Abs(int v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b;
@@ -282,22 +211,16 @@ namespace UnityEngine
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float MoveTowards(float c, float t, float d) => Math.Abs(t - c) <= d ? t : c + Math.Sign(t - c) * d;
         public static float Sign(float v) => v >= 0f ? 1f : -1f;
         public static float Sqrt(float v) => MathF.Sqrt(v);
         public static float Pow(float a, float b) => MathF.Pow(a, b);
         public static float Exp(float v) => MathF.Exp(v);
-        public static float Log(float v) => MathF.Log(v);
-        public static float Log(float v, float b) => MathF.Log(v, b);
-        public static float Log10(float v) => MathF.Log10(v);
         public static float Sin(float v) => MathF.Sin(v);
         public static float Cos(float v) => MathF.Cos(v);
         public static float Tan(float v) => MathF.Tan(v);
         public static float Asin(float v) => MathF.Asin(v);
-        public static float Acos(float v) => MathF.Acos(v);
-        public static float Atan(float v) => MathF.Atan(v);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Floor(float v) => MathF.Floor(v);
         public static float Round(float v) => MathF.Round(v, MidpointRounding.ToEven);
@@ -306,26 +229,14 @@ namespace UnityEngine
         public static int RoundToInt(float v) => (int)MathF.Round(v, MidpointRounding.ToEven);
         public static float Repeat(float t, float len) => Clamp(t - MathF.Floor(t / len) * len, 0f, len);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
-        public static float DeltaAngle(float c, float t) { float d = Repeat(t - c, 360f); if (d > 180f) d -= 360f; return d; }
-        public static float SmoothDamp(float c, float t, ref float vel, float smoothTime) => SmoothDamp(c, t, ref vel, smoothTime, float.PositiveInfinity, Time.deltaTime);
-        public static float SmoothDamp(float c, float t, ref float vel, float smoothTime, float maxSpeed, float dt)
-        {
-            smoothTime = Math.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime, x = omega * dt, exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            float change = c - t, orig = t, maxChange = maxSpeed * smoothTime;
-            change = Clamp(change, -maxChange, maxChange); t = c - change;
-            float temp = (vel + omega * change) * dt; vel = (vel - omega * temp) * exp;
-            float output = t + (change + temp) * exp;
-            if (orig - c > 0f == output > orig) { output = orig; vel = (output - orig) / dt; }
-            return output;
-        }
         public static float PerlinNoise(float x, float y)
         {
             // Smooth value noise in [0,1].
             static float H(int i, int j) { uint h = (uint)(i * 374761393 + j * 668265263); h = (h ^ (h >> 13)) * 1274126177; return (h & 0xFFFF) / 65535f; }
             int xi = (int)MathF.Floor(x), yi = (int)MathF.Floor(y); float xf = x - xi, yf = y - yi;
             float u = xf * xf * (3 - 2 * xf), v = yf * yf * (3 - 2 * yf);
-            return LerpUnclamped(LerpUnclamped(H(xi, yi), H(xi + 1, yi), u), LerpUnclamped(H(xi, yi + 1), H(xi + 1, yi + 1), u), v);
+            static float L(float a, float b, float t) => a + (b - a) * t;
+            return L(L(H(xi, yi), H(xi + 1, yi), u), L(H(xi, yi + 1), H(xi + 1, yi + 1), u), v);
         }
     }
 

@@ -79,12 +79,10 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public static RenderTexture active;
-        public int depth;
         public RenderTextureFormat format;
-        public int antiAliasing = 1;
         public bool IsCreatedFlag;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.depth = depth; this.format = format; Alloc(width, height); }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.format = format; Alloc(width, height); }
         public bool Create() { IsCreatedFlag = true; return true; }
         public void Release() { IsCreatedFlag = false; }
         public static RenderTexture GetTemporary(int w, int h) => new(w, h, 0);
@@ -159,8 +157,6 @@ namespace UnityEngine
             => new() { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture?.name ?? "" };
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public sealed class Camera : Behaviour
     {
         public float fieldOfView = 60f;
@@ -199,19 +195,21 @@ namespace UnityEngine
             float yaw = Mathf.Atan2(fwd.x, fwd.z);
             float fov = Mathf.Max(1f, fieldOfView) * Mathf.Deg2Rad;
             var ground = new Color(0.25f, 0.22f, 0.18f, 1f);
+            var cols = new Color[rt.W];   // the ground's stripes follow the column only, the sky the row only
+            for (int x = 0; x < rt.W; x++)
+            {
+                float h = yaw + ((x + 0.5f) / rt.W - 0.5f) * fov * aspect;
+                float stripe = 0.5f + 0.5f * Mathf.Sin(h * 12f + transform.position.x * 0.1f);
+                cols[x] = Color.Lerp(ground, ground * 0.5f, stripe);
+                cols[x].a = 1f;
+            }
             for (int y = 0; y < rt.H; y++)
             {
                 float ang = pitch + ((y + 0.5f) / rt.H - 0.5f) * fov;
-                for (int x = 0; x < rt.W; x++)
-                {
-                    float h = yaw + ((x + 0.5f) / rt.W - 0.5f) * fov * aspect;
-                    float stripe = 0.5f + 0.5f * Mathf.Sin(h * 12f + transform.position.x * 0.1f);
-                    Color c = ang >= 0
-                        ? Color.Lerp(backgroundColor, Color.white, Mathf.Clamp01(ang / 1.2f))
-                        : Color.Lerp(ground, ground * 0.5f, stripe);
-                    c.a = 1f;
-                    rt.Px[y * rt.W + x] = c;
-                }
+                Color sky = Color.Lerp(backgroundColor, Color.white, Mathf.Clamp01(ang / 1.2f));
+                sky.a = 1f;
+                if (ang >= 0) Array.Fill(rt.Px, sky, y * rt.W, rt.W);
+                else Array.Copy(cols, 0, rt.Px, y * rt.W, rt.W);
             }
         }
 
@@ -231,32 +229,13 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<string, object> _props = new();
         public Shader shader;
+        public Texture mainTexture;
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
-        public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source._props) _props[kv.Key] = kv.Value; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public void SetColor(string n, Color v) => _props[n] = v;
-        public Color GetColor(string n) => _props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
-        public void SetTexture(string n, Texture v) => _props[n] = v;
-        public Texture GetTexture(string n) => _props.TryGetValue(n, out var v) ? v as Texture : null;
     }
 
     public class Collider : Component
     {
-        public bool enabled = true;
-        public Collider() { }
-        public Collider(IntPtr pointer) : base(pointer) { }
-    }
-
-    public sealed class Light : Behaviour
-    {
-        public Color color = Color.white;
-        public float intensity = 1f;
-        public float range = 10f;
-        public Light() { }
-        public Light(IntPtr pointer) : base(pointer) { }
     }
 
     // ------------------------------------------------------------------ audio
@@ -289,8 +268,6 @@ namespace UnityEngine
         }
     }
 
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-
     public sealed class AudioSource : Behaviour
     {
         internal static readonly HashSet<AudioSource> Playing = new(ReferenceEqualityComparer.Instance);
@@ -305,12 +282,8 @@ namespace UnityEngine
         public bool ignoreListenerPause;
         public bool bypassEffects, bypassListenerEffects, bypassReverbZones;
         public float reverbZoneMix = 1f;
-        public int priority = 128;
         public AudioSource() { }
         public AudioSource(IntPtr pointer) : base(pointer) { }
-
-        /// <summary>Volumes passed to PlayOneShot, oldest first.</summary>
-        public readonly List<(AudioClip clip, float volume)> OneShots = new();
 
         public bool isPlaying => Playing.Contains(this) && !_paused;
         public float time { get => _time; set => _time = Math.Max(0f, value); }
@@ -329,7 +302,6 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip c, float volumeScale)
         {
             if (c == null) return;
-            OneShots.Add((c, volumeScale));
             StandIn.Played.Add(c);
         }
 

@@ -2,7 +2,6 @@
 // RectTransform, Behaviour, MonoBehaviour, ScriptableObject) and the engine loop's messages to scripts.
 // Destroy inside a frame takes effect at the end of that frame (as in the engine); outside a frame at once.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -41,21 +40,14 @@ namespace UnityEngine
         public override int GetHashCode() => Id.GetHashCode();
 
         public static void Destroy(Object o) => Engine.Destroy(o, false);
-        public static void Destroy(Object o, float t) { if (t <= 0) Engine.Destroy(o, false); else Engine.DestroyLater(o, t); }
         public static void DestroyImmediate(Object o) => Engine.Destroy(o, true);
-        public static void DestroyImmediate(Object o, bool allowAssets) => Engine.Destroy(o, true);
         public static void DontDestroyOnLoad(Object o) { var go = o as GameObject ?? (o as Component)?.gameObject; if (go != null) go.transform.root.gameObject.KeepOnLoad = true; }
 
         public static T FindObjectOfType<T>() where T : Object => Engine.Find(typeof(T), false).Cast<T>().FirstOrDefault();
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Engine.Find(typeof(T), includeInactive).Cast<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.Find(typeof(T), false).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.Find(typeof(T), includeInactive).Cast<T>().ToArray();
         public static Object FindObjectOfType(Il2CppSystem.Type t) => Engine.Find(t.SystemType, false).FirstOrDefault();
-        public static Object FindObjectOfType(Type t) => Engine.Find(t, false).FirstOrDefault();
         public static Object[] FindObjectsOfType(Il2CppSystem.Type t) => Engine.Find(t.SystemType, false).ToArray();
-        public static Object[] FindObjectsOfType(Type t) => Engine.Find(t, false).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     public sealed class GameObject : Object
@@ -68,8 +60,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; Components.Add(new Transform { Owner = this }); }
-        public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
-        public GameObject(string name, params Il2CppSystem.Type[] components) : this(name) { foreach (var t in components) AddComponent(t.SystemType); }
 
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
@@ -93,18 +83,11 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Il2CppSystem.Type t) => GetComponent(t.SystemType);
         public Component GetComponent(Type t) => Components.FirstOrDefault(c => !c.Destroyed && t.IsInstanceOfType(c));
-        public Component GetComponent(string typeName) => Components.FirstOrDefault(c => !c.Destroyed && c.GetType().Name == typeName);
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null && (c is not Object o || Alive(o)); }
-        public T[] GetComponents<T>() => Components.Where(c => !c.Destroyed && c is T).Cast<T>().ToArray();
-        public Component[] GetComponents(Type t) => Components.Where(c => !c.Destroyed && t.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public Component GetComponentInChildren(Il2CppSystem.Type t) => transform.GetComponentInChildren(t);
-        public Component GetComponentInChildren(Type t) => transform.GetComponentInChildren(t);
-        public Component[] GetComponentsInChildren(Il2CppSystem.Type t, bool includeInactive = false) => transform.GetComponentsInChildren(t, includeInactive);
 
         public static GameObject Find(string name)
         {
@@ -119,7 +102,6 @@ namespace UnityEngine
             }
             return Engine.GameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         }
-        public static GameObject FindWithTag(string tag) => Engine.GameObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
     }
 
     public class Component : Object
@@ -131,36 +113,23 @@ namespace UnityEngine
         public GameObject gameObject => Owner;
         public Transform transform => Owner?.transform;
         public override string name { get => Owner?.name ?? base.name; set { if (Owner != null) Owner.name = value; else base.name = value; } }
-        public string tag { get => Owner.tag; set => Owner.tag = value; }
-        public bool CompareTag(string t) => Owner.tag == t;
 
         public T GetComponent<T>() => Owner.GetComponent<T>();
         public Component GetComponent(Il2CppSystem.Type t) => Owner.GetComponent(t);
         public Component GetComponent(Type t) => Owner.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => Owner.TryGetComponent(out c);
-        public T[] GetComponents<T>() => Owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Il2CppSystem.Type t) => GetComponentInChildren(t.SystemType);
-        public Component GetComponentInChildren(Type t) => Engine.InChildren(transform, t, false).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Engine.InChildren(transform, typeof(T), includeInactive).Cast<T>().ToArray();
-        public Component[] GetComponentsInChildren(Il2CppSystem.Type t, bool includeInactive = false) => Engine.InChildren(transform, t.SystemType, includeInactive).ToArray();
         public T GetComponentInParent<T>()
         {
             for (var t = transform; t != null; t = t.Parent)
                 if (t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent(typeof(T)); if (c != null) return (T)(object)c; }
             return default;
         }
-        public T[] GetComponentsInParent<T>()
-        {
-            var l = new List<T>();
-            for (var t = transform; t != null; t = t.Parent) l.AddRange(t.gameObject.GetComponents<T>());
-            return l.ToArray();
-        }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform Parent;
         internal readonly List<Transform> Children = new();
@@ -175,7 +144,6 @@ namespace UnityEngine
         public Transform root { get { var t = this; while (t.Parent != null) t = t.Parent; return t; } }
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
-        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -214,21 +182,10 @@ namespace UnityEngine
                 localPosition = new Vector3(s.x != 0 ? inv.x / s.x : 0, s.y != 0 ? inv.y / s.y : 0, s.z != 0 ? inv.z / s.z : 0);
             }
         }
-        public Quaternion rotation
-        {
-            get { var r = localRotation; for (var t = Parent; t != null; t = t.Parent) r = t.localRotation * r; return r; }
-            set => localRotation = Parent == null ? value : Quaternion.Inverse(Parent.rotation) * value;
-        }
+        public Quaternion rotation { get { var r = localRotation; for (var t = Parent; t != null; t = t.Parent) r = t.localRotation * r; return r; } }
         public Vector3 lossyScale { get { var s = localScale; for (var t = Parent; t != null; t = t.Parent) s = Vector3.Scale(s, t.localScale); return s; } }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-        public void Rotate(Vector3 e) => localRotation = localRotation * Quaternion.Euler(e);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void LookAt(Vector3 p) => rotation = Quaternion.LookRotation(p - position);
-        public void LookAt(Transform t) => LookAt(t.position);
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 TransformPoint(Vector3 p) => rotation * Vector3.Scale(p, lossyScale) + position;
         public Vector3 InverseTransformPoint(Vector3 p) { var v = Quaternion.Inverse(rotation) * (p - position); var s = lossyScale; return new Vector3(s.x != 0 ? v.x / s.x : 0, s.y != 0 ? v.y / s.y : 0, s.z != 0 ? v.z / s.z : 0); }
     }
@@ -266,35 +223,11 @@ namespace UnityEngine
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
-        public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            var ps = Parent is RectTransform pr ? pr.rect.size : new Vector2(Screen.width, Screen.height);
-            var sd = sizeDelta; sd[i] = size - ps[i] * (anchorMax[i] - anchorMin[i]); sizeDelta = sd;
-        }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float a = end ? 1 : 0;
-            var amin = anchorMin; amin[axis] = a; anchorMin = amin;
-            var amax = anchorMax; amax[axis] = a; anchorMax = amax;
-            var sd = sizeDelta; sd[axis] = size; sizeDelta = sd;
-            var ap = anchoredPosition; ap[axis] = end ? -inset - size * (1 - pivot[axis]) : inset + size * pivot[axis]; anchoredPosition = ap;
-        }
         public void GetWorldCorners(Vector3[] corners)
         {
             var r = rect;
             corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
             corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-        }
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax);
-            corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
         }
     }
 
@@ -323,7 +256,6 @@ namespace UnityEngine
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr pointer) : base(pointer) { }
 
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

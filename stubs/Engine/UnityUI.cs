@@ -9,25 +9,12 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public class UnityEvent
     {
         private readonly List<UnityAction> _calls = new();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
-    }
-
-    public class UnityEvent<T0>
-    {
-        private readonly List<UnityAction<T0>> _calls = new();
-        public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
-        public void Invoke(T0 a) { foreach (var c in _calls.ToArray()) c(a); }
     }
 }
 
@@ -39,30 +26,22 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public float scaleFactor = 1f;
         public Canvas() { }
         public Canvas(IntPtr pointer) : base(pointer) { }
-        public Canvas rootCanvas { get { Canvas c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
-        public bool isRootCanvas => rootCanvas == this;
+        public bool isRootCanvas { get { for (var t = transform.parent; t != null; t = t.parent) if (t.GetComponent<Canvas>() != null) return false; return true; } }
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool interactable = true;
         public bool blocksRaycasts = true;
         public CanvasGroup() { }
         public CanvasGroup(IntPtr pointer) : base(pointer) { }
     }
 
-    public sealed class CanvasRenderer : Component
-    {
-    }
-
     public static class RectTransformUtility
     {
         /// <summary>True when the mouse is at screenPoint and points at rect or something inside it.</summary>
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => StandIn.PointerIn(rect, screenPoint);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) => StandIn.PointerIn(rect, screenPoint);
 
         /// <summary>With no layout, a point over rect maps to the centre of its rectangle.</summary>
@@ -71,7 +50,6 @@ namespace UnityEngine
             localPoint = rect != null ? rect.rect.center : Vector2.zero;
             return rect != null;
         }
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : (Vector2)worldPoint;
     }
 }
 
@@ -87,29 +65,19 @@ namespace UnityEngine.EventSystems
     {
         private static EventSystem _current;
         public static EventSystem current { get => _current != null ? _current : null; set => _current = value; }
-        public GameObject currentSelectedGameObject { get; private set; }
+        public GameObject currentSelectedGameObject;
         public EventSystem() { }
         public EventSystem(IntPtr pointer) : base(pointer) { }
         void Awake() { if (current == null) current = this; }
-        public void SetSelectedGameObject(GameObject go) => currentSelectedGameObject = go;
     }
 
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem es) { }
-        public bool used { get; private set; }
-        public void Use() => used = true;
-    }
-
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public enum InputButton { Left, Right, Middle }
         public InputButton button;
-        public Vector2 position;
-        public PointerEventData(EventSystem es) : base(es) { }
+        public PointerEventData(EventSystem es) { }
     }
 
-    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI
@@ -123,7 +91,6 @@ namespace UnityEngine.UI
         protected Graphic() { }
         protected Graphic(IntPtr pointer) : base(pointer) { }
         public RectTransform rectTransform => (RectTransform)transform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -135,17 +102,11 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin360 { Bottom, Right, Top, Left }
         public Sprite sprite;
         public Type type;
         public bool preserveAspect;
         public Image() { }
         public Image(IntPtr pointer) : base(pointer) { }
-        public Texture mainTexture => sprite?.texture;
-        public void SetNativeSize() { if (sprite != null) rectTransform.sizeDelta = sprite.rect.size; }
     }
 
     public class RawImage : MaskableGraphic
@@ -157,53 +118,14 @@ namespace UnityEngine.UI
         public void SetNativeSize() { if (texture != null) rectTransform.sizeDelta = new Vector2(texture.width, texture.height); }
     }
 
-    public class Text : MaskableGraphic
-    {
-        public string text = "";
-        public Font font;
-        public int fontSize = 14;
-        public FontStyle fontStyle;
-        public TextAnchor alignment;
-        public float lineSpacing = 1f;
-        public Text() { }
-        public Text(IntPtr pointer) : base(pointer) { }
-    }
-
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
-
     public class Selectable : UIBehaviour
     {
         public bool interactable = true;
-        public Graphic targetGraphic;
-        public Transition transition = Transition.ColorTint;
-        public ColorBlock colors = ColorBlock.defaultColorBlock;
-        public Navigation navigation;
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public Selectable() { }
         public Selectable(IntPtr pointer) : base(pointer) { }
-        public void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
     }
 
-    public struct Navigation
-    {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
-        public Mode mode;
-    }
-
-    public struct ColorBlock
-    {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
-        public static ColorBlock defaultColorBlock => new()
-        {
-            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f,
-        };
-    }
-
-    public class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new();
@@ -219,27 +141,20 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public class SliderEvent : UnityEvent<float> { }
-        private float _value;
-        public float minValue, maxValue = 1f;
-        public bool wholeNumbers;
-        public SliderEvent onValueChanged { get; set; } = new();
+        public float value;
         public Slider() { }
         public Slider(IntPtr pointer) : base(pointer) { }
-        public float value { get => _value; set { float v = Mathf.Clamp(wholeNumbers ? Mathf.Round(value) : value, minValue, maxValue); if (v == _value) return; _value = v; onValueChanged.Invoke(v); } }
     }
 
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public RectTransform content;
         public RectTransform viewport;
         public bool horizontal = true;
         public bool vertical = true;
         public MovementType movementType = MovementType.Elastic;
         public bool inertia = true;
-        public Vector2 velocity;
         public ScrollRect() { }
         public ScrollRect(IntPtr pointer) : base(pointer) { }
     }
@@ -247,7 +162,7 @@ namespace UnityEngine.UI
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout;
-        public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
+        public float preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1;
         public LayoutElement() { }
         public LayoutElement(IntPtr pointer) : base(pointer) { }
     }
@@ -265,7 +180,6 @@ namespace UnityEngine.UI
         public float spacing;
         public bool childForceExpandWidth = true, childForceExpandHeight = true;
         public bool childControlWidth = true, childControlHeight = true;
-        public bool childScaleWidth, childScaleHeight;
         protected HorizontalOrVerticalLayoutGroup() { }
         protected HorizontalOrVerticalLayoutGroup(IntPtr pointer) : base(pointer) { }
     }
@@ -282,19 +196,10 @@ namespace UnityEngine.UI
         public VerticalLayoutGroup(IntPtr pointer) : base(pointer) { }
     }
 
-    public class GridLayoutGroup : LayoutGroup
-    {
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
-        public Vector2 cellSize = new(100, 100);
-        public Vector2 spacing;
-        public GridLayoutGroup() { }
-        public GridLayoutGroup(IntPtr pointer) : base(pointer) { }
-    }
-
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit, verticalFit;
+        public FitMode verticalFit;
         public ContentSizeFitter() { }
         public ContentSizeFitter(IntPtr pointer) : base(pointer) { }
     }
@@ -313,12 +218,6 @@ namespace UnityEngine.UI
         public Vector4 padding;
         public RectMask2D() { }
         public RectMask2D(IntPtr pointer) : base(pointer) { }
-    }
-
-    public class Mask : UIBehaviour
-    {
-        public Mask() { }
-        public Mask(IntPtr pointer) : base(pointer) { }
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
@@ -344,11 +243,9 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new(800, 600);
         public float matchWidthOrHeight;
-        public float scaleFactor = 1f;
         public CanvasScaler() { }
         public CanvasScaler(IntPtr pointer) : base(pointer) { }
     }
@@ -368,12 +265,4 @@ namespace UnityEngine.UI
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-
-    public sealed class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize = 16;
-    }
 }

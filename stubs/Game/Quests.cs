@@ -207,6 +207,9 @@ namespace Nivalis.UI
             wrap.transform.SetParent(go.transform, false);
             var ui = go.AddComponent<ActiveJournalEntriesUi>();
             ui.outerWrapper = wrap.AddComponent<CanvasGroup>();
+            var accent = new GameObject("AccentBar");   // the tracker's amber accent
+            accent.transform.SetParent(go.transform, false);
+            accent.AddComponent<Image>().color = new Color(0.95f, 0.65f, 0.1f, 0.9f);
             return ui;
         }
     }

@@ -37,6 +37,7 @@ namespace Nivalis
                     name = id, Name = (string)n["name"], ShortName = (string)n["name"],
                     isIngredient = (bool?)n["ingredient"] ?? false, IsPlant = (bool?)n["plant"] ?? false,
                     basePrice = (float?)n["basePrice"] ?? 0f, GrowMinutes = (float?)n["growMinutes"] ?? 1440f,
+                    Icon = Keep(Sprite.Create(Keep(new Texture2D(8, 8) { name = id }), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f))),
                 });
             }
             ItemType Item(JsonNode n) => items[(string)n];
