@@ -368,7 +368,7 @@ while ($true) {
             {
                 if (_proc != null) Shutdown();
                 // With no helper there is no song info: what it last said goes too.
-                if (Now != null && !XTubeApp.Active) { Now = null; HelperOk = false; Version++; }
+                if (Now != null && !XTubeApp.Active) { Now = null; Version++; }
                 return;
             }
             // Skips when a helper is running, has failed for good, or the backoff window is still

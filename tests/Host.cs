@@ -14,6 +14,11 @@ namespace NivalisPhone.Tests
     {
         public static string ConfigDir;
 
+        /// <summary>The media helper's stand-in goes on PATH before the first Plugin.Load, as the start command puts it.</summary>
+        static Host() => Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Here(), "..", "stubs", "bin"))
+            + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        static string Here([System.Runtime.CompilerServices.CallerFilePath] string f = "") => Path.GetDirectoryName(f);
+
         /// <summary>Starts the plug-in as the loader does; with a save, the game counts as ready.</summary>
         public static void Start(bool save = true, string configDir = null)
         {
@@ -21,6 +26,11 @@ namespace NivalisPhone.Tests
             PhoneUI.IsOpen = false;  // a new process starts with the phone put away
             Nivalis.SampleSave.Unload();
             new HarmonyLib.Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+            // A new process: PhotoApp reads the game's filter LUTs afresh (the old ones went with the old engine).
+            const System.Reflection.BindingFlags st = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            var filters = (System.Collections.IList)typeof(PhotoApp).GetField("_filters", st).GetValue(null);
+            while (filters.Count > 1) filters.RemoveAt(1);
+            typeof(PhotoApp).GetField("_filtersLoaded", st).SetValue(null, false);
             ConfigDir = configDir ?? Directory.CreateTempSubdirectory("nivalis-test-").FullName;
             BepInEx.Paths.ConfigPath = ConfigDir;
             new Plugin().Load();

@@ -33,9 +33,9 @@ namespace NivalisPhone.Tests
             Color questOrig = quest.color, vendorOrig = vendor.color;
 
             // HUD theme: after the settle time (the phone not yet taken out) the gold accent and gold markers take the theme gold.
-            StandIn.Run(5f, 0.25f);
+            StandIn.Run(4f, 0.25f);
             Same(amber, accent.color);
-            StandIn.Run(3f, 0.25f);
+            StandIn.Run(4f, 0.25f);
             Same(new Color(UiKit.Gold.r, UiKit.Gold.g, UiKit.Gold.b, amber.a), accent.color);
             Same(UiKit.Gold, quest.color);
             Same(vendorOrig, vendor.color);

@@ -12,9 +12,9 @@ namespace NivalisPhone.Tests
     public class LuxTests
     {
         static readonly Type Lux = typeof(Plugin).Assembly.GetType("NivalisPhone.LuxApp");
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-        static object F(string name) => Lux.GetField(name, Any).GetValue(null);
-        static object G(object o, string name) => o.GetType().GetField(name, Any).GetValue(o);
+        const BindingFlags Flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        static object F(string name) => Lux.GetField(name, Flags).GetValue(null);
+        static object G(object o, string name) => o.GetType().GetField(name, Flags).GetValue(o);
         static int Money => PlayerManager.Instance.LocalPlayer.Inventory.Money;
 
         static void Until(Func<bool> done, float max = 30f)
@@ -35,7 +35,7 @@ namespace NivalisPhone.Tests
         [Fact]
         public void OpensOnScheduleAndEveryGameTakesAndPaysFromTheWallet()
         {
-            Lux.GetField("_nextCheck", Any).SetValue(null, 0f);  // a new process: the clock starts at 0 again
+            Lux.GetField("_nextCheck", Flags).SetValue(null, 0f);  // a new process: the clock starts at 0 again
             Host.Start();
             var clock = TimeOfDayManager.Instance;
             clock.SetTime(clock.Day, 6, 0);

@@ -4,15 +4,11 @@ using Nivalis;
 using Nivalis.GhostSystem.CustomerLoop;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace NivalisPhone.Tests
 {
     public class NotifyTests
     {
-        readonly ITestOutputHelper _out;
-        public NotifyTests(ITestOutputHelper o) { _out = o; }
-
         static RuntimeQuest AddQuest(string id, string title) =>
             QuestManager.Instance.Add(new RuntimeQuest { Quest = new Quest { name = id, Guid = id, Title = title }, QuestNumber = 9 });
 
@@ -20,9 +16,11 @@ namespace NivalisPhone.Tests
         public void WatcherAndRecapPostNotesBadgesAndToasts()
         {
             Host.Start();
-            // the watcher's timers run on unscaled time, which each Host.Start sets back to 0
-            typeof(Watcher).GetField("_next", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
-            ((System.Collections.IDictionary)typeof(Watcher).GetField("_cooldown", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            // the watchers' timers and cooldowns run on unscaled time, which each Host.Start sets back to 0
+            const BindingFlags st = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(Watcher).GetField("_next", st).SetValue(null, 0f);
+            typeof(Extras).GetField("_staffNext", st).SetValue(null, 0f);
+            ((System.Collections.IDictionary)typeof(Watcher).GetField("_cooldown", st).GetValue(null)).Clear();
             StandIn.Run(2f, 0.1f);      // the first reading only records
             Assert.Empty(Notify.Recent);
 
@@ -34,7 +32,6 @@ namespace NivalisPhone.Tests
             basil.SetGrowth(1f);
             AddQuest("q-delivery", "Lost Delivery");
             StandIn.Run(7f, 0.1f);     // the watcher looks every 5 s
-            _out.WriteLine(Host.Screen());
             Assert.Contains(Notify.Recent, n => n.Title == "RESTOCK NEEDED" && n.Body == "BEAN THERE CAFE is running low");
             Assert.Contains(Notify.Recent, n => n.Title == "HARVEST READY" && n.Body == "2 crops ready to pick");
             Assert.Contains(Notify.Recent, n => n.Title == "NEW QUEST" && n.Body == "Lost Delivery");
@@ -47,7 +44,7 @@ namespace NivalisPhone.Tests
             Assert.Contains("NEW QUEST  14:30\nLost Delivery", Host.Screen());
             Host.Tap("CLICK TO UNLOCK");
             StandIn.Run(0.5f);
-            _out.WriteLine(Host.Screen());
+            Assert.Contains("1\nQUESTS", Host.Screen());
 
             // the day moves on: the recap of the day that ended
             int day = TimeOfDayManager.GameplayGameDay;
@@ -55,9 +52,10 @@ namespace NivalisPhone.Tests
             TimeOfDayManager.Instance.Advance(600f);
             StandIn.Run(2f, 0.1f);
             Assert.Contains(Notify.Recent, n => n.Title == $"DAY {day} RECAP" && n.Body.StartsWith($"+${profit:N0} profit across your venues"));
-            _out.WriteLine(Host.Screen());
 
-            // Notifications off: the note is kept, but no toast is queued
+            // Notifications off: the note is kept, but no toast is queued (phone away: toasts leave the queue a frame later)
+            Host.Key(UnityEngine.InputSystem.Key.R);
+            StandIn.Run(1f);
             Plugin.Notifications.Value = false;
             AddQuest("q-parts", "Spare Parts");
             for (int f = 0; f < 300 && Notify.Recent[0].Body != "Spare Parts"; f++) StandIn.Frame(0.05f);
@@ -65,11 +63,14 @@ namespace NivalisPhone.Tests
             Assert.DoesNotContain(Notify.Recent[0], Notify.Toasts);
             Assert.Equal(2, Notify.Badge("QST"));
 
-            // staff happiness dropping below 30
+            // staff happiness dropping below 30; a rival passing the player (seen twice before it counts)
             var sol = vm.GetRuntimeData(cafe).staff.backingList[0];
             sol.RuntimeData.WorkSatisfaction.Value = 0.2f;
+            var milo = Nivalis.GhostSystem.Ai.AiOwnerManager.Instance.Owners.First(o => o.Name == "Milo Kress");
+            milo.RankingPoints += 200f;
             StandIn.Run(22f, 0.25f);
             Assert.Contains(Notify.Recent, n => n.Title == "STAFF UNHAPPY" && n.Body.StartsWith("BEAN THERE CAFE: 20% happy"));
+            Assert.Contains(Notify.Recent, n => n.Title == "DROPPED TO #3" && n.Body == "Milo Kress passed you");
         }
     }
 }

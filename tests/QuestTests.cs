@@ -57,6 +57,7 @@ namespace NivalisPhone.Tests
             Assert.Contains("> Meet Rosa at the Old Town Deli", s);
             Assert.Contains("> Serve meals at Noodle Nook", s);
             Assert.DoesNotContain("> Wait for the permit", s);
+            Assert.Contains("RESTOCK NEEDED\nNOODLE NOOK  2 items low", s);   // the stack's restock card
 
             // a finished quest drops out of the pins
             QuestManager.Instance.Complete(QuestManager.Instance.Find("q-fresh-catch").Quest);
@@ -78,6 +79,7 @@ namespace NivalisPhone.Tests
             Assert.Contains("> Buy egg noodles at the harbor", s);
             Assert.DoesNotContain("> Meet Rosa at the Old Town Deli", s);
             Assert.DoesNotContain("> Serve meals at Noodle Nook", s);
+            Directory.Delete(other, true);
         }
     }
 }

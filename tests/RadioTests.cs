@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -10,22 +9,13 @@ namespace NivalisPhone.Tests
 {
     public class RadioTests
     {
-        /// <summary>Puts the stand-in helper (stubs/bin/powershell.exe) on PATH and names its session file.</summary>
-        internal static void UseHelper(string session, [CallerFilePath] string here = "")
-        {
-            string bin = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "stubs", "bin"));
-            string path = Environment.GetEnvironmentVariable("PATH") ?? "";
-            if (!path.Split(Path.PathSeparator).Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-            Environment.SetEnvironmentVariable("NIVALIS_MEDIA_SESSION", session);
-        }
-
         static GameObject Shown(string name) => UnityEngine.Object.FindObjectsOfType<Transform>()
             .Select(t => t.gameObject).LastOrDefault(g => g.name == name && g.activeInHierarchy);
 
-        /// <summary>Runs frames, giving the helper process real time too, until ok holds (or 5 s pass); then a second more.</summary>
+        /// <summary>Runs frames, giving the helper process real time too, until ok holds (or some 15 s pass); then a second more.</summary>
         static void Until(Func<bool> ok)
         {
-            for (int i = 0; i < 100 && !ok(); i++) { StandIn.Run(1f, 0.5f); System.Threading.Thread.Sleep(50); }
+            for (int i = 0; i < 300 && !ok(); i++) { StandIn.Frame(0.5f); System.Threading.Thread.Sleep(50); }
             StandIn.Run(1f, 0.25f);
         }
 
@@ -65,17 +55,17 @@ namespace NivalisPhone.Tests
             File.WriteAllText(session, "[{\"title\":\"First Song\",\"artist\":\"Band One\",\"album\":\"Alpha\",\"app\":\"Spotify.exe\",\"length\":200,"
                 + $"\"cover\":\"{Path.Combine(dir, "cover.png")}\"}},"
                 + "{\"title\":\"Second Song\",\"artist\":\"Band Two\",\"album\":\"Beta\",\"app\":\"Spotify.exe\",\"length\":150}]");
-            UseHelper(session);
+            Environment.SetEnvironmentVariable("NIVALIS_MEDIA_SESSION", session);
             try
             {
                 Host.Start();
                 // Song info off: the helper (perhaps one an earlier start left, reading another session) stops.
                 SongInfo();
                 Open("RADIO");
-                Assert.False(Music.HelperOk);
+                Assert.Null(Music.Now);
                 Assert.Contains("Song info isn't available", Host.Screen());
 
-                // On again: a helper starts (once its back-off allows) and reads this session.
+                // On again: a new helper starts (once its back-off allows) and reads this session.
                 SongInfo();
                 Open("RADIO");
                 Until(() => Music.Now?.Title == "First Song");

@@ -31,10 +31,13 @@ namespace NivalisPhone.Tests
             s = Host.Screen();
             Assert.Contains("SEARCH  2 items", s);
             Assert.Contains("Egg\n0.36\nCorner Grocer · Downtown  (60 left)", s);
+            Host.Key(UnityEngine.InputSystem.Key.Enter);        // done typing: the keys go, the query stays
+            StandIn.Run(0.2f);
+            Assert.Contains("SEARCH  2 items", Host.Screen());
             Host.Tap("X");
             StandIn.Run(0.2f);
             s = Host.Screen();
-            Assert.Contains("SEARCH ANY ITEM...", s);            // cleared, keyboard put away
+            Assert.Contains("SEARCH ANY ITEM...", s);            // cleared
             Assert.DoesNotContain("\nSEARCH  ", s);
 
             // the noodles' shop is in another area: first tap asks, second travels

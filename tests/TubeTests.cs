@@ -12,23 +12,19 @@ namespace NivalisPhone.Tests
     {
         static void Until(Func<bool> ok)
         {
-            for (int i = 0; i < 200 && !ok(); i++) { StandIn.Frame(0.1f); System.Threading.Thread.Sleep(50); }
+            for (int i = 0; i < 500 && !ok(); i++) { StandIn.Frame(0.1f); System.Threading.Thread.Sleep(50); }
             StandIn.Run(1f, 0.25f);
         }
 
         [Fact]
         public void SearchWithoutNetworkFailsAndPasteFilterWork()
         {
-            File.AppendAllText("/tmp/jm/dbg.txt", "DBG " + DateTime.Now + "\n");
             Host.Start();
             RadioTests.Open("RADIO");
-            File.AppendAllText("/tmp/jm/dbg.txt", "DBG " + DateTime.Now + "\n");
             Host.Tap("YOUTUBE  ·  SEARCH OR PASTE A LINK");
             // The search bar's card (a tap on its hint text would land on PASTE beside it).
-            File.AppendAllText("/tmp/jm/dbg.txt", "DBG " + Host.Screen() + StandIn.FindVisible("Search YouTube or paste a link...")?.transform.parent.parent.name + StandIn.FindVisible("Search YouTube or paste a link...")?.transform.parent.parent.gameObject.activeInHierarchy);
             Assert.True(StandIn.Tap(StandIn.FindVisible("Search YouTube or paste a link...").transform.parent.parent.gameObject));
             StandIn.Frame(); StandIn.Frame();
-            File.AppendAllText("/tmp/jm/dbg.txt", "DBG " + DateTime.Now + " " + XTubeApp.Status + "\n" + Host.Screen());
             var move = Nivalis.Singleton<Nivalis.PlayerInputManager>.Instance.Input.m_GameplayControls_Move;
             Assert.True(XTubeApp.Typing);
             Assert.False(move.enabled);

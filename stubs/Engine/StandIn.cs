@@ -427,6 +427,8 @@ namespace UnityEngine
                 if (!go.activeSelf) return;
                 var g = go.GetComponent<CanvasGroup>();
                 if (g != null && g.alpha <= 0.01f) return;
+                var sub = go.GetComponent<Canvas>();
+                if (sub != null && !sub.enabled) return;   // a turned-off canvas draws nothing below it
                 foreach (var c in go.Components)
                 {
                     string s = c switch
