@@ -35,7 +35,10 @@ while ((line = Console.ReadLine()) != null)
             else StandIn.PressPad(p[0]);
             StandIn.Frame();
             break;
-        case "wait": StandIn.Run(float.Parse(arg, CultureInfo.InvariantCulture)); break;
+        case "wait":
+            // In real time, so the helper processes (the radio's now-playing) keep pace with the frames.
+            for (float t = float.Parse(arg, CultureInfo.InvariantCulture); t > 0f; t -= 1f / 30f) { StandIn.Frame(1f / 30f); System.Threading.Thread.Sleep(33); }
+            break;
         case "screen": Console.WriteLine(StandIn.Screen()); break;
         case "quit": StandIn.Quit(); return;
         default: Console.WriteLine("commands: key <Key>, tap <label>, pad <button> [seconds], wait <seconds>, screen, quit"); break;
