@@ -35,7 +35,6 @@ namespace NivalisPhone.Tests
         [Fact]
         public void OpensOnScheduleAndEveryGameTakesAndPaysFromTheWallet()
         {
-            Lux.GetField("_nextCheck", Flags).SetValue(null, 0f);  // a new process: the clock starts at 0 again
             Host.Start();
             var clock = TimeOfDayManager.Instance;
             clock.SetTime(clock.Day, 6, 0);

@@ -16,7 +16,7 @@ namespace NivalisPhone.Tests
         public void WatcherAndRecapPostNotesBadgesAndToasts()
         {
             Host.Start();
-            // the watchers' timers and cooldowns run on unscaled time, which each Host.Start sets back to 0
+            // the watchers' cadence timers and cooldowns are static and outlive a save in the process: start them as a new process would
             const BindingFlags st = BindingFlags.NonPublic | BindingFlags.Static;
             typeof(Watcher).GetField("_next", st).SetValue(null, 0f);
             typeof(Extras).GetField("_staffNext", st).SetValue(null, 0f);
