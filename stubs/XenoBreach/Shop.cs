@@ -1,5 +1,5 @@
 // Stands in for the second plug-in XenoBreach: its upgrade shop (a small skill tree bought with the
-// player's money), its dirty-money bank and the venues that wash it, as the phone reads them.
+// player's money), and its dirty-money bank (which a host fills; nothing is washed here), as the phone reads them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,15 +24,11 @@ namespace XenoBreach
         private const int Cents = 100;
 
         private static readonly HashSet<string> Owned = new();
-        private static readonly Dictionary<string, int> WashedByVenue = new();
-        private static readonly Dictionary<string, string> Raids = new();
-        private static readonly List<string> Log = new();
 
         /// <summary>Dirty money in cents; a host adds what the player stole.</summary>
         public static int Dirty;
         /// <summary>Dollars stolen today, cameras killed: set by a host.</summary>
         public static int StolenToday, CamsKilled;
-        private static int _washedToday, _cleanToday;
 
         private static string[] Row(string id) => Tree.Select(r => r.Split('|')).FirstOrDefault(p => p[0] == id);
         private static bool Has(string id) => string.IsNullOrEmpty(id) || Owned.Contains(id);
@@ -45,13 +41,13 @@ namespace XenoBreach
         /// <summary>owned|total|stolen|dirty|camsKilled|keyBurned|skimUsed|skimCap</summary>
         public static string StatsLine() => string.Join("|", Owned.Count, Tree.Length, StolenToday, Dirty, CamsKilled, 0, StolenToday, 600);
 
-        /// <summary>[0] dirty bank|washed today|clean today (cents), then the log, newest first.</summary>
-        public static string[] WashInfo() => new[] { $"{Dirty}|{_washedToday}|{_cleanToday}" }.Concat(Enumerable.Reverse(Log)).ToArray();
+        /// <summary>[0] dirty bank|washed today|clean today (cents), then the log: this stand-in washes nothing.</summary>
+        public static string[] WashInfo() => new[] { $"{Dirty}|0|0" };
 
-        public static string VenueStatus(string venueKey) => Raids.TryGetValue(venueKey ?? "", out var s) ? s : null;
+        /// <summary>No venue is raided or washing here: nothing to report for any venue.</summary>
+        public static string VenueStatus(string venueKey) => null;
 
-        public static string VenueWash(string venueKey)
-            => WashedByVenue.TryGetValue(venueKey ?? "", out var c) ? $"Washed ${c / (float)Cents:N0} of dirty money" : null;
+        public static string VenueWash(string venueKey) => null;
 
         /// <summary>Answers OK|message, or code|message when the buy is refused.</summary>
         public static string Buy(string id)
@@ -67,29 +63,6 @@ namespace XenoBreach
             if (inv.Money < cost || !inv.TakeMoney(cost)) return $"FUNDS|{p[2]} costs ${cost / Cents:N0}; you have ${inv.Money / (float)Cents:N0}.";
             Owned.Add(id);
             return "OK|" + p[2] + " installed.";
-        }
-
-        /// <summary>Host: an open venue washes cents out of the dirty bank into the player's money, less the cleaners' cut.</summary>
-        public static void Wash(string venueKey, int cents)
-        {
-            if (Raids.ContainsKey(venueKey)) return;
-            cents = Math.Min(cents, Dirty);
-            if (cents <= 0) return;
-            int clean = cents * (Owned.Contains("mule") ? 92 : 85) / 100;
-            Dirty -= cents;
-            _washedToday += cents; _cleanToday += clean;
-            WashedByVenue[venueKey] = WashedByVenue.GetValueOrDefault(venueKey) + cents;
-            Inventory()?.ChangeMoneyWithoutReceipt(clean);
-            Log.Add($"{venueKey}: ${cents / (float)Cents:N2} washed to ${clean / (float)Cents:N2} clean");
-        }
-
-        /// <summary>Host: the venue is raided; it stops washing and part of the stash is seized.</summary>
-        public static void Raid(string venueKey)
-        {
-            int seized = Dirty * (Owned.Contains("ghost") ? 10 : 25) / 100;
-            Dirty -= seized;
-            Raids[venueKey] = "RAIDED: washing stopped";
-            Log.Add($"{venueKey}: raid, ${seized / (float)Cents:N2} seized");
         }
 
         private static PlayerInventory Inventory()
