@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -110,10 +109,9 @@ internal static class YouTube
         private static readonly object _lock = new();
         private const long Slice = 4 << 20;   // upstream is fetched 4 MB at a time
 
-        /// <summary>upstream is an http(s) URL or a local file path; len &lt;= 0 means unknown.</summary>
+        /// <summary>upstream is an http(s) URL; len &lt;= 0 means unknown.</summary>
         public static string Url(string key, string upstream, long len, string mime)
         {
-            if (len <= 0 && File.Exists(upstream)) len = new FileInfo(upstream).Length;
             _map[key] = new Source(upstream, len, mime ?? "application/octet-stream");
             lock (_lock)
             {
@@ -189,21 +187,6 @@ internal static class YouTube
         /// <summary>Bytes from..to (inclusive; to = -1 reads to the end) of the source into the socket.</summary>
         private static async Task Copy(Source src, long from, long to, NetworkStream ns)
         {
-            if (!src.Upstream.StartsWith("http", StringComparison.OrdinalIgnoreCase))
-            {
-                using var f = new FileStream(src.Upstream, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                f.Position = from;
-                byte[] buf = new byte[81920];
-                long left = to < 0 ? long.MaxValue : to - from + 1;
-                while (left > 0)
-                {
-                    int n = await f.ReadAsync(buf, 0, (int)Math.Min(buf.Length, left));
-                    if (n <= 0) break;
-                    await ns.WriteAsync(buf, 0, n);
-                    left -= n;
-                }
-                return;
-            }
             while (to < 0 || from <= to)
             {
                 long end = to < 0 ? from + Slice - 1 : Math.Min(to, from + Slice - 1);

@@ -12,7 +12,7 @@ namespace NivalisPhone.Tests
         /// BreachApp looks the shop up once per process; a test process starts the plug-in many times, so the
         /// lookup is made fresh as in a new process.
         /// </summary>
-        static void LookAgain() => typeof(BreachApp).GetField("_looked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        internal static void LookAgain() => typeof(BreachApp).GetField("_looked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
 
         /// <summary>Taps the tree node whose price (or OWNED) label is label: its rim sits at the label's x.</summary>
         static void TapNode(string label)
@@ -50,10 +50,22 @@ namespace NivalisPhone.Tests
             Assert.DoesNotContain("NOT INSTALLED", screen);
             Assert.Contains("0/7 INSTALLED", screen);
             foreach (var price in new[] { "$500", "$1,500", "$800", "$2,000", "$600", "$1,800", "$5,000" }) Assert.Contains(price, screen);
-            Assert.Contains("WASH", screen);
+            // The second plug-in's save data: dirty bank, today's wash and its log, the burned key.
+            Assert.Contains("DIRTY  $1,843", screen);
+            Assert.Contains("Washed today $54  ->  $46 clean", screen);
+            Assert.Contains("Raid at Sunset Pizzeria: $610 seized", screen);
+            Assert.Contains("ACCESS KEY BURNED", screen);
+
+            // NEW KEY, tapped twice, pays for the key and the card goes.
+            int before = Dollars;
+            Host.Tap("NEW KEY  $1,000");
+            Assert.Equal(before, Dollars);
+            Host.Tap("TAP TO PAY $1,000");
+            Assert.Equal(before - 1000, Dollars);
+            Assert.DoesNotContain("ACCESS KEY BURNED", Host.Screen());
 
             // Two taps on the selected affordable node (Scan Mode, $500) buy it.
-            int before = Dollars;
+            before = Dollars;
             TapNode("$500");
             Assert.Contains("Scan Mode", Host.Screen());
             Host.Tap("UNLOCK  $500");

@@ -7,9 +7,18 @@ using UnityEngine.InputSystem;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("NivalisPhone.Tests.HacksFirst", "NivalisPhone.Tests")]
 
 namespace NivalisPhone.Tests
 {
+    /// <summary>The HACKS test runs first: its without-XenoBreach case needs the assembly not yet loaded.</summary>
+    public class HacksFirst : ITestCollectionOrderer
+    {
+        public System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(
+            System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> collections)
+            => System.Linq.Enumerable.OrderBy(collections, c => c.DisplayName.Contains(nameof(HackTests)) ? 0 : 1);
+    }
+
     internal static class Host
     {
         public static string ConfigDir;

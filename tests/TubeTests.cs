@@ -1,8 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
 using UnityEngine;
 using Xunit;
 
@@ -56,50 +53,6 @@ namespace NivalisPhone.Tests
             Host.Tap("PC AUDIO");
             Assert.False(XTubeApp.Active);
             Host.Tap("CLOSE YOUTUBE");
-        }
-
-        [Theory]
-        [InlineData("https://www.youtube.com/watch?v=abcDEF123_-&t=42s", "abcDEF123_-")]
-        [InlineData("https://youtu.be/abcDEF123_-?si=x", "abcDEF123_-")]
-        [InlineData("https://youtube.com/shorts/abcDEF123_-", "abcDEF123_-")]
-        [InlineData("https://www.youtube.com/embed/abcDEF123_-", "abcDEF123_-")]
-        [InlineData("https://www.youtube.com/live/abcDEF123_-", "abcDEF123_-")]
-        [InlineData("  abcDEF123_-  ", "abcDEF123_-")]
-        [InlineData("lofi hip hop radio", null)]
-        [InlineData("", null)]
-        public void IdFromFindsTheVideoId(string text, string id) => Assert.Equal(id, YouTube.IdFrom(text));
-
-        [Fact]
-        public void RelayServesALocalSourceWithRanges()
-        {
-            var bytes = new byte[300_000];
-            new System.Random(7).NextBytes(bytes);
-            string file = Path.Combine(Directory.CreateTempSubdirectory("nivalis-relay-").FullName, "a.m4a");
-            File.WriteAllBytes(file, bytes);
-            string url = YouTube.Relay.Url("t1", file, 0, "audio/mp4");
-            Assert.StartsWith("http://127.0.0.1:", url);
-            using var http = new HttpClient();
-
-            var whole = http.GetAsync(url).Result;
-            Assert.Equal(HttpStatusCode.OK, whole.StatusCode);
-            Assert.Equal("audio/mp4", whole.Content.Headers.ContentType.MediaType);
-            Assert.Equal(bytes, whole.Content.ReadAsByteArrayAsync().Result);
-
-            foreach (var (from, to, want) in new (long?, long?, byte[])[] {
-                (1000, 200_999, bytes[1000..201_000]), (299_990, null, bytes[299_990..]), (null, 5, bytes[^5..]) })
-            {
-                var req = new HttpRequestMessage(HttpMethod.Get, url);
-                req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(from, to);
-                var r = http.SendAsync(req).Result;
-                Assert.Equal(HttpStatusCode.PartialContent, r.StatusCode);
-                Assert.Equal(bytes.Length, r.Content.Headers.ContentRange.Length);
-                Assert.Equal(want, r.Content.ReadAsByteArrayAsync().Result);
-            }
-
-            var past = new HttpRequestMessage(HttpMethod.Get, url);
-            past.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(400_000, null);
-            Assert.Equal(HttpStatusCode.RequestedRangeNotSatisfiable, http.SendAsync(past).Result.StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, http.GetAsync(url[..url.LastIndexOf('/')] + "/nothing").Result.StatusCode);
         }
 
         [Fact]

@@ -11,6 +11,8 @@ namespace NivalisPhone.Tests
         [Fact]
         public void VenuesListOwnedProfitsAndThePageShowsGoalsStatsAndOpensTheGame()
         {
+            System.Reflection.Assembly.Load("XenoBreach");   // the second plug-in, as the example host loads it
+            HackTests.LookAgain();
             Host.Start();
             var vm = VenueManager.Instance;
             int today = Nivalis.TimeOfDayManager.GameplayGameDay;
@@ -31,6 +33,9 @@ namespace NivalisPhone.Tests
                     Assert.Contains(Life(v).ToString("N2"), list.Substring(i));
                 }
                 Assert.DoesNotContain("GOLDEN DRAGON", list);   // a rival's venue
+                // the second plug-in's raid on a venue, as a band on its card
+                Assert.Matches("SUNSET PIZZERIA\n(.*\n){0,2}RAIDED TODAY", list);
+                Assert.Equal(1, System.Text.RegularExpressions.Regex.Matches(list, "RAIDED TODAY").Count);
             }
             finally { PhoneApi.VenueBanner = null; }
 
@@ -51,6 +56,7 @@ namespace NivalisPhone.Tests
             int busiest = sales.GroupBy(s => s.Time.ClockHour).OrderByDescending(g => g.Sum(s => s.Count)).First().Key;
             Assert.Contains($"Busiest hour {busiest:00}:00", page);
             Assert.Contains("Spicy Ramen", page);
+            Assert.Contains("WASHED $54 OF DIRTY MONEY TODAY", page);
 
             Host.Tap("<  ALL VENUES");
             Assert.Contains("YOUR VENUES", Host.Screen());

@@ -25,6 +25,8 @@ namespace Nivalis
     public static partial class SampleSave
     {
         public static bool Loaded { get; private set; }
+        /// <summary>The loaded save's folder, where other plug-ins keep their own save data.</summary>
+        public static string Folder { get; private set; }
         /// <summary>The save's phone dialogues by id (world.json "calls").</summary>
         public static readonly Dictionary<string, DialogueData> Calls = new();
 
@@ -41,6 +43,7 @@ namespace Nivalis
         {
             folder ??= Path.Combine(Path.GetDirectoryName(typeof(SampleSave).Assembly.Location), "SampleSave");
             if (Loaded) Unload();
+            Folder = folder;
             var w = _world = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "world.json")));
             T Keep<T>(T o) where T : Object { _worldObjects.Add(o); return o; }
             T Make<T>() where T : Singleton<T> { _destroy.Add(Singleton<T>.DestroyInstance); return Singleton<T>.Create(); }
