@@ -39,9 +39,26 @@ while ((line = Console.ReadLine()) != null)
             // In real time, so the helper processes (the radio's now-playing) keep pace with the frames.
             for (float t = float.Parse(arg, CultureInfo.InvariantCulture); t > 0f; t -= 1f / 30f) { StandIn.Frame(1f / 30f); System.Threading.Thread.Sleep(33); }
             break;
+        case "press":
+            // "press <object name> [n]": the n-th visible object of that name, for controls with no text.
+            var np = arg.Split(' ');
+            var target = StandIn.FindDrawn(np[0], np.Length > 1 ? int.Parse(np[1]) : 1);
+            if (!StandIn.Tap(target)) Console.WriteLine($"(no '{arg}' on screen)");
+            StandIn.Frame();
+            break;
+        case "call":
+            // The game's part: a contact from the save rings (default: the save's first call).
+            if (arg.Length > 0 && !Nivalis.SampleSave.Calls.ContainsKey(arg)) Console.WriteLine($"(no call '{arg}' in the save)");
+            else Nivalis.SampleSave.PhoneCall(arg.Length > 0 ? arg : null);
+            break;
+        case "clock":
+            // The game's clock moves on that many minutes, rolling into the next days.
+            Nivalis.Singleton<Nivalis.TimeOfDayManager>.Instance.Advance(float.Parse(arg, CultureInfo.InvariantCulture));
+            StandIn.Frame();
+            break;
         case "screen": Console.WriteLine(StandIn.Screen()); break;
         case "quit": StandIn.Quit(); return;
-        default: Console.WriteLine("commands: key <Key>, tap <label>, pad <button> [seconds], wait <seconds>, screen, quit"); break;
+        default: Console.WriteLine("commands: key <Key>, tap <label>, press <object name> [n], pad <button> [seconds], call [id], clock <minutes>, wait <seconds>, screen, quit"); break;
     }
 }
 StandIn.Quit();

@@ -414,10 +414,10 @@ namespace UnityEngine
         private static readonly Regex Tags = new("<[^<>]*>", RegexOptions.Compiled);
         internal static string Strip(string s) => Tags.Replace(s ?? "", "");
 
-        /// <summary>Visible texts of the active root canvases, in hierarchy order.</summary>
-        private static List<(GameObject go, string text)> Visible()
+        /// <summary>The drawn objects of the active root canvases, in hierarchy order.</summary>
+        private static List<GameObject> Drawn()
         {
-            var list = new List<(GameObject, string)>();
+            var list = new List<GameObject>();
             var canvases = Object.FindObjectsOfType<Canvas>()
                 .Where(c => c.enabled && (c.transform.parent == null || c.transform.parent.GetComponentInParent<Canvas>() == null))
                 .OrderBy(c => c.sortingOrder).ThenBy(c => c.Id);
@@ -429,21 +429,20 @@ namespace UnityEngine
                 if (g != null && g.alpha <= 0.01f) return;
                 var sub = go.GetComponent<Canvas>();
                 if (sub != null && !sub.enabled) return;   // a turned-off canvas draws nothing below it
-                foreach (var c in go.Components)
-                {
-                    string s = c switch
-                    {
-                        TMP_Text tt when tt.enabled && tt.color.a > 0.01f => tt.text,
-                        _ => null,
-                    };
-                    s = Strip(s).Trim();
-                    if (s.Length > 0) list.Add((go, s));
-                }
+                list.Add(go);
                 foreach (var ch in t.Children.ToList()) Walk(ch);
             }
             foreach (var c in canvases) Walk(c.transform);
             return list;
         }
+
+        /// <summary>Visible texts of the active root canvases, in hierarchy order.</summary>
+        private static List<(GameObject go, string text)> Visible() =>
+            Drawn().SelectMany(go => go.Components.Select(c => c is TMP_Text tt && tt.enabled && tt.color.a > 0.01f ? Strip(tt.text).Trim() : "")
+                .Where(s => s.Length > 0).Select(s => (go, s))).ToList();
+
+        /// <summary>The n-th (from 1) drawn object of that name, in screen order; null when there is none.</summary>
+        public static GameObject FindDrawn(string name, int n = 1) => Drawn().Where(g => g.name == name).Skip(n - 1).FirstOrDefault();
 
         public static string Screen()
         {
