@@ -115,9 +115,8 @@ namespace XenoBreach
             Sync();
             if (id == "key" && _keyBurned)
             {
-                var owner = Inventory();
-                if (owner == null) return "NOSAVE|Load a save first.";
-                if (owner.Money < KeyPrice * Cents || !owner.TakeMoney(KeyPrice * Cents)) return $"FUNDS|A new key costs ${KeyPrice:N0}; you have ${owner.Money / (float)Cents:N0}.";
+                string refused = Pay("A new access key", KeyPrice);
+                if (refused != null) return refused;
                 _keyBurned = false;
                 return "OK|New access key installed.";
             }
@@ -126,12 +125,19 @@ namespace XenoBreach
             if (Owned.Contains(id)) return "OWNED|" + p[2] + " is already installed.";
             foreach (var need in new[] { p[5], p[6] })
                 if (!Has(need)) return "LOCKED|Install " + Row(need)[2] + " first.";
-            var inv = Inventory();
-            if (inv == null) return "NOSAVE|Load a save first.";
-            int cost = int.Parse(p[4]) * Cents;
-            if (inv.Money < cost || !inv.TakeMoney(cost)) return $"FUNDS|{p[2]} costs ${cost / Cents:N0}; you have ${inv.Money / (float)Cents:N0}.";
+            string unpaid = Pay(p[2], int.Parse(p[4]));
+            if (unpaid != null) return unpaid;
             Owned.Add(id);
             return "OK|" + p[2] + " installed.";
+        }
+
+        /// <summary>Takes the price (dollars) from the player's money: null when paid, else the refusal.</summary>
+        private static string Pay(string what, int dollars)
+        {
+            var inv = Inventory();
+            if (inv == null) return "NOSAVE|Load a save first.";
+            int cost = dollars * Cents;
+            return inv.Money < cost || !inv.TakeMoney(cost) ? $"FUNDS|{what} costs ${dollars:N0}; you have ${inv.Money / (float)Cents:N0}." : null;
         }
 
         private static PlayerInventory Inventory()
