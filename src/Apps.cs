@@ -113,7 +113,7 @@ namespace NivalisPhone
                 double a = double.Parse(pair.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
                 double b = double.Parse(pair.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
                 if (a < 0 || b <= 0 || b > 100000 || a > b * 10) return null;
-                return $"{a:0.##}/{b:0.##}";
+                return FormattableString.Invariant($"{a:0.##}/{b:0.##}");
             }
             // A lone number is kept exactly as written when it lies from 0 to 1000000, so "42"
             // stays "42" and "1500000" gives null.

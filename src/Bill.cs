@@ -196,6 +196,8 @@ namespace NivalisPhone
                 Notify.Push("CELL", "XENO BILL",
                     $"${Weekly:N0} for this week from {CarrierFull}. Auto-pay tries your wallet.", UiKit.Gold);
             }
+            // Weeks past the cap are skipped: the cycle restarts on the last due day.
+            if (today >= NextBillDay) Log.Add(new Entry { Day = NextBillDay + (today - NextBillDay) / 7 * 7, Kind = "START" });
             if (postedNow) Save();
 
             if (Owed <= 0.009f) return;

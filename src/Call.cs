@@ -262,7 +262,7 @@ internal static class Call
             catch (Exception e) { Plugin.L.LogWarning("Choice report failed: " + e.Message); }
         }
 
-        if (!sent) Messages.RemoveAt(Messages.Count - 1);
+        if (!sent) { Messages.RemoveAt(Messages.Count - 1); _pickedStep = -1; }   // nothing went: the step can still be picked
         else
         {
             Choices.Clear();

@@ -56,9 +56,9 @@ internal static class Gallery
         if (s >= 0.999f) { src.hideFlags = HideFlags.DontUnloadUnusedAsset; return src; }
         int w = Mathf.Max(8, Mathf.RoundToInt(src.width * s));
         int h = Mathf.Max(8, Mathf.RoundToInt(src.height * s));
+        var prev = RenderTexture.active;   // before Blit makes the temporary active
         var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
         Graphics.Blit(src, rt);
-        var prev = RenderTexture.active;
         RenderTexture.active = rt;
         var scaled = new Texture2D(w, h, TextureFormat.RGB24, false);
         scaled.ReadPixels(new Rect(0, 0, w, h), 0, 0);

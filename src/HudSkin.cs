@@ -106,6 +106,8 @@ namespace NivalisPhone
                 Rect r = sp.rect;
                 int w = Mathf.Clamp((int)r.width, 1, 512);
                 int h = Mathf.Clamp((int)r.height, 1, 512);
+                // Taken before Blit, which makes the temporary the active target.
+                RenderTexture prev = RenderTexture.active;
                 RenderTexture rt = RenderTexture.GetTemporary(w, h, 0,
                     RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
                 // Scale and offset pick the sprite's rect in UV space. For example, rect (64, 0,
@@ -114,7 +116,6 @@ namespace NivalisPhone
                     new Vector2(r.x / tex.width, r.y / tex.height));
                 // The previous active render target is put back before returning, so other
                 // rendering is not left reading the temporary texture.
-                RenderTexture prev = RenderTexture.active;
                 RenderTexture.active = rt;
                 Texture2D copy = new(w, h, TextureFormat.RGBA32, false);
                 copy.ReadPixels(new Rect(0, 0, w, h), 0, 0);

@@ -272,6 +272,7 @@ namespace NivalisPhone
             // and does not text.
             _wasOpen = null;
             _planDay = -1;
+            _lastCall = false;
             // Live games are dropped without payouts, because their stakes came from the previous
             // save's wallet.
             DropAll();
@@ -817,7 +818,8 @@ namespace NivalisPhone
             UiKit.Text(head, refuseLeft ? "<color=" + UiKit.GreenHex + ">REFUSE READY</color>" : "<color=" + UiKit.MutedHex + ">REFUSE USED</color>", 11f, UiKit.TextMain, TextAlignmentOptions.Right, FontStyles.Bold);
 
             var cards = Centered(card, 10);
-            for (int i = 0; i < 3; i++)
+            int from = Math.Max(0, w.Count - 3);   // a fourth card before the dealer step trims: the newest three
+            for (int i = from; i < from + 3; i++)
             {
                 // Only the last slot is marked as fresh, and only when that side got a card this
                 // round. Trimming keeps the newest card last.
@@ -1138,7 +1140,7 @@ namespace NivalisPhone
             if (UnityEngine.Random.value < 0.3f)
             {
                 // If the draw lands on the player's seat, nobody talks this round.
-                var talker = _seats[UnityEngine.Random.Range(0, 4)];
+                var talker = _seats[UnityEngine.Random.Range(0, _seats.Count)];
                 if (!talker.IsYou) Talk(talker, Pick(OwnerChat));
             }
             Version++;
@@ -2051,7 +2053,7 @@ namespace NivalisPhone
             // Up to four winning bets are named. A payout below the table total still counts as a
             // hit line, with a negative net.
             _rouLast = payout > 0
-                ? $"{_rouResult} {rname}  ·  {string.Join(", ", hits.Take(4))} HIT  ·  +{Money(payout - _rouBet)}"
+                ? $"{_rouResult} {rname}  ·  {string.Join(", ", hits.Take(4))} HIT  ·  {(payout >= _rouBet ? "+" : "-")}{Money(Math.Abs(payout - _rouBet))}"
                 : $"{_rouResult} {rname}  ·  NOTHING HIT  ·  -{Money(_rouBet)}";
             // A return of ten times the stake or more counts as big; any net profit counts as a
             // win.

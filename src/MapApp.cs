@@ -81,10 +81,8 @@ internal static class MapApp
         if (vendors.Count == 0)
         {
             Apps.Note(content, $"<color={UiKit.DimHex}>No vendors in this area.</color>");
-            return;
         }
-
-        Label(content, "VENDORS HERE");
+        else Label(content, "VENDORS HERE");
         foreach (var (vi, name, _) in vendors.OrderBy(v => Waypoint.Distance(v.vi.transform)))
         {
             // Which items on your shopping list its shelf offers and has

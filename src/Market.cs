@@ -58,7 +58,7 @@ namespace NivalisPhone
             _events = new List<(string, bool, int)>();
 
             var eco = S.Get<EconomyManager>();
-            if (eco == null) return;
+            if (eco == null) { _cache = null; return; }
             var tum = S.Get<TravelUnlockManager>();
             int day = SafeInt(() => eco.Day);
 

@@ -64,7 +64,8 @@ namespace NivalisPhone
             void _GetUINT64(); void _GetDouble(); void _GetGUID(); void _GetStringLength();
             void _GetString(); void _GetAllocatedString(); void _GetBlobSize(); void _GetBlob();
             void _GetAllocatedBlob(); void _GetUnknown();
-            void _SetItem(); void _DeleteItem(); void _DeleteAllItems(); void _SetUINT32();
+            void _SetItem(); void _DeleteItem(); void _DeleteAllItems();
+            [PreserveSig] int SetUINT32(ref Guid key, int value);
             void _SetUINT64(); void _SetDouble();
             [PreserveSig] int SetGUID(ref Guid key, ref Guid value);
         }
@@ -194,6 +195,8 @@ namespace NivalisPhone
             {
                 t.SetGUID(ref MT_MAJOR, ref Audio);
                 t.SetGUID(ref MT_SUB, ref sub);
+                // Integer PCM is asked for at 16 bits, the width the read loop takes.
+                if (sub == Pcm) t.SetUINT32(ref Bits, 16);
                 // A non-negative HRESULT means the reader accepted this output type, which then
                 // becomes the format ReadSample delivers.
                 return reader.SetCurrentMediaType(FirstAudio, IntPtr.Zero, t) >= 0;

@@ -99,6 +99,8 @@ namespace NivalisPhone
 
         // cover art, rebuilt whenever the track changes
         static Texture2D _art;
+        /// <summary>The helper's own cover texture, made once: _art points at it or at a video thumbnail.</summary>
+        static Texture2D _helperArt;
         /// <summary>
         /// Identifies which track the texture belongs to: "yt:" plus the video id for the in-app
         /// player, otherwise the helper's app|title|artist key.
@@ -147,9 +149,9 @@ namespace NivalisPhone
                 {
                     try
                     {
-                        // When metering is off, Level drops to 0 and the thread checks again every
-                        // 250 ms.
-                        if (!_meterWanted) { Level = 0; System.Threading.Thread.Sleep(250); continue; }
+                        // When metering is off, Level drops to 0 (the in-app player sets its own) and
+                        // the thread checks again every 250 ms.
+                        if (!_meterWanted) { if (!XTubeApp.Active) Level = 0; System.Threading.Thread.Sleep(250); continue; }
                         // The meters are looked up again when there are none yet, when the
                         // 3-second deadline has passed, or when the playing app has changed.
                         if (matches == null || DateTime.UtcNow > refreshed || lastApp != _meterApp)
@@ -332,7 +334,7 @@ while ($true) {
             // In-app player state is merged first so the metering decision below sees its Now.
             PumpYouTube();
             // The meter only runs while a screen that shows it is open and something is playing.
-            EnsureMeter((appOpen || lockOpen) && Now != null && Now.Playing);
+            EnsureMeter((appOpen || lockOpen) && Now != null && Now.Playing && !XTubeApp.Active);
             while (_main.TryDequeue(out var a))
             {
                 // Each action runs on its own, so one that throws is logged and the rest of the
@@ -458,7 +460,7 @@ while ($true) {
             // State is cleared only if this process is still the current helper, so an old reader
             // that finishes late cannot wipe a newer one. StartHelper may relaunch once the
             // backoff expires.
-            Main(() => { if (_proc == p) { _proc = null; HelperOk = false; Version++; } });
+            Main(() => { if (_proc == p) { _proc = null; HelperOk = false; Version++; } p.Dispose(); });
         }
 
         /// <summary>
@@ -519,7 +521,8 @@ while ($true) {
                         // The texture is created once and reused for every cover. LoadImage
                         // resizes it from the 2x2 placeholder, and HideAndDontSave keeps it out of
                         // the scene.
-                        if (_art == null) { _art = new Texture2D(2, 2, TextureFormat.RGBA32, false); _art.hideFlags = HideFlags.HideAndDontSave; }
+                        if (_helperArt == null) { _helperArt = new Texture2D(2, 2, TextureFormat.RGBA32, false); _helperArt.hideFlags = HideFlags.HideAndDontSave; }
+                        _art = _helperArt;
                         // LoadImage returns false for undecodable bytes, but the key and Version
                         // are updated either way.
                         bool decoded = ImageConversion.LoadImage(_art, art);

@@ -462,6 +462,8 @@ internal class PhotoApp
         if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             name = "NivalisPhone_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
         if (!name.EndsWith(".png", StringComparison.OrdinalIgnoreCase)) name += ".png";
-        return Path.Combine(dir, name);
+        string path = Path.Combine(dir, name);
+        for (int n = 2; File.Exists(path); n++) path = Path.Combine(dir, Path.GetFileNameWithoutExtension(name) + "_" + n + ".png");
+        return path;
     }
 }

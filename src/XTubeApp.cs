@@ -571,7 +571,7 @@ internal static class XTubeApp
     {
         StopAll();
         _raw.Clear();
-        _now = null; _stream = null; Version++;
+        _now = null; _stream = null; _playId++; Version++;   // a resolve still on its way is stale
     }
 
     // --- Reading audio state back ----------------------------------------
@@ -598,7 +598,7 @@ internal static class XTubeApp
             && _fbStarted != _playId && Time.unscaledTime >= _startAt)
         { _fbStarted = _playId; Begin(); }
 
-        // Track end: go to the next result, or stop when there are none.
+        // Track end: go to the next result, or stop when there is no other.
         // Checked a beat early, since the position can fall a little short
         // of the last written sample.
         if (_now != null && !_loading && !_paused && _src != null && _clip != null)
@@ -607,7 +607,7 @@ internal static class XTubeApp
             // pauses when the head gets within half a second of the download edge, and resumes
             // once three seconds are buffered ahead again.
             if (_fbDone && _fbWritten > 0 && _src.timeSamples >= _fbWritten - _fbRate / 10)
-            { if (_results.Count > 0) Next(); else Stop(); }
+            { if (_results.Exists(r => r.Id != _now.Id)) Next(); else Stop(); }
             else if (!_fbDone && _src.isPlaying && _src.timeSamples > _fbWritten - _fbRate / 2)
                 _src.Pause();           // outrunning the download
             else if (!_src.isPlaying && _fbWritten - _src.timeSamples > _fbRate * 3)

@@ -29,6 +29,14 @@ namespace NivalisPhone.Tests
             Host.Tap("CONTINUE");
             StandIn.Run(0.3f);
             Assert.Equal("Can you make sure the kitchen is spotless?", ui.CurrentStep.Text);
+            // Only the other reply's game button is clickable yet: the early tap sends nothing, and the reply stays open
+            var first = ui._choiceInstances[0];
+            first.Interactable = first.button.interactable = false;
+            Host.Tap("1. I'm on it.");
+            StandIn.Run(0.3f);
+            Assert.True(ui.IsRunning);
+            first.Interactable = first.button.interactable = true;
+            StandIn.Run(0.3f);
             Host.Tap("1. I'm on it.");
             StandIn.Run(0.3f);
             Assert.False(ui.IsRunning);
