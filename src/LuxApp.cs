@@ -812,9 +812,9 @@ namespace NivalisPhone
         {
             var card = Apps.Card(content, highlight: hot);
             var head = Apps.Row(card, 8);
-            var who2 = UiKit.Text(head, who, 13f, UiKit.TextDim, TextAlignmentOptions.Left, FontStyles.Bold);
-            who2.characterSpacing = 3f;
-            UiKit.Size(who2.gameObject, flex: 1);
+            var label = UiKit.Text(head, who, 13f, UiKit.TextDim, TextAlignmentOptions.Left, FontStyles.Bold);
+            label.characterSpacing = 3f;
+            UiKit.Size(label.gameObject, flex: 1);
             UiKit.Text(head, refuseLeft ? "<color=" + UiKit.GreenHex + ">REFUSE READY</color>" : "<color=" + UiKit.MutedHex + ">REFUSE USED</color>", 11f, UiKit.TextMain, TextAlignmentOptions.Right, FontStyles.Bold);
 
             var cards = Centered(card, 10);
@@ -895,10 +895,10 @@ namespace NivalisPhone
                 var row = Centered(content);
                 // The buttons are live only in phase You; during Wait they are drawn without
                 // actions, so taps do nothing.
-                bool wait = s.Phase == RPhase.You;
-                Btn(row, "DRAW", Lux, wait ? () => PlayerMove(false) : (Action)null, h: 52, flex: 1, fg: UiKit.Ink, size: 18);
-                Btn(row, s.PRef ? "REFUSE  ·  1 LEFT" : "REFUSED", CardRed, wait && s.PRef ? () => PlayerMove(true) : (Action)null, h: 52, flex: 1, fg: Color.white, size: 15);
-                if (!wait)
+                bool yourMove = s.Phase == RPhase.You;
+                Btn(row, "DRAW", Lux, yourMove ? () => PlayerMove(false) : (Action)null, h: 52, flex: 1, fg: UiKit.Ink, size: 18);
+                Btn(row, s.PRef ? "REFUSE  ·  1 LEFT" : "REFUSED", CardRed, yourMove && s.PRef ? () => PlayerMove(true) : (Action)null, h: 52, flex: 1, fg: Color.white, size: 15);
+                if (!yourMove)
                 {
                     UiKit.Text(content, "<color=" + UiKit.DimHex + ">Dealer's move...</color>", 12f, align: TextAlignmentOptions.Center);
                 }
