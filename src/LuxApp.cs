@@ -1707,9 +1707,9 @@ namespace NivalisPhone
                 var er = edge.rectTransform;
                 er.anchorMin = new Vector2(0, 0); er.anchorMax = new Vector2(1, 0); er.pivot = new Vector2(0.5f, 0);
                 er.sizeDelta = new Vector2(0, 2);
-                var win = UiKit.Text(strip.transform, banner, 14f, Color.white, TextAlignmentOptions.Center, FontStyles.Bold);
-                UiKit.Stretch(win.rectTransform);
-                win.characterSpacing = 3f;
+                var label = UiKit.Text(strip.transform, banner, 14f, Color.white, TextAlignmentOptions.Center, FontStyles.Bold);
+                UiKit.Stretch(label.rectTransform);
+                label.characterSpacing = 3f;
             }
             if (_talk.Count > 0) UiKit.Text(content, _talk[0], 12f, align: TextAlignmentOptions.Center);
 
