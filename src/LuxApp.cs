@@ -1614,13 +1614,12 @@ namespace NivalisPhone
             // Dealer's cards along the top of the felt; the hole card stays down until revealed.
             if (_dealer.Count > 0)
             {
-                var cards = _dealer;
                 // The dealer's cards are centred at the top of the felt, with the second card face
                 // down until revealed.
-                Fan(baize, cards, 190, 50, 36, 50, _holeShown ? -1 : 1);
+                Fan(baize, _dealer, 190, 50, 36, 50, _holeShown ? -1 : 1);
                 // The bubble sits past the fan's right end and shows only the upcard's points
                 // while the hole card is hidden.
-                Bubble(baize, 220 + cards.Count * 8, 50, _holeShown ? Value(cards).total.ToString() : Pts(cards[0]).ToString(), NeonCyan);
+                Bubble(baize, 220 + _dealer.Count * 8, 50, _holeShown ? Value(_dealer).total.ToString() : Pts(_dealer[0]).ToString(), NeonCyan);
             }
 
             // The banner names what is happening; Done is overwritten below with the result.
