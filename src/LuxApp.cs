@@ -2375,14 +2375,14 @@ namespace NivalisPhone
             // locked picker draws the same buttons with no actions.
             var row = Centered(Apps.Card((RectTransform)parent), 6);
             Action minus = locked ? null : () => _bet = Mathf.Clamp(_bet - 10, MinBet, MaxBet);
-            Action li = locked ? null : () => _bet = Mathf.Clamp(_bet - 1, MinBet, MaxBet);
-            Action ri = locked ? null : () => _bet = Mathf.Clamp(_bet + 1, MinBet, MaxBet);
+            Action minusOne = locked ? null : () => _bet = Mathf.Clamp(_bet - 1, MinBet, MaxBet);
+            Action plusOne = locked ? null : () => _bet = Mathf.Clamp(_bet + 1, MinBet, MaxBet);
             Action plus = locked ? null : () => _bet = Mathf.Clamp(_bet + 10, MinBet, MaxBet);
             Btn(row, "-10", UiKit.PillOn, minus, 46, 34, fg: UiKit.TextMain, size: 14);
-            Btn(row, "-1", UiKit.PillOn, li, 40, 34, fg: UiKit.TextMain, size: 14);
+            Btn(row, "-1", UiKit.PillOn, minusOne, 40, 34, fg: UiKit.TextMain, size: 14);
             var num = UiKit.Text(row, "<size=60%><color=" + UiKit.DimHex + ">BET</color></size>\n" + Money(_bet), 20f, Lux, TextAlignmentOptions.Center, FontStyles.Bold);
             UiKit.Size(num.gameObject, 84, flex: -1);
-            Btn(row, "+1", UiKit.PillOn, ri, 40, 34, fg: UiKit.TextMain, size: 14);
+            Btn(row, "+1", UiKit.PillOn, plusOne, 40, 34, fg: UiKit.TextMain, size: 14);
             Btn(row, "+10", UiKit.PillOn, plus, 46, 34, fg: UiKit.TextMain, size: 14);
             // MAX bets the floored wallet, capped at MaxBet and never below MinBet. For example,
             // $0.40 gives $1, and BigButton then shows that it cannot be covered.
