@@ -2883,7 +2883,7 @@ namespace NivalisPhone
         /// <summary>
         /// One colour per crate tier, from green for common to gold.
         /// </summary>
-        private static readonly Color[] Tier5 =
+        private static readonly Color[] TierColors =
         {
             new(0.25f, 0.85f, 0.4f), new(0.3f, 0.55f, 1f), new(0.62f, 0.35f, 1f), new(1f, 0.3f, 0.68f), new(1f, 0.8f, 0.2f),
         };
@@ -3025,11 +3025,11 @@ namespace NivalisPhone
             if (_crateWin.Tier >= 3) { Vee(VeeBig); Sfx.Home(); }
             else if (_crateWon > _crateBet) { Vee(VeeWin); Sfx.Home(); }
             else Vee(VeeLose);
-            Plugin.L.LogInfo($"[lux] crate {_crateWin.F.Name} ({TierName5[_crateWin.Tier]}): bet {_crateBet} paid {_crateWon}");
+            Plugin.L.LogInfo($"[lux] crate {_crateWin.F.Name} ({TierNames[_crateWin.Tier]}): bet {_crateBet} paid {_crateWon}");
             Version++;
         }
 
-        private static readonly string[] TierName5 = { "COMMON", "UNCOMMON", "RARE", "EPIC", "GOLD" };
+        private static readonly string[] TierNames = { "COMMON", "UNCOMMON", "RARE", "EPIC", "GOLD" };
         /// <summary>
         /// Strip x offset that puts the centre of cell index under the middle marker. For example,
         /// a 380 px box at index 52 gives 190 - (4472 + 43) = -4325.
@@ -3063,7 +3063,7 @@ namespace NivalisPhone
             for (int i = 0; i < items.Count; i++)
             {
                 var it = items[i];
-                var dim = Tier5[it.Tier];
+                var dim = TierColors[it.Tier];
                 var slot = UiKit.Img(strip, "Item", new Color(dim.r * 0.18f, dim.g * 0.18f, dim.b * 0.18f, 1f));
                 var sr = slot.rectTransform;
                 sr.anchorMin = sr.anchorMax = new Vector2(0f, 0.5f);
@@ -3102,7 +3102,7 @@ namespace NivalisPhone
             // The result card shows only after a finished opening.
             if (_crateWin != null && !_crateSpin && _crateWon >= 0f)
             {
-                var tc = Tier5[_crateWin.Tier];
+                var tc = TierColors[_crateWin.Tier];
                 var row = Apps.Row(Apps.Card(content, highlight: true), 12);
                 var frame = UiKit.Img(row, "Frame", tc);
                 UiKit.Size(frame.gameObject, 76, 76);
@@ -3111,7 +3111,7 @@ namespace NivalisPhone
                 var ico = UiKit.Img(inner.transform, "Icon", _crateWin.F.Icon != null ? Color.white : tc);
                 if (_crateWin.F.Icon != null) { ico.sprite = _crateWin.F.Icon; ico.preserveAspect = true; }
                 UiKit.Stretch(ico.rectTransform, 8, 8, 8, 8);
-                var info = UiKit.Text(row, "<color=" + UiKit.Hex(tc) + "><b>" + TierName5[_crateWin.Tier] + "</b></color>\n<b>" + _crateWin.F.Name + "</b>\n"
+                var info = UiKit.Text(row, "<color=" + UiKit.Hex(tc) + "><b>" + TierNames[_crateWin.Tier] + "</b></color>\n<b>" + _crateWin.F.Name + "</b>\n"
                     + (_crateWon > _crateBet ? "<color=" + UiKit.GreenHex + ">+" + Money(_crateWon - _crateBet) + "</color>  <size=80%><color=" + UiKit.DimHex + ">(worth " + Money(_crateWon) + ")</color></size>" : "<color=" + UiKit.DimHex + ">Worth " + Money(_crateWon) + "</color>"),
                     15f, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Normal);
                 UiKit.Size(info.gameObject, flex: 1);
@@ -3127,16 +3127,16 @@ namespace NivalisPhone
             {
                 var inTier = _crate.Where(x => x.Tier == t).ToList();
                 if (inTier.Count == 0) continue;
-                UiKit.Text(tab, "<color=" + UiKit.Hex(Tier5[t]) + "><b>" + TierName5[t] + "</b></color>  <color=" + UiKit.DimHex + ">" + TierOdds[t].ToString("0.#") + "%</color>", 12f);
+                UiKit.Text(tab, "<color=" + UiKit.Hex(TierColors[t]) + "><b>" + TierNames[t] + "</b></color>  <color=" + UiKit.DimHex + ">" + TierOdds[t].ToString("0.#") + "%</color>", 12f);
                 var row = Apps.Row(tab, 6);
                 foreach (var it in inTier)
                 {
-                    var frame = UiKit.Img(row, "I", new Color(Tier5[t].r * 0.2f, Tier5[t].g * 0.2f, Tier5[t].b * 0.2f, 1f));
+                    var frame = UiKit.Img(row, "I", new Color(TierColors[t].r * 0.2f, TierColors[t].g * 0.2f, TierColors[t].b * 0.2f, 1f));
                     UiKit.Size(frame.gameObject, 64, 64);
-                    var ico = UiKit.Img(frame.transform, "Icon", it.F.Icon != null ? Color.white : Tier5[t]);
+                    var ico = UiKit.Img(frame.transform, "Icon", it.F.Icon != null ? Color.white : TierColors[t]);
                     if (it.F.Icon != null) { ico.sprite = it.F.Icon; ico.preserveAspect = true; }
                     UiKit.Stretch(ico.rectTransform, 10, 4, 10, 18);
-                    UiKit.Stretch(UiKit.Text(frame.transform, it.Mult.ToString("0.##") + "x", 10f, Tier5[t], TextAlignmentOptions.Bottom, FontStyles.Bold).rectTransform, 0, 0, 0, 2);
+                    UiKit.Stretch(UiKit.Text(frame.transform, it.Mult.ToString("0.##") + "x", 10f, TierColors[t], TextAlignmentOptions.Bottom, FontStyles.Bold).rectTransform, 0, 0, 0, 2);
                 }
             }
         }
