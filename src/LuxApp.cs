@@ -2602,7 +2602,7 @@ namespace NivalisPhone
         /// One colour per slot symbol, from green for the cheapest to gold for the dearest; used on
         /// frames, glows and pay table rows.
         /// </summary>
-        private static readonly Color[] Tier7 =
+        private static readonly Color[] SymColors =
         {
             new(0.25f, 0.85f, 0.4f), new(0.2f, 0.8f, 0.8f), new(0.3f, 0.5f, 1f), new(0.62f, 0.35f, 1f),
             new(1f, 0.3f, 0.68f), new(1f, 0.5f, 0.15f), new(1f, 0.8f, 0.2f),
@@ -2747,8 +2747,8 @@ namespace NivalisPhone
             try
             {
                 if (_icons[sym] != null) { _reels[i].sprite = _icons[sym]; _reels[i].color = Color.white; _reelTxt[i].text = ""; }
-                else { _reels[i].sprite = null; _reels[i].color = Tier7[sym]; _reelTxt[i].text = _iconNames[sym].Substring(0, Mathf.Min(6, _iconNames[sym].Length)); }
-                var tc = Tier7[sym];
+                else { _reels[i].sprite = null; _reels[i].color = SymColors[sym]; _reelTxt[i].text = _iconNames[sym].Substring(0, Mathf.Min(6, _iconNames[sym].Length)); }
+                var tc = SymColors[sym];
                 _frames[i].color = tc;
                 _glows[i].color = new Color(tc.r, tc.g, tc.b, 0.18f + sym * 0.04f);
             }
@@ -2776,7 +2776,7 @@ namespace NivalisPhone
             _glows = new Image[3];
             for (int i = 0; i < 3; i++)
             {
-                var frame = UiKit.Img(row, "Frame", Tier7[0]);
+                var frame = UiKit.Img(row, "Frame", SymColors[0]);
                 UiKit.Size(frame.gameObject, 108, 120);
                 var inner = UiKit.Img(frame.transform, "Inner", new Color(0.03f, 0.03f, 0.04f));
                 UiKit.Stretch(inner.rectTransform, 3, 3, 3, 3);
@@ -2798,9 +2798,9 @@ namespace NivalisPhone
             }
             if (_slotLast != "" && !_spinning)
             {
-                var tc = _slotKind == 2 ? Tier7[6]
+                var tc = _slotKind == 2 ? SymColors[6]
                     : _slotKind == 1 ? UiKit.Green
-                    : _slotKind == 3 ? Tier7[5]
+                    : _slotKind == 3 ? SymColors[5]
                     : _slotWon > 0 ? UiKit.TextMain : UiKit.Red;
                 var ri = UiKit.Text(card, _slotLast, _slotKind == 2 ? 18 : 15, tc, TextAlignmentOptions.Center, FontStyles.Bold);
                 ri.characterSpacing = 1f;
@@ -2814,10 +2814,10 @@ namespace NivalisPhone
             for (int k = 6; k >= 0; k--)
             {
                 var r = Apps.Row(payTab, 8);
-                UiKit.Size(UiKit.Img(r, "Tier", Tier7[k]).gameObject, 4, 26);
-                Icon(r, _icons[k], _iconNames[k], Tier7[k], 26);
-                UiKit.Size(UiKit.Text(r, "<color=" + UiKit.Hex(Tier7[k]) + ">" + _iconNames[k] + "</color>", 12f).gameObject, flex: 1);
-                UiKit.Size(UiKit.Text(r, "<color=" + UiKit.Hex(Tier7[k]) + ">" + Three[k].ToString("0.#") + "x</color>", 13f, UiKit.TextMain, TextAlignmentOptions.Right, FontStyles.Bold).gameObject, 70);
+                UiKit.Size(UiKit.Img(r, "Tier", SymColors[k]).gameObject, 4, 26);
+                Icon(r, _icons[k], _iconNames[k], SymColors[k], 26);
+                UiKit.Size(UiKit.Text(r, "<color=" + UiKit.Hex(SymColors[k]) + ">" + _iconNames[k] + "</color>", 12f).gameObject, flex: 1);
+                UiKit.Size(UiKit.Text(r, "<color=" + UiKit.Hex(SymColors[k]) + ">" + Three[k].ToString("0.#") + "x</color>", 13f, UiKit.TextMain, TextAlignmentOptions.Right, FontStyles.Bold).gameObject, 70);
                 UiKit.Size(UiKit.Text(r, Two[k].ToString("0.#") + "x", 13f, UiKit.TextDim, TextAlignmentOptions.Right, FontStyles.Normal).gameObject, 50);
             }
         }
@@ -2868,7 +2868,7 @@ namespace NivalisPhone
             {
                 for (int k = 0; k < 3; k++)
                 {
-                    var tc = Tier7[_reel[k]];
+                    var tc = SymColors[_reel[k]];
                     // A big win pulses every reel; an ordinary win pulses them only when the pay
                     // is above the stake; a near miss pulses only the reels on symbols 5 and 6.
                     bool win = _slotKind == 2 || (_slotKind == 1 && SlotPay(_final) > 1) || (_slotKind == 3 && _reel[k] >= 5);
