@@ -1567,7 +1567,7 @@ namespace NivalisPhone
         /// The table art's design size. All spot and card positions are expressed in these
         /// coordinates before scaling.
         /// </summary>
-        private const float TW = 380f, TH = 300f;
+        private const float TableW = 380f, TableH = 300f;
 
         /// <summary>
         /// Lays cards in an overlapping row centred on cx, each one 2 px higher than the last. For
@@ -1600,14 +1600,14 @@ namespace NivalisPhone
             Back(content, BjBusy, "BLACKJACK");
 
             _bjHolder = UiKit.Rect("TableHolder", content);
-            _bjLE = UiKit.Size(_bjHolder.gameObject, height: TH);
+            _bjLE = UiKit.Size(_bjHolder.gameObject, height: TableH);
             var art = UiKit.Img(_bjHolder, "Table", Color.white);
             art.sprite = UiKit.Cached("lux_bj_table.png");
             art.raycastTarget = false;
             _bjTable = art.rectTransform;
             _bjTable.anchorMin = _bjTable.anchorMax = new Vector2(0.5f, 1f);
             _bjTable.pivot = new Vector2(0.5f, 1f);
-            _bjTable.sizeDelta = new Vector2(TW, TH);
+            _bjTable.sizeDelta = new Vector2(TableW, TableH);
 
             var baize = art.transform; // felt-coordinates: y is measured DOWN from the top edge
 
@@ -1783,13 +1783,13 @@ namespace NivalisPhone
                 float w = _bjHolder.rect.width;
                 // Widths under 10 px mean the layout has not run yet, so no scale is applied.
                 if (w < 10f) return;
-                float s = Mathf.Min(1f, w / TW);
+                float s = Mathf.Min(1f, w / TableW);
                 // The 0.005 tolerance stops the scale and the layout height being set again on
                 // every tick.
                 if (Mathf.Abs(_bjTable.localScale.x - s) > 0.005f)
                 {
                     _bjTable.localScale = new Vector3(s, s, 1f);
-                    _bjLE.preferredHeight = TH * s;
+                    _bjLE.preferredHeight = TableH * s;
                 }
             }
             catch { _bjHolder = null; }
