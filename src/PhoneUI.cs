@@ -571,7 +571,7 @@ namespace NivalisPhone
         /// Shared throttle for several warnings in Update, so a repeating failure is reported at
         /// most once every 30 s.
         /// </summary>
-        float _skinWarnAt;
+        float _warnAt;
         float _lastMusicRefresh;
         /// <summary>
         /// For one second after closing, LateUpdate may re-lock the cursor.
@@ -865,7 +865,7 @@ namespace NivalisPhone
                 // frame.
                 try { VolumeTick(); } catch { }
                 try { GamepadToggle(); } catch (System.Exception ex)
-                { if (Time.unscaledTime > _skinWarnAt) { _skinWarnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Gamepad: {ex.Message}"); } }
+                { if (Time.unscaledTime > _warnAt) { _warnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Gamepad: {ex.Message}"); } }
 
                 // Runs whether the phone is open or not: hides or restores the game's quest list
                 if (Time.unscaledTime >= _nextHudCheck)
@@ -964,7 +964,7 @@ namespace NivalisPhone
                 {
                     UpdateClock();
                     // Input only once the phone has slid in
-                    if (_anim > 0.9f) { HandlePointer(); try { HandleGamepad(); } catch (System.Exception ex) { if (Time.unscaledTime > _skinWarnAt) { _skinWarnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Gamepad: {ex.Message}"); } } }
+                    if (_anim > 0.9f) { HandlePointer(); try { HandleGamepad(); } catch (System.Exception ex) { if (Time.unscaledTime > _warnAt) { _warnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Gamepad: {ex.Message}"); } } }
                     UpdateBanner();
                     AnimateTransition();
                 }
@@ -997,7 +997,7 @@ namespace NivalisPhone
                         { _seenLux = LuxApp.Version; Refresh(false); }
                     }
                     catch (System.Exception ex)
-                    { if (Time.unscaledTime > _skinWarnAt) { _skinWarnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"LUX: {ex.Message}"); } }
+                    { if (Time.unscaledTime > _warnAt) { _warnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"LUX: {ex.Message}"); } }
                 }
 
                 if (_built)
@@ -1018,7 +1018,7 @@ namespace NivalisPhone
                         if (radio && XTubeApp.Version != _seenTube) { _seenTube = XTubeApp.Version; Refresh(false); }
                     }
                     catch (System.Exception ex)
-                    { if (Time.unscaledTime > _skinWarnAt) { _skinWarnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Radio: {ex.Message}"); } }
+                    { if (Time.unscaledTime > _warnAt) { _warnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Radio: {ex.Message}"); } }
                 }
 
                 try
@@ -1038,11 +1038,11 @@ namespace NivalisPhone
                     }
                 }
                 catch (System.Exception ex)
-                { if (Time.unscaledTime > _skinWarnAt) { _skinWarnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Music: {ex.Message}"); } }
+                { if (Time.unscaledTime > _warnAt) { _warnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Music: {ex.Message}"); } }
 
                 try { DialogueSkin.Tick(); }
                 catch (System.Exception ex)
-                { if (Time.unscaledTime > _skinWarnAt) { _skinWarnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Dialogue skin: {ex.Message}"); } }
+                { if (Time.unscaledTime > _warnAt) { _warnAt = Time.unscaledTime + 30f; Plugin.L.LogWarning($"Dialogue skin: {ex.Message}"); } }
 
                 try { Call.Poll(); if (IsOpen && _app == App.Call) Call.Animate(); SyncDialogueUi(); } catch { }
 
