@@ -133,13 +133,13 @@ namespace NivalisPhone
             if (gp == null || Ads.Playing) return;
 
             // One direction, one step, from the d-pad
-            Vector2 sticks = gp.dpad.ReadValue();
+            Vector2 dpad = gp.dpad.ReadValue();
             // The d-pad value is reduced to a single axis step. For example, (0.7, 0.7) has equal
             // axes, so the vertical branch wins and gives (0, 1); (0.9, 0.2) gives (1, 0).
             Vector2 dir = Vector2.zero;
-            if (sticks.sqrMagnitude > 0.25f)
-                dir = Mathf.Abs(sticks.x) > Mathf.Abs(sticks.y)
-                    ? new Vector2(Mathf.Sign(sticks.x), 0) : new Vector2(0, Mathf.Sign(sticks.y));
+            if (dpad.sqrMagnitude > 0.25f)
+                dir = Mathf.Abs(dpad.x) > Mathf.Abs(dpad.y)
+                    ? new Vector2(Mathf.Sign(dpad.x), 0) : new Vector2(0, Mathf.Sign(dpad.y));
             // A fresh press always steps at once. A held direction steps only when _gpRepeatAt has
             // passed.
             bool fresh = gp.dpad.up.wasPressedThisFrame || gp.dpad.down.wasPressedThisFrame
