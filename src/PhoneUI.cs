@@ -941,7 +941,7 @@ namespace NivalisPhone
                         try { SystemCheck.Run(); }
                         catch (System.Exception ex) { Plugin.L.LogWarning($"Self-check failed: {ex.Message}"); }
                         // A failed check may be a save that is slow to arrive; look again in 20s
-                        if (SystemCheck.Results.Any(r => !r.Item2)) _recheckAt = Time.unscaledTime + 20f;
+                        if (SystemCheck.Results.Any(r => !r.Ok)) _recheckAt = Time.unscaledTime + 20f;
                     }
                     // One scan of the journal list, shared by the overlay, the watcher and the quest screen
                     Dictionary<nint, ActiveJournalEntryItem> hud = FindHudItems();
