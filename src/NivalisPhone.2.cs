@@ -266,6 +266,6 @@ namespace NivalisPhone
         static void IntEntry(string text, int progress, int goal) => Entries?.Add((text, progress, goal));
         [HarmonyLib.HarmonyPatch(nameof(Nivalis.Locale.UI.InGameMenu.Venue.Overview.VenueOverviewTabLevelingSection.CreateTodoEntry), new[] { typeof(string), typeof(float), typeof(float) })]
         [HarmonyLib.HarmonyPostfix]
-        static void FloatEntry(string text, float progress, float goal) => Entries?.Add((text, (float)progress, (float)goal));
+        static void FloatEntry(string text, float progress, float goal) => Entries?.Add((text, progress, goal));
     }
 }
