@@ -123,23 +123,23 @@ internal static class SystemCheck
     {
         // Each run replaces the previous results.
         Results.Clear();
-        P("Quests", () => $"{S.Get<QuestManager>()._activeQuests.Count} active");
-        P("Quest HUD", () => { if (Object.FindObjectOfType(Il2CppType.Of<ActiveJournalEntriesUi>()) == null) throw new Exception("not found"); return "found"; });
-        P("Venues", () => $"{S.Get<VenueManager>()._venues.Length} venues");
-        P("Shopping list", () => $"{S.Get<ShoppingListManager>().ShoppingList.Count} items");
-        P("Market", () => $"{S.Get<EconomyManager>().Vendors.Length} vendors");
-        P("Travel", () => $"{S.Get<TravelUnlockManager>()._unlockedLocations.Count} areas unlocked");
-        P("Leaderboard", () => $"{S.Get<AiOwnerManager>().GetOwnersRank().Count} owners");
-        P("Greenhouses", () => $"{S.Get<GreenhouseManager>().Greenhouses.Length} greenhouses");
-        P("Camera", () => { if (Camera.main == null || Camera.main.GetComponent<UnityEngine.Rendering.PostProcessing.PostProcessLayer>() == null) throw new Exception("no camera fx"); return "post-processing ok"; });
-        P("Navigation", () => { if (S.Get<NavigationManager>() == null) throw new Exception("missing"); return "compass ok"; });
-        P("Photos", () => S.Get<PhotoModeManager>().GetDirectoryPath());
+        Probe("Quests", () => $"{S.Get<QuestManager>()._activeQuests.Count} active");
+        Probe("Quest HUD", () => { if (Object.FindObjectOfType(Il2CppType.Of<ActiveJournalEntriesUi>()) == null) throw new Exception("not found"); return "found"; });
+        Probe("Venues", () => $"{S.Get<VenueManager>()._venues.Length} venues");
+        Probe("Shopping list", () => $"{S.Get<ShoppingListManager>().ShoppingList.Count} items");
+        Probe("Market", () => $"{S.Get<EconomyManager>().Vendors.Length} vendors");
+        Probe("Travel", () => $"{S.Get<TravelUnlockManager>()._unlockedLocations.Count} areas unlocked");
+        Probe("Leaderboard", () => $"{S.Get<AiOwnerManager>().GetOwnersRank().Count} owners");
+        Probe("Greenhouses", () => $"{S.Get<GreenhouseManager>().Greenhouses.Length} greenhouses");
+        Probe("Camera", () => { if (Camera.main == null || Camera.main.GetComponent<UnityEngine.Rendering.PostProcessing.PostProcessLayer>() == null) throw new Exception("no camera fx"); return "post-processing ok"; });
+        Probe("Navigation", () => { if (S.Get<NavigationManager>() == null) throw new Exception("missing"); return "compass ok"; });
+        Probe("Photos", () => S.Get<PhotoModeManager>().GetDirectoryPath());
         Ran = true;
         int bad = Results.FindAll(r => !r.Ok).Count;
         Plugin.L.LogInfo($"[selfcheck] {Results.Count - bad}/{Results.Count} systems OK" +
             (bad > 0 ? " — failing: " + string.Join(", ", Results.FindAll(r => !r.Ok).ConvertAll(r => r.Name + " (" + r.Detail + ")")) : ""));
     }
-    static void P(string name, Func<string> probe)
+    static void Probe(string name, Func<string> probe)
     {
         // A probe that returns null is recorded as "ok". A NullReferenceException anywhere in the
         // probe's chain is shown as "not available" rather than as its message.
