@@ -216,8 +216,7 @@ namespace NivalisPhone
                     var f = clip.Frames[Mathf.Clamp(frame, 0, clip.Frames.Count - 1)];
                     if (_img.texture != f.Tex) _img.texture = f.Tex;
                     _img.uvRect = f.Uv;
-                    float frameAspect = f.Tex.width * f.Uv.width / Mathf.Max(1f, f.Tex.height * f.Uv.height);
-                    _fit.aspectRatio = frameAspect;
+                    _fit.aspectRatio = f.Tex.width * f.Uv.width / Mathf.Max(1f, f.Tex.height * f.Uv.height);
                     _img.color = Color.white;
                     _brand.text = $"{Pretty(clip.Name)}  <color={UiKit.DimHex}>· sponsored by XENO</color>";
                 }
