@@ -133,8 +133,7 @@ namespace NivalisPhone
         static void EnsureMeter(bool wanted)
         {
             _meterWanted = wanted;
-            var wantApp = Now?.App;
-            _meterApp = wantApp;
+            _meterApp = Now?.App;
             if (!wanted || _meterThread != null) return;
             _meterThread = new System.Threading.Thread(() =>
             {
@@ -321,8 +320,7 @@ while ($true) {
             _ytKey = XTubeApp.NowId;
             // no mixer level is read for YouTube, so a fixed level stands in
             // while it's playing
-            float pulse = XTubeApp.NowPlaying_ ? 0.5f : 0f;
-            Level = pulse;
+            Level = XTubeApp.NowPlaying_ ? 0.5f : 0f;
             // A single Version bump covers both the track fields and the thumbnail swap.
             if (changed) Version++;
         }
