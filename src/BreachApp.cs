@@ -912,7 +912,7 @@ internal static class BreachApp
         }
 
         // The root, at the top middle of the board
-        Vector2 RootPt = new Vector2(0f, -RootY);
+        Vector2 root = new Vector2(0f, -RootY);
 
         // Each node draws up to two incoming connections, one per prerequisite.
         foreach (Node n in nodes)
@@ -929,7 +929,7 @@ internal static class BreachApp
                     {
                         continue;
                     }
-                    a = RootPt;
+                    a = root;
                 }
                 else
                 {
@@ -1018,7 +1018,6 @@ internal static class BreachApp
 
         // The root chip at the top of the tree: a soft pulsing glow and a slowly
         // spinning notched ring.
-        Vector2 root = RootPt;
         // A pulsing green bloom behind the root, with alpha between 0.15 and 0.35.
         Image bloom = Dot(board, "RootGlow", root, 80f, new Color(G.r, G.g, G.b, 0.25f), SoftSprite());
         bloom.raycastTarget = false;
