@@ -554,7 +554,6 @@ internal static class BreachApp
                 // Gravity pulls the confetti down at 260 pixels per second squared. Velocity is
                 // applied before position, a simple Euler step.
                 a.V += new Vector2(0f, -260f) * Time.unscaledDeltaTime; // gravity
-                rt.anchoredPosition = a.P0 + a.V * 0f;
                 a.P0 += a.V * Time.unscaledDeltaTime;
                 rt.anchoredPosition = a.P0;
                 // Each chip spins at 400 degrees per second, offset by its index, so neighbouring
