@@ -180,7 +180,7 @@ namespace NivalisPhone
         /// Can be called from any thread. The action runs during the next Pump on the main thread,
         /// after any actions queued earlier.
         /// </summary>
-        static void Main(Action a) => _main.Enqueue(a);
+        static void OnMain(Action a) => _main.Enqueue(a);
 
         /* ---------- the helper ----------
          * Runs as one process for the whole session, reading commands on stdin
@@ -350,7 +350,7 @@ while ($true) {
                 {
                     // Now is read when the task runs, not when it was scheduled.
                     int v = AppVolume.Get(Now?.App);
-                    Main(() =>
+                    OnMain(() =>
                     {
                         // Version only moves when the reading differs, so a steady volume does not
                         // trigger rebuilds.
@@ -458,7 +458,7 @@ while ($true) {
             // State is cleared only if this process is still the current helper, so an old reader
             // that finishes late cannot wipe a newer one. StartHelper may relaunch once the
             // backoff expires.
-            Main(() => { if (_proc == p) { _proc = null; HelperOk = false; Version++; } p.Dispose(); });
+            OnMain(() => { if (_proc == p) { _proc = null; HelperOk = false; Version++; } p.Dispose(); });
         }
 
         /// <summary>
@@ -474,11 +474,11 @@ while ($true) {
                 var t = S(root, "t");
                 // "ready" means the helper obtained the session manager. From then on, Send writes
                 // commands to the pipe instead of pressing media keys.
-                if (t == "ready") { Main(() => { HelperOk = true; Version++; Plugin.L.LogInfo("[music] reading Windows now-playing info"); }); return; }
+                if (t == "ready") { OnMain(() => { HelperOk = true; Version++; Plugin.L.LogInfo("[music] reading Windows now-playing info"); }); return; }
                 // "err" means the session manager could not be obtained, and the helper exits
                 // after sending it; the failure latches.
-                if (t == "err") { Main(() => { HelperFailed = true; Version++; Plugin.L.LogWarning("[music] Windows media info unavailable; media keys only"); }); return; }
-                if (t == "dbg") { var m = S(root, "msg"); Main(() => Plugin.L.LogWarning($"[music] helper: {m}")); return; }
+                if (t == "err") { OnMain(() => { HelperFailed = true; Version++; Plugin.L.LogWarning("[music] Windows media info unavailable; media keys only"); }); return; }
+                if (t == "dbg") { var m = S(root, "msg"); OnMain(() => Plugin.L.LogWarning($"[music] helper: {m}")); return; }
                 // Any other type is ignored.
                 if (t != "np") return;
 
@@ -501,7 +501,7 @@ while ($true) {
                     // Malformed base64 is dropped, and the track update still goes through.
                     try { art = Convert.FromBase64String(b64); } catch { }
                 }
-                Main(() =>
+                OnMain(() =>
                 {
                     // While the in-app player is the source, helper lines only mark the helper
                     // alive and leave Now alone.
@@ -606,7 +606,7 @@ while ($true) {
                 // The 0–100 scale becomes 0–1, so 40 becomes 0.4. A failure raises a notification
                 // on the main thread.
                 if (!AppVolume.Set(app, v / 100f))
-                    Main(() => Notify.Push("MUSIC", "VOLUME", "Couldn't find that app in the Windows mixer", UiKit.Red));
+                    OnMain(() => Notify.Push("MUSIC", "VOLUME", "Couldn't find that app in the Windows mixer", UiKit.Red));
             });
         }
 
