@@ -1034,10 +1034,10 @@ while ($true) {
                     float envelope = 1f - Mathf.Abs(i - (_viz.Count - 1) / 2f) / _viz.Count * 0.6f;
                     // With no measured level, a synthetic swing between 0.2 and 0.5 drives the
                     // bars.
-                    float hitVariance = lvl > 0.01f ? lvl : (0.35f + 0.15f * Mathf.Sin(t * 3f));
+                    float drive = lvl > 0.01f ? lvl : (0.35f + 0.15f * Mathf.Sin(t * 3f));
                     // Heights range from 3 to 46 pixels. For example, level 0.8, noise 0.9 and
                     // envelope 1 give 0.936, so the bar is about 43.2 pixels.
-                    target = 3f + 43f * Mathf.Clamp01(hitVariance * bar * envelope * 1.3f);
+                    target = 3f + 43f * Mathf.Clamp01(drive * bar * envelope * 1.3f);
                 }
                 else
                     target = 3f + 1.5f * Mathf.Sin(t * 1.5f + i * 0.4f) + 1.5f; // gentle breath
