@@ -829,8 +829,8 @@ while ($true) {
             // media-keys note when the helper has failed.
             if (Now == null || string.IsNullOrEmpty(Now.Title))
             {
-                var big0 = UiKit.Text(content, "TUNE IN", 24, UiKit.Accent, TextAlignmentOptions.Center, FontStyles.Bold);
-                big0.characterSpacing = 5;
+                var invite = UiKit.Text(content, "TUNE IN", 24, UiKit.Accent, TextAlignmentOptions.Center, FontStyles.Bold);
+                invite.characterSpacing = 5;
                 UiKit.Text(content, $"<color={UiKit.DimHex}>Start a song or playlist on your PC (Spotify, YouTube, any player). XENO Radio picks it up.</color>", 13, UiKit.TextMain, TextAlignmentOptions.Center);
                 if (HelperFailed || !Plugin.RadioSongInfo.Value)
                     UiKit.Text(content, $"<size=85%><color={UiKit.DimHex}>Song info isn't available on this PC; the buttons still work like media keys.</color></size>", 12, UiKit.TextMain, TextAlignmentOptions.Center);
