@@ -33,7 +33,7 @@ internal static class BreachApp
     /// Handles to the shop's static methods, resolved by name in Look. Any of them stays null when
     /// the shop type lacks that method, and every caller checks for null before invoking.
     /// </summary>
-    private static MethodInfo? _catalog, _buy, _summary, _venue, _venueWash, _washInfo, _stats;
+    private static MethodInfo? _catalog, _buy, _summary, _venueStatus, _venueWash, _washInfo, _stats;
 
     // Buys are two taps with a confirm window between them, since these spend
     // money an accident shouldn't cost anybody.
@@ -98,7 +98,7 @@ internal static class BreachApp
             _catalog = t.GetMethod("Catalog", F);
             _buy = t.GetMethod("Buy", F);
             _summary = t.GetMethod("Summary", F);
-            _venue = t.GetMethod("VenueStatus", F);
+            _venueStatus = t.GetMethod("VenueStatus", F);
             _venueWash = t.GetMethod("VenueWash", F);
             _washInfo = t.GetMethod("WashInfo", F);
             _stats = t.GetMethod("StatsLine", F);
@@ -147,7 +147,7 @@ internal static class BreachApp
         // Any failure, whether the method is missing, the invoke throws or the cast fails, turns
         // into null. Callers therefore see null whenever the shop cannot answer.
         Look();
-        try { return _venue is null ? null : (string)_venue.Invoke(null, new object[] { venueKey })!; }
+        try { return _venueStatus is null ? null : (string)_venueStatus.Invoke(null, new object[] { venueKey })!; }
         catch { return null; }
     }
 
