@@ -1092,8 +1092,8 @@ internal static class BreachApp
                 // Notches cut into the ring
                 for (int i = 0; i < 4; i++)
                 {
-                    Image n2 = UiKit.Img(rs.transform, "Notch", Board);
-                    var nr = n2.rectTransform;
+                    Image notch = UiKit.Img(rs.transform, "Notch", Board);
+                    var nr = notch.rectTransform;
                     nr.anchorMin = nr.anchorMax = new Vector2(0.5f, 0.5f);
                     nr.sizeDelta = new Vector2(10f, d + 18f);
                     // The notches are offset 22.5 degrees, so on the selection ring they sit
