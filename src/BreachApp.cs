@@ -806,7 +806,7 @@ internal static class BreachApp
             _sel = (nodes.FirstOrDefault(n => n.State == "buy") ?? nodes[0]).Id;
         }
         // Null ids and ids missing from the catalog count as not owned.
-        bool owned(string? id) => id != null && byId.TryGetValue(id, out var n) && n.State == "owned";
+        bool Owned(string? id) => id != null && byId.TryGetValue(id, out var n) && n.State == "owned";
 
         Apps.Section(content, "SKILL TREE", G, $"{nodes.Count(n => n.State == "owned")}/{nodes.Count} installed");
 
@@ -941,7 +941,7 @@ internal static class BreachApp
                 }
                 // from means the source side is reached, either the root or an owned prerequisite.
                 // lit also requires the node itself to be owned.
-                bool from = string.IsNullOrEmpty(need) || owned(need);
+                bool from = string.IsNullOrEmpty(need) || Owned(need);
                 bool lit = from && n.State == "owned";
                 Vector2 b = At(n.X, n.Y);
 
