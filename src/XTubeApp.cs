@@ -575,7 +575,7 @@ internal static class XTubeApp
     }
 
     // --- Reading audio state back ----------------------------------------
-    private static double Time_
+    private static double Position
     {
         get { try { return _src != null && _clip != null ? _src.time : 0; } catch { return 0; } }
     }
@@ -680,7 +680,7 @@ internal static class XTubeApp
     public static string NowChannel => _now?.Channel;
     public static bool NowLoading => _loading;
     public static bool NowPlaying_ => _now != null && !_paused && !_loading;
-    public static float NowPos => (float)Time_;
+    public static float NowPos => (float)Position;
     public static float NowLength => (float)Length;
 
     public static Texture2D NowThumb
@@ -702,7 +702,7 @@ internal static class XTubeApp
     {
         // Over four seconds in, back just restarts the track - the usual
         // music-player rule.
-        if (Time_ > 4 || _results.Count == 0 || _now == null) { Seek(-9999); return; }
+        if (Position > 4 || _results.Count == 0 || _now == null) { Seek(-9999); return; }
         int i = _results.FindIndex(r => r.Id == _now.Id);
         if (i > 0) { var p = _results[i - 1]; Play(new YouTube.Vid { Id = p.Id, Title = p.Title, Channel = p.Channel, Length = p.Length }); }
         else Seek(-9999);
