@@ -100,7 +100,7 @@ internal static class XTubeApp
     }
 
     /// <summary>
-    /// On-screen key rows, in display order; each character becomes one button in Keyboard_.
+    /// On-screen key rows, in display order; each character becomes one button in OnScreenKeyboard.
     /// </summary>
     private static readonly string[] Rows = { "1234567890", "qwertyuiop", "asdfghjkl'", "zxcvbnm-" };
 
@@ -643,7 +643,7 @@ internal static class XTubeApp
         return img;
     }
 
-    private static void Keyboard_(RectTransform content)
+    private static void OnScreenKeyboard(RectTransform content)
     {
         RectTransform kb = Apps.Card(content);
         foreach (string row in Rows)
@@ -725,7 +725,7 @@ internal static class XTubeApp
             TextAlignmentOptions.Left, FontStyles.Normal).gameObject, flex: 1f);
         Btn(bar, "PASTE", UiKit.PillOn, Paste, 64f, h: 30f, fg: UiKit.TextMain, size: 11f);
 
-        if (Typing) Keyboard_(content);
+        if (Typing) OnScreenKeyboard(content);
         if (_searching) UiKit.Text(content, $"<color={UiKit.DimHex}>Searching...</color>", 13, UiKit.TextMain, TextAlignmentOptions.Center, FontStyles.Normal);
         if (_status != null) UiKit.Text(content, $"<color={UiKit.RedHex}>{_status}</color>", 12, UiKit.TextMain, TextAlignmentOptions.Center, FontStyles.Normal);
 
