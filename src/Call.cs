@@ -146,7 +146,7 @@ internal static class Call
         // Read everything from the step's own data
         Person who = null;
         try { who = d.Speaker ?? d.Character; } catch { }
-        var who_name = Apps.Safe(() => who?.DisplayedName);
+        var whoName = Apps.Safe(() => who?.DisplayedName);
         try
         {
             var caller = d.Character;
@@ -178,9 +178,9 @@ internal static class Call
         bool mine = false;
         if (!string.IsNullOrWhiteSpace(text))
         {
-            mine = who == null || (who_name != null && who_name.Equals("You", StringComparison.OrdinalIgnoreCase));
+            mine = who == null || (whoName != null && whoName.Equals("You", StringComparison.OrdinalIgnoreCase));
             if (Messages.Count == 0 || Messages[Messages.Count - 1].text != text.Trim())
-                Messages.Add((mine, who_name ?? "", text.Trim()));
+                Messages.Add((mine, whoName ?? "", text.Trim()));
         }
         _lastMine = mine;
 
@@ -200,7 +200,7 @@ internal static class Call
         }
         catch { }
 
-        Plugin.L.LogInfo($"[call] step {_stepNo}: {(mine ? "you" : who_name ?? "?")} '{(text ?? "").Substring(0, Math.Min(40, (text ?? "").Length))}' choices={Choices.Count} voice={_clip:0.0}s");
+        Plugin.L.LogInfo($"[call] step {_stepNo}: {(mine ? "you" : whoName ?? "?")} '{(text ?? "").Substring(0, Math.Min(40, (text ?? "").Length))}' choices={Choices.Count} voice={_clip:0.0}s");
         Version++;
     }
 
