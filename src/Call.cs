@@ -390,7 +390,7 @@ internal static class Call
     }
 
     // A copy of the conversation so far - this snapshot is what gets saved
-    private static IEnumerable<(bool, string, string)> Messages_Copy()
+    private static IEnumerable<(bool, string, string)> CopyOfMessages()
     {
         foreach (var m in Messages) yield return m;
     }
@@ -405,7 +405,7 @@ internal static class Call
         Plugin.L.LogInfo("[call] ended");
         try
         {
-            List<(bool, string, string)> all = new(Messages_Copy());
+            List<(bool, string, string)> all = new(CopyOfMessages());
             global::NivalisPhone.Messages.Save(CallerName, Portrait, all);
         }
         catch (Exception e) { Plugin.L.LogWarning("Saving call failed: " + e.Message); }
