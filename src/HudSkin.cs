@@ -125,17 +125,17 @@ namespace NivalisPhone
                 Il2CppStructArray<Color> px = copy.GetPixels();
                 // First pass: alpha-weighted average colour; refuse the sprite
                 // unless it really is amber.
-                double hs = 0, hse = 0, hc = 0, ws = 0;
+                double rs = 0, gs = 0, bs = 0, ws = 0;
                 for (int i = 0; i < px.Length; i++)
                 {
                     Color c = px[i];
                     if (c.a < 0.2f) continue;
-                    hs += c.r * c.a; hse += c.g * c.a; hc += c.b * c.a; ws += c.a;
+                    rs += c.r * c.a; gs += c.g * c.a; bs += c.b * c.a; ws += c.a;
                 }
                 // Total alpha weight below one fully opaque pixel means there is too little
                 // visible art to judge.
                 if (ws < 1) { UnityEngine.Object.Destroy(copy); return null; }
-                Color.RGBToHSV(new Color((float)(hs / ws), (float)(hse / ws), (float)(hc / ws)),
+                Color.RGBToHSV(new Color((float)(rs / ws), (float)(gs / ws), (float)(bs / ws)),
                     out float hue, out float sat, out float vAt);
                 // The mean colour must be amber. For example, a mean of (0.9, 0.6, 0.1) gives hue
                 // ≈ 0.104, saturation ≈ 0.89 and value 0.9, so the sprite passes.
