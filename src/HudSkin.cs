@@ -136,10 +136,10 @@ namespace NivalisPhone
                 // visible art to judge.
                 if (ws < 1) { UnityEngine.Object.Destroy(copy); return null; }
                 Color.RGBToHSV(new Color((float)(rs / ws), (float)(gs / ws), (float)(bs / ws)),
-                    out float hue, out float sat, out float vAt);
+                    out float hue, out float sat, out float val);
                 // The mean colour must be amber. For example, a mean of (0.9, 0.6, 0.1) gives hue
                 // ≈ 0.104, saturation ≈ 0.89 and value 0.9, so the sprite passes.
-                if (hue < 0.05f || hue > 0.17f || sat < 0.30f || vAt < 0.30f)
+                if (hue < 0.05f || hue > 0.17f || sat < 0.30f || val < 0.30f)
                 {
                     UnityEngine.Object.Destroy(copy); return null;
                 }
