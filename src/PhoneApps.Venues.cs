@@ -40,7 +40,7 @@ namespace NivalisPhone
 
             var list = new List<(Venue v, VenueAreaGhost rt, float today, float week, float life)>();
 
-            float TApp = 0f, TWk = 0f, TLife = 0f;
+            float totalToday = 0f, totalWeek = 0f, totalLife = 0f;
             // Only player-owned venues are listed, and a venue whose ownership can't be read is
             // skipped.
             for (int i = 0; i < venues.Length; i++)
@@ -79,7 +79,7 @@ namespace NivalisPhone
                         Plugin.L.LogInfo($"[money] {Safe(() => v.GetName(), "?")} day {today}: game-ui={SafeInt(() => FinanceUi()?.GetProfitsForDay(v, today) ?? -1)} finances={SafeInt(() => fin.GetProfitsForDay(today))} calc={SafeInt(() => fin.CalculateProfitsForDay(today))} income={SafeFloat(() => rt.DayIncome(today))} clean={SafeFloat(() => rt.DayCleanIncome(today))} weekStart={wkStart}");
                 }
 
-                TApp += t; TWk += w; TLife += lf;
+                totalToday += t; totalWeek += w; totalLife += lf;
                 list.Add((v, rt, t, w, lf));
             }
             _moneyLogged = true;
@@ -111,7 +111,7 @@ namespace NivalisPhone
             var sum = Card(content, null, SecGold);
             var st = UiKit.Text(sum, "ALL VENUES", 14f, UiKit.TextDim, TextAlignmentOptions.Left, FontStyles.Bold);
             st.characterSpacing = 2f;
-            MoneyCells(sum, TApp, TWk, TLife);
+            MoneyCells(sum, totalToday, totalWeek, totalLife);
 
             Section(content, "YOUR VENUES", SecPink, "tap one for its stats");
             // Venues are ordered by lifetime profit, highest first.
