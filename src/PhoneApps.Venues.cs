@@ -94,7 +94,7 @@ namespace NivalisPhone
             // is what the check relies on.
             if (OpenVenue != IntPtr.Zero)
             {
-                var found = list.FirstOrDefault(x => (IntPtr)x.v.Pointer == OpenVenue);
+                var found = list.FirstOrDefault(x => x.v.Pointer == OpenVenue);
                 if (found.v != null) { VenuePage(ui, content, found.v, found.rt, found.today, found.week, found.life, today); return; }
                 OpenVenue = IntPtr.Zero;
             }
@@ -121,7 +121,7 @@ namespace NivalisPhone
                 // A card turns red when BreachApp reports a status for the venue or when the venue
                 // has a restock entry not marked Managed.
                 bool alert = !string.IsNullOrEmpty(BreachApp.VenueStatus(v.name));
-                try { alert |= Shop.GetRestock().Any(r => r.Venue != null && (IntPtr)r.Venue.Pointer == v.Pointer && !r.Managed); } catch { }
+                try { alert |= Shop.GetRestock().Any(r => r.Venue != null && r.Venue.Pointer == v.Pointer && !r.Managed); } catch { }
                 // Tapping a card stores the venue's pointer and redraws, which takes the OpenVenue
                 // branch above.
                 var card = Card(content, () => { OpenVenue = v.Pointer; ui.RefreshNow(true); }, alert ? SecRed : SecPink);
@@ -158,7 +158,7 @@ namespace NivalisPhone
                     // The restock line is gold when Managed and red otherwise, and it counts the
                     // low items with a plural only when there is more than one. A failure during
                     // the restock lookup simply drops the line.
-                    var rs = Shop.GetRestock().FirstOrDefault(r => r.Venue != null && (IntPtr)r.Venue.Pointer == v.Pointer);
+                    var rs = Shop.GetRestock().FirstOrDefault(r => r.Venue != null && r.Venue.Pointer == v.Pointer);
                     if (rs != null)
                     {
                         string need = rs.Managed
