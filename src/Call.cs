@@ -39,7 +39,7 @@ internal static class Call
 
     // How long her voice plays. The clip is only taken when it differs from the last one seen, so a clip from an
     // older line isn't counted again.
-    private static float _clip;
+    private static float _clipLength;
     private static nint _clipPtr;
     private static bool _lastMine;
 
@@ -130,9 +130,9 @@ internal static class Call
     }
 
     private static float LineLength() =>
-        Mathf.Max(_clip + 0.4f, Mathf.Min(_stepTextLen * 0.035f + 0.8f, 9f)); // clip length, falling back to her read rate
+        Mathf.Max(_clipLength + 0.4f, Mathf.Min(_stepTextLen * 0.035f + 0.8f, 9f)); // clip length, falling back to her read rate
 
-    public static bool Talking => Active && _step != null && !_lastMine && Time.unscaledTime - _stepAt < Mathf.Max(_clip, Mathf.Min(_stepTextLen * 0.05f, 8f));
+    public static bool Talking => Active && _step != null && !_lastMine && Time.unscaledTime - _stepAt < Mathf.Max(_clipLength, Mathf.Min(_stepTextLen * 0.05f, 8f));
 
     public static void Step(DialogueStepDisplayData d)
     {
@@ -162,14 +162,14 @@ internal static class Call
         _stepTextLen = text?.Length ?? 0;
 
         // Her voice: clip length, taken only from a clip not seen before.
-        _clip = 0f;
+        _clipLength = 0f;
         try
         {
             var clip = DialogueUI.Instance?.currentVoClip;
             if (clip != null && clip.Pointer != _clipPtr)
             {
                 _clipPtr = clip.Pointer;
-                _clip = clip.length;
+                _clipLength = clip.length;
             }
         }
         catch { }
@@ -200,7 +200,7 @@ internal static class Call
         }
         catch { }
 
-        Plugin.L.LogInfo($"[call] step {_stepNo}: {(mine ? "you" : whoName ?? "?")} '{(text ?? "").Substring(0, Math.Min(40, (text ?? "").Length))}' choices={Choices.Count} voice={_clip:0.0}s");
+        Plugin.L.LogInfo($"[call] step {_stepNo}: {(mine ? "you" : whoName ?? "?")} '{(text ?? "").Substring(0, Math.Min(40, (text ?? "").Length))}' choices={Choices.Count} voice={_clipLength:0.0}s");
         Version++;
     }
 
@@ -236,7 +236,7 @@ internal static class Call
             if (clip != null && clip.Pointer != _clipPtr && Time.unscaledTime - _stepAt < 3f)
             {
                 _clipPtr = clip.Pointer;
-                _clip = clip.length;
+                _clipLength = clip.length;
             }
         }
         catch { }
