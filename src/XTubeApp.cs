@@ -511,16 +511,16 @@ internal static class XTubeApp
         if (_rewriteAt < 0 || _clip == null || _raw.Count == 0) return;
         // For example, 72000 frames per Tick at 48000 Hz.
         int page = _fbRate * 3 / 2, done = 0;
-        foreach (var (at, S) in _raw)
+        foreach (var (at, chunk) in _raw)
         {
-            int len = S.Length / _fbCh;
+            int len = chunk.Length / _fbCh;
             if (at + len <= _rewriteAt) continue;
             if (at > _rewriteAt + page) break;
             int seek = Math.Max(0, _rewriteAt - at), n = len - seek;
-            float[] W = new float[n * _fbCh];
-            System.Array.Copy(S, seek * _fbCh, W, 0, W.Length);
-            if (Fx.Dsp) (_dspRe ??= new Lofi(_fbRate, _fbCh, Fx)).Process(W, W.Length);
-            _clip.SetData(W, at + seek);
+            float[] w = new float[n * _fbCh];
+            System.Array.Copy(chunk, seek * _fbCh, w, 0, w.Length);
+            if (Fx.Dsp) (_dspRe ??= new Lofi(_fbRate, _fbCh, Fx)).Process(w, w.Length);
+            _clip.SetData(w, at + seek);
             _rewriteAt = at + len; done += n;
             if (done >= page) return;
         }
