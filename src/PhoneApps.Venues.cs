@@ -324,8 +324,7 @@ namespace NivalisPhone
                         for (int i = 0; i < rt.staff.backingList.Count; i++)
                         {
                             var s = rt.staff.backingList[i];
-                            float val2 = SafeFloat(() => s.RuntimeData.WorkSatisfaction.Value);
-                            sum += val2;
+                            sum += SafeFloat(() => s.RuntimeData.WorkSatisfaction.Value);
                             n++;
                         }
                     if (n > 0) { val = sum / n; if (val <= 1.0001f) val *= 100f; how = $"average of {n} staff"; }
