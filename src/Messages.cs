@@ -209,7 +209,7 @@ namespace NivalisPhone
             // no time.
             try
             {
-                convo.Day = TimeOfDayManagerDay();
+                convo.Day = GameDay();
                 convo.Time = $"{TimeOfDayManager.ClockHour:00}:{TimeOfDayManager.ClockMinute:00}";
             }
             catch { }
@@ -251,9 +251,9 @@ namespace NivalisPhone
             }
             catch (Exception e) { Plugin.L.LogWarning("Saving messages failed: " + e.Message); }
 
-            string last_line = lines.Last().text;
+            string lastLine = lines.Last().text;
             // The notification previews the last line, cut to 70 characters plus "...".
-            Notify.Push("MSG", caller, last_line.Length > 70 ? last_line.Substring(0, 70) + "..." : last_line, UiKit.Gold);
+            Notify.Push("MSG", caller, lastLine.Length > 70 ? lastLine.Substring(0, 70) + "..." : lastLine, UiKit.Gold);
         }
 
         // A texted reply saved as its own one-line conversation.
@@ -265,7 +265,7 @@ namespace NivalisPhone
             var convo = new Convo { Caller = from };
             try
             {
-                convo.Day = TimeOfDayManagerDay();
+                convo.Day = GameDay();
                 convo.Time = $"{TimeOfDayManager.ClockHour:00}:{TimeOfDayManager.ClockMinute:00}";
             }
             catch { }
@@ -289,7 +289,7 @@ namespace NivalisPhone
             var convo = new Convo { Caller = from };
             try
             {
-                convo.Day = TimeOfDayManagerDay();
+                convo.Day = GameDay();
                 convo.Time = $"{TimeOfDayManager.ClockHour:00}:{TimeOfDayManager.ClockMinute:00}";
             }
             catch { }
@@ -305,14 +305,14 @@ namespace NivalisPhone
                 File.AppendAllText(FilePath, sb.ToString());
             }
             catch (Exception e) { Plugin.L.LogWarning("Saving text failed: " + e.Message); }
-            string one = lines[0];
-            Notify.Push("MSG", from, one.Length > 70 ? one.Substring(0, 70) + "..." : one, UiKit.Gold);
+            string first = lines[0];
+            Notify.Push("MSG", from, first.Length > 70 ? first.Substring(0, 70) + "..." : first, UiKit.Gold);
         }
 
         /// <summary>
         /// Returns day 0 when the game day can't be read, so a saved entry always has a day.
         /// </summary>
-        private static int TimeOfDayManagerDay()
+        private static int GameDay()
         {
             try { return TimeOfDayManager.GameplayGameDay; }
             catch { return 0; }
@@ -369,8 +369,8 @@ namespace NivalisPhone
             foreach (Convo c in mine.Skip(Math.Max(0, mine.Count - shown)))
             {
                 UiKit.Text(content, $"DAY {c.Day} · {c.Time}", 11f, UiKit.TextDim, TextAlignmentOptions.Center, TMPro.FontStyles.Bold).characterSpacing = 2f;
-                foreach (var (mine_, text) in c.Lines)
-                    Call.BubblePublic(content, mine_, text);
+                foreach (var (isMine, text) in c.Lines)
+                    Call.BubblePublic(content, isMine, text);
             }
         }
     }
