@@ -97,11 +97,11 @@ internal static class NotepadApp
                 int nl = block.IndexOf('\n');
                 string head = nl >= 0 ? block[..nl] : block;
                 string body = nl >= 0 ? block[(nl + 1)..] : "";
-                var head2 = head.Split('|');
+                var fields = head.Split('|');
                 _notes.Add(new Note
                 {
-                    Color = head2.Length > 0 && int.TryParse(head2[0], out int c) ? c : 0,
-                    When = head2.Length > 1 ? head2[1] : "",
+                    Color = fields.Length > 0 && int.TryParse(fields[0], out int c) ? c : 0,
+                    When = fields.Length > 1 ? fields[1] : "",
                     Text = body
                 });
             }
@@ -233,19 +233,19 @@ internal static class NotepadApp
         if (kb == null) return;
         // Physical Shift or the on-screen SHIFT toggle both give shifted output. The value is read
         // once per frame, so every key pressed in that frame shares it.
-        bool sym = kb[Key.LeftShift].isPressed || kb[Key.RightShift].isPressed || _shift;
+        bool shifted = kb[Key.LeftShift].isPressed || kb[Key.RightShift].isPressed || _shift;
         for (Key k = Key.A; k <= Key.Z; k++)
         {
             // Relies on Key.A through Key.Z being consecutive in the Input System enum: Key.C is
             // offset 2 and types 'c', or 'C' when shifted. A letter clears the on-screen shift
             // toggle; symbols from Extra do not.
-            if (kb[k].wasPressedThisFrame) { char ch = (char)('a' + ((int)k - (int)Key.A)); Type((sym ? char.ToUpper(ch) : ch).ToString()); if (_shift) _shift = false; }
+            if (kb[k].wasPressedThisFrame) { char ch = (char)('a' + ((int)k - (int)Key.A)); Type((shifted ? char.ToUpper(ch) : ch).ToString()); if (_shift) _shift = false; }
         }
         foreach (var x in Extra)
         {
             // Keys pressed in the same frame are typed in a fixed order, letters first and then
             // Extra's order, not in the order they were pressed.
-            if (kb[x.k].wasPressedThisFrame) Type(sym ? x.shift : x.plain);
+            if (kb[x.k].wasPressedThisFrame) Type(shifted ? x.shift : x.plain);
         }
         if (kb[Key.Enter].wasPressedThisFrame || kb[Key.NumpadEnter].wasPressedThisFrame) Type("\n");
         if (kb[Key.Backspace].wasPressedThisFrame) Back();
@@ -263,7 +263,7 @@ internal static class NotepadApp
         var textCol = fg ?? UiKit.TextMain;
         var img = UiKit.Img(parent, "Btn", bg, a != null);
         UiKit.Size(img.gameObject, w, h, flex);
-        UiKit.Stretch(UiKit.Text(img.transform, label, size, (Color)textCol, TextAlignmentOptions.Center, FontStyles.Bold).rectTransform);
+        UiKit.Stretch(UiKit.Text(img.transform, label, size, textCol, TextAlignmentOptions.Center, FontStyles.Bold).rectTransform);
         if (a != null) UiKit.MakeButton(img.gameObject, img, () => { a(); Version++; });
     }
 
@@ -319,7 +319,7 @@ internal static class NotepadApp
                 if (rest.Length > 90) rest = rest[..90] + "...";
                 UiKit.Text(card, Esc(rest), 12, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
             }
-            if (n.When.Length > 0) { var w = card; UiKit.Text(w, $"<size=85%><color={UiKit.DimHex}>{n.When}</color></size>", 10, UiKit.TextMain, TextAlignmentOptions.Right, FontStyles.Normal); }
+            if (n.When.Length > 0) { UiKit.Text(card, $"<size=85%><color={UiKit.DimHex}>{n.When}</color></size>", 10, UiKit.TextMain, TextAlignmentOptions.Right, FontStyles.Normal); }
         }
     }
 
@@ -431,11 +431,11 @@ internal static class NotepadApp
             _notes.RemoveAt(_open); _open = -1; Save(); Close();
         }, 70, 32, -1, UiKit.TextMain, 11f);
 
-        var note2 = Apps.Card(content, null, col);
+        var noteCard = Apps.Card(content, null, col);
         // Alternates every half second of unscaled time, but only changes when the editor is built
         // again.
         string cursor = (((int)(Time.unscaledTime * 2f)) % 2 == 0) ? "<color=#ffffff>|</color>" : " ";
-        var txt = UiKit.Text(note2, (note.Text.Length == 0 ? "<color=" + UiKit.DimHex + ">Start typing...</color>" : Esc(note.Text)) + cursor, 15, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
+        var txt = UiKit.Text(noteCard, (note.Text.Length == 0 ? "<color=" + UiKit.DimHex + ">Start typing...</color>" : Esc(note.Text)) + cursor, 15, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
         txt.enableWordWrapping = true;
         UiKit.Size(txt.gameObject, -1, 160, -1);
 
