@@ -373,7 +373,7 @@ namespace NivalisPhone
                 UiKit.Size(pin.gameObject, 58f, 26f);
                 // A pinned quest's button shows its 1-based slot, such as PIN 2. Once three quests
                 // are pinned, unpinned quests read FULL in dim text; otherwise they read PIN.
-                var pt = UiKit.Text(pin.transform, pinned ? $"PIN {Pins.Index(q.Guid) + 1}" : (Pins.Count >= 3 ? "FULL" : "PIN"), 11f, pinned ? UiKit.Ink : (Pins.Count >= 3 ? UiKit.TextDim : UiKit.Gold), TextAlignmentOptions.Center, FontStyles.Bold);
+                var pt = UiKit.Text(pin.transform, pinned ? $"PIN {Pins.Index(q.Guid) + 1}" : (Pins.Count >= Pins.Max ? "FULL" : "PIN"), 11f, pinned ? UiKit.Ink : (Pins.Count >= Pins.Max ? UiKit.TextDim : UiKit.Gold), TextAlignmentOptions.Center, FontStyles.Bold);
                 UiKit.Stretch(pt.rectTransform); pt.characterSpacing = 1f;
                 string gid = q.Guid;
                 // The button toggles this quest's id and redraws the page straight away.

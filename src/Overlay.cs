@@ -19,7 +19,7 @@ internal class Overlay
     bool _hiddenByBusy;
 
     // Quest-pin screen markers: a pinned quest is placed at the live navigation markers that belong to it.
-    readonly Marker[] _pinMarks = new Marker[3];
+    readonly Marker[] _pinMarks = new Marker[Pins.Max];
     readonly Dictionary<string, int> _questNums = new();
     readonly Dictionary<string, List<CompassMarkerData>> _navByQuest = new();
     float _navScan;
@@ -89,7 +89,7 @@ internal class Overlay
             if (qs != null)
             {
                 foreach (var q in qs) if (!string.IsNullOrEmpty(q.Guid)) _questNums[q.Guid] = q.Num;
-                var pinned = qs.Where(q => Pins.Has(q.Guid)).OrderBy(q => Pins.Index(q.Guid)).Take(3).ToList();
+                var pinned = qs.Where(q => Pins.Has(q.Guid)).OrderBy(q => Pins.Index(q.Guid)).Take(Pins.Max).ToList();
                 if (pinned.Count != _lastPinnedShown)
                 {
                     _lastPinnedShown = pinned.Count;     // log on change, not every scan
