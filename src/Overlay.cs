@@ -245,10 +245,10 @@ internal class Overlay
         for (int i = 0; i < _pinMarks.Length; i++)
         {
             var m = _pinMarks[i];
-            if (!Plugin.PinnedOverlay.Value || i >= pins.Count || !_navByQuest.TryGetValue(pins[i], out var pins2) || pins2.Count == 0) { Hide(m); continue; }
+            if (!Plugin.PinnedOverlay.Value || i >= pins.Count || !_navByQuest.TryGetValue(pins[i], out var navs) || navs.Count == 0) { Hide(m); continue; }
 
             Vector3 best = Vector3.zero; float bestSq = float.MaxValue; bool found = false;
-            foreach (var nav in pins2)
+            foreach (var nav in navs)
             {
                 Vector3 pos; try { pos = nav.Target != null ? nav.Target.position : nav.Position; } catch { continue; }
                 float sq = havePos ? (pos - pp).sqrMagnitude : 0f;
@@ -367,9 +367,9 @@ internal class Overlay
         Size(Text(head, q.Title, 16f, c, TextAlignmentOptions.Left, FontStyles.Bold).gameObject, -1f, -1f, 1f);
         if (q.Dist != null) Size(Text(head, q.Dist, 13f, TextDim, TextAlignmentOptions.Right).gameObject, 56f, -1f, -1f);
         int n = 0;
-        foreach (var (text, kind, _) in q.Lines) { if (n++ >= 2) break;   // this card shows the current steps
-            string prog = Apps.Progress(kind), rew = string.IsNullOrEmpty(prog) ? "" : $"  <color={GoldHex}>{prog}</color>";
-            Text(box, $"<color={GoldHex}>></color> {text}{rew}", 14f, TextMain, TextAlignmentOptions.TopLeft); }
+        foreach (var (label, value, _) in q.Lines) { if (n++ >= 2) break;   // this card shows the current steps
+            string prog = Apps.Progress(value), suffix = string.IsNullOrEmpty(prog) ? "" : $"  <color={GoldHex}>{prog}</color>";
+            Text(box, $"<color={GoldHex}>></color> {label}{suffix}", 14f, TextMain, TextAlignmentOptions.TopLeft); }
         if (q.Lines.Count == 0) Text(box, "Check the journal for the next step", 13f, TextDim, TextAlignmentOptions.TopLeft);
     }
 }
