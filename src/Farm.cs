@@ -75,10 +75,10 @@ internal static class Farm
                 try
                 {
                     var mods = data.Modules;
-                    var list2 = mods?.backingList;
-                    for (int m = 0; list2 != null && m < list2.Count; m++)
+                    var entries = mods?.backingList;
+                    for (int m = 0; entries != null && m < entries.Count; m++)
                     {
-                        var r = list2[m];
+                        var r = entries[m];
                         GreenhouseModuleGhost mod = null;
                         try { mod = r.Value; } catch { }
                         if (mod == null) continue;
@@ -271,8 +271,8 @@ internal static class Farm
             UiKit.Text(col, n.Name, 14f, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Bold);
             // Shows up to three dish names plus a count of the rest, so five dishes give three
             // names and +2.
-            string who = string.Join(", ", n.Dishes.Take(3)) + (n.Dishes.Count > 3 ? $" +{n.Dishes.Count - 3}" : "");
-            UiKit.Text(col, $"<color={UiKit.DimHex}>{who}</color>", 11f, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
+            string dishes = string.Join(", ", n.Dishes.Take(3)) + (n.Dishes.Count > 3 ? $" +{n.Dishes.Count - 3}" : "");
+            UiKit.Text(col, $"<color={UiKit.DimHex}>{dishes}</color>", 11f, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
             have.TryGetValue(n.Name, out int owned);
             // Shows how many planters already grow this crop, or a PLANT prompt when none do.
             string tag = owned > 0 ? $"<color={UiKit.GreenHex}>{owned} PLANTED</color>" : "<color=" + UiKit.GoldHex + ">PLANT</color>";
