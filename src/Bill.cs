@@ -289,8 +289,7 @@ namespace NivalisPhone
 
                 Image payBtn = UiKit.Img(content, "Pay", UiKit.Gold, true);
                 UiKit.VLayout(payBtn.gameObject, 12, 12, 12, 12);
-                Transform bin = payBtn.transform;
-                UiKit.Text(bin, $"PAY ${Owed:N0} NOW", 18f, UiKit.Ink,
+                UiKit.Text(payBtn.transform, $"PAY ${Owed:N0} NOW", 18f, UiKit.Ink,
                     TextAlignmentOptions.Center, FontStyles.Bold).characterSpacing = 3f;
                 UiKit.MakeButton(payBtn.gameObject, payBtn, () => { TryPay(manual: true); ui.RefreshNow(); });
             }
