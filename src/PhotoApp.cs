@@ -207,7 +207,7 @@ internal class PhotoApp
             case "GRAIN": _grainAmt = Mathf.Clamp01(_grainAmt + dir * 0.1f); break;
             case "VIGNETTE": _vignetteAmt = Mathf.Clamp(_vignetteAmt + dir * 0.1f, 0f, 0.6f); break;
             case "BLUR": _blur = Wrap(_blur + dir, BlurNames.Length); break;
-            case "FRAME": _frame = (Frame)Wrap((int)_frame + dir, 3); ApplyFrame(); break;
+            case "FRAME": _frame = (Frame)Wrap((int)_frame + dir, FrameNames.Length); ApplyFrame(); break;
         }
         ApplyFx(); RefreshLabels();
     }
