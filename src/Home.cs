@@ -103,7 +103,7 @@ namespace NivalisPhone
                     new Color(UiKit.Red.r, UiKit.Red.g, UiKit.Red.b, 0.85f), false);
                 UiKit.VLayout(bill.gameObject, 12, 12, 8, 8);
                 var bt = bill.transform;
-                UiKit.Text(bt, $"<b>{"XENO"}: BILL OVERDUE</b>  ·  ads are on until you pay ${Bill.Owed:N0}",
+                UiKit.Text(bt, $"<b>{Bill.Carrier}: BILL OVERDUE</b>  ·  ads are on until you pay ${Bill.Owed:N0}",
                     13f, Color.white, TextAlignmentOptions.Center, FontStyles.Normal);
             }
 
