@@ -69,12 +69,12 @@ internal static class MapApp
         }
 
         // The items on your shopping list, to check vendor shelves against.
-        var mineHas = new HashSet<IntPtr>();
+        var onList = new HashSet<IntPtr>();
         try
         {
             var list = S.Get<global::Nivalis.ShoppingListManager>()?.ShoppingList;
             if (list != null) foreach (var kv in list)
-                    if (kv.Key != null) mineHas.Add(kv.Key.Pointer);
+                    if (kv.Key != null) onList.Add(kv.Key.Pointer);
         }
         catch { }
 
@@ -92,7 +92,7 @@ internal static class MapApp
             {
                 var def = vi.Definition;
                 var holds = new List<string>();
-                if (mineHas.Count > 0) foreach (var kv in S.Get<global::Nivalis.ShoppingListManager>().ShoppingList)
+                if (onList.Count > 0) foreach (var kv in S.Get<global::Nivalis.ShoppingListManager>().ShoppingList)
                     {
                         var t = kv.Key;
                         if (t != null && def.IsOffered(t) && def.GetItemAvailability(t) > 0)
