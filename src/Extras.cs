@@ -77,8 +77,7 @@ internal static class Extras
         foreach (var (v, vag) in Owned())
         {
             var name = Apps.Safe(() => v.GetName(), "Venue");
-            float happy = 100f;
-            happy = Apps.StaffHappiness(v, vag);
+            float happy = Apps.StaffHappiness(v, vag);
             if (happy < 0f) continue;                  // nobody on the payroll here
             int staff = 0; try { staff = vag.staff?.Count ?? 0; } catch { }
             if (staff == 0) continue;

@@ -169,7 +169,7 @@ internal static class Gallery
         NavBtn(nav, "OLDER >", Open < files.Count - 1, () => { Open++; ui.RefreshNow(true); });
 
         // Wallpaper button.
-        string name0 = Path.GetFileNameWithoutExtension(path);
+        string name = Path.GetFileNameWithoutExtension(path);
         bool isWall = string.Equals(Plugin.Wallpaper.Value, path, StringComparison.OrdinalIgnoreCase);
         var setBtn = UiKit.Img(content, "SetWall", isWall ? UiKit.CardHi : UiKit.Cell, !isWall);
         UiKit.Size(setBtn.gameObject, height: 34);
@@ -178,7 +178,7 @@ internal static class Gallery
         if (!isWall) UiKit.MakeButton(setBtn.gameObject, setBtn, () =>
         {
             Plugin.Wallpaper.Value = path;
-            Notify.Push("GAL", "WALLPAPER SET", name0, UiKit.Gold);
+            Notify.Push("GAL", "WALLPAPER SET", name, UiKit.Gold);
             ui.RefreshNow(false);
         });
 
@@ -202,7 +202,6 @@ internal static class Gallery
             UiKit.Stretch(UiKit.Text(frame.transform, "Couldn't open this photo", 14, UiKit.TextDim, TextAlignmentOptions.Center).rectTransform);
         }
 
-        string name = Path.GetFileNameWithoutExtension(path);
         string date = "";
         try { date = File.GetLastWriteTime(path).ToString("MMM d, h:mm tt"); } catch { }
         UiKit.Text(content,

@@ -159,8 +159,7 @@ internal static class MapApp
                 else
                 {
                     // Elsewhere: a taxi there, on a double tap.
-                    var a = apt; string nm2 = nm;
-                    var row = Apps.Row(Apps.Card(content, () => Travel.GoToApartment(a, nm2, ui), false), 8f);
+                    var row = Apps.Row(Apps.Card(content, () => Travel.GoToApartment(apt, nm, ui), false), 8f);
                     var col = UiKit.Rect("Col", row);
                     UiKit.VLayout(col.gameObject, child: 1f);
                     UiKit.Size(col.gameObject, -1, -1, 1);

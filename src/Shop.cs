@@ -249,7 +249,7 @@ namespace NivalisPhone
                 var rrt = row.rectTransform;
                 UiKit.HLayout(row.gameObject, 8f, false);
                 // tapping a row asks Travel to route to that vendor's location.
-                if (best != null) { var b0 = best; UiKit.MakeButton(row.gameObject, row, () => Travel.GoToVendor(b0.vendor, b0.loc, ui)); }
+                if (best != null) UiKit.MakeButton(row.gameObject, row, () => Travel.GoToVendor(best.vendor, best.loc, ui));
                 var ic = UiKit.Img(rrt, "Icon", UiKit.IconTint, false);
                 try { ic.sprite = it.Icon; ic.preserveAspect = true; } catch { }
                 // without a sprite the icon is tinted PillOff so the slot still shows.
