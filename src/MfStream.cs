@@ -122,10 +122,10 @@ namespace NivalisPhone
 
 
                 // Channels and rate come from the output type Want just set.
-                reader.GetCurrentMediaType(FirstAudio, out IMFMediaType native);
-                native.GetUINT32(ref Channels, out int ch);
-                native.GetUINT32(ref Rate, out int rate);
-                Marshal.ReleaseComObject(native);
+                reader.GetCurrentMediaType(FirstAudio, out IMFMediaType output);
+                output.GetUINT32(ref Channels, out int ch);
+                output.GetUINT32(ref Rate, out int rate);
+                Marshal.ReleaseComObject(output);
                 // format always fires before the first chunk.
                 format(ch, rate);
 
