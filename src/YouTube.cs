@@ -167,10 +167,10 @@ internal static class YouTube
                         if (from >= src.Len || from > to) { await Reply(ns, "416 Range Not Satisfiable", $"Content-Range: bytes */{src.Len}\r\nContent-Length: 0\r\n"); return; }
                         partial = true;
                     }
-                    string h2 = $"Content-Type: {src.Mime}\r\nAccept-Ranges: bytes\r\n";
-                    if (src.Len > 0) h2 += $"Content-Length: {to - from + 1}\r\n";
-                    if (partial) h2 += $"Content-Range: bytes {from}-{to}/{src.Len}\r\n";
-                    await Reply(ns, partial ? "206 Partial Content" : "200 OK", h2);
+                    string headers = $"Content-Type: {src.Mime}\r\nAccept-Ranges: bytes\r\n";
+                    if (src.Len > 0) headers += $"Content-Length: {to - from + 1}\r\n";
+                    if (partial) headers += $"Content-Range: bytes {from}-{to}/{src.Len}\r\n";
+                    await Reply(ns, partial ? "206 Partial Content" : "200 OK", headers);
                     if (req[0] == "HEAD") return;
                     await Copy(src, from, src.Len > 0 ? to : -1, ns);
                 }
