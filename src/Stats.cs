@@ -144,12 +144,12 @@ namespace NivalisPhone
                         Size(Text(r, cn + "  <size=75%><color=" + DimHex + ">" + amount.ToString("N0") + "</color></size>", 14f,
                             TextMain, TextAlignmentOptions.Right, FontStyles.Bold).gameObject, 76f);
                     }
-                    var by = sales.GroupBy(s => s.Hour).Select(g => (hour: g.Key, n: g.Sum(x => x.Count)))
+                    var byHour = sales.GroupBy(s => s.Hour).Select(g => (hour: g.Key, n: g.Sum(x => x.Count)))
                         .OrderByDescending(x => x.n).ToList();
-                    if (by.Count > 0)
+                    if (byHour.Count > 0)
                     {
-                        var peak = by[0];
-                        var quiet = by.Last();
+                        var peak = byHour[0];
+                        var quiet = byHour.Last();
                         Text(c, "<color=" + DimHex + ">Busiest hour</color> <color=" + GoldHex + ">" + peak.hour.ToString("00")
                             + ":00</color> <color=" + DimHex + ">(" + peak.n + " meals)  ·  quietest</color> "
                             + quiet.hour.ToString("00") + ":00", 13f, TextMain, TextAlignmentOptions.TopLeft);
