@@ -211,24 +211,24 @@ namespace NivalisPhone
         {
             var all = GetRestock(false);
             // managed venues are only counted, then reported as hidden.
-            var retail = all.Where(r => !r.Managed).ToList(); // venues without a manager
-            int managed = all.Count - retail.Count;
+            var unmanaged = all.Where(r => !r.Managed).ToList(); // venues without a manager
+            int managed = all.Count - unmanaged.Count;
 
-            Apps.Section(content, "RESTOCK", Apps.SecRed, retail.Count > 0 ? $"{retail.Count} venue{(retail.Count == 1 ? "" : "s")} need you" : "all good");
-            var v = Apps.Card(content, null, retail.Count > 0 ? Apps.SecRed : Apps.SecGreen);
-            if (retail.Count == 0) UiKit.Text(v, $"<color={UiKit.GreenHex}><b>NOTHING TO RESTOCK</b></color>", 14f, UiKit.TextMain);
-            foreach (var r in retail)
+            Apps.Section(content, "RESTOCK", Apps.SecRed, unmanaged.Count > 0 ? $"{unmanaged.Count} venue{(unmanaged.Count == 1 ? "" : "s")} need you" : "all good");
+            var v = Apps.Card(content, null, unmanaged.Count > 0 ? Apps.SecRed : Apps.SecGreen);
+            if (unmanaged.Count == 0) UiKit.Text(v, $"<color={UiKit.GreenHex}><b>NOTHING TO RESTOCK</b></color>", 14f, UiKit.TextMain);
+            foreach (var r in unmanaged)
                 UiKit.Text(v, $"<color={UiKit.RedHex}><b>{r.Name}</b></color>  <size=85%><color={UiKit.DimHex}>{r.Items.Count} ingredient{(r.Items.Count == 1 ? "" : "s")} low · no manager</color></size>", 14f, UiKit.TextMain);
             if (managed > 0)
                 UiKit.Text(v, $"<size=85%><color={UiKit.DimHex}>{managed} managed venue{(managed == 1 ? "" : "s")} hidden: managers restock themselves.</color></size>", 11f, UiKit.TextMain);
             // with every venue managed, no shopping list is drawn.
-            if (retail.Count == 0) return;
+            if (unmanaged.Count == 0) return;
 
             // dedupe across venues, counting at least one of each item per venue
             var need = new Dictionary<IntPtr, (ItemType it, int amt)>();
             // keyed by native pointer, so the same item from several venues merges; each venue
             // adds at least 1, e.g. one venue short 3 and another short 0 gives 4.
-            foreach (var r in retail)
+            foreach (var r in unmanaged)
                 foreach (var (it, amt) in r.Types)
                     if (it != null) need[it.Pointer] = need.TryGetValue(it.Pointer, out var o) ? (it, o.amt + Math.Max(1, amt)) : (it, Math.Max(1, amt));
 
