@@ -184,14 +184,12 @@ namespace NivalisPhone
             // The widget strip above the grid.
             Widgets(content);
 
-            int cols = Columns;
-
-            for (int r = 0; r < apps.Length; r += cols)
+            for (int r = 0; r < apps.Length; r += Columns)
             {
                 var rowT = UiKit.Rect("Row", content);
                 UiKit.HLayout(rowT.gameObject, 4, true).childAlignment = TextAnchor.UpperCenter;
                 UiKit.Size(rowT.gameObject, -1, 100, -1);
-                for (int c = 0; c < cols; c++)
+                for (int c = 0; c < Columns; c++)
                 {
                     int i = r + c;
                     if (i >= apps.Length)
