@@ -113,7 +113,7 @@ internal static class BreachApp
     // ---- Colours ---------------------------------------------------------
 
     // The accent green, the five branch colours and the board.
-    private static readonly Color G = new Color(0.28f, 1f, 0.45f);
+    private static readonly Color Green = new Color(0.28f, 1f, 0.45f);
     /// <summary>
     /// The five branch colours in index order: blue, yellow, white, green, red. RingCycle, the
     /// header's rainbow edge, the progress bar and confetti all walk this order.
@@ -192,7 +192,7 @@ internal static class BreachApp
         RectTransform bankCard = Apps.Card(content, null, accent);
         UiKit.Text(bankCard, $"DIRTY  <color=#FFB43C><b>${bank / 100f:N0}</b></color>", 22f, UiKit.TextMain,
             TextAlignmentOptions.Left, FontStyles.Bold);
-        UiKit.Text(bankCard, $"Washed today <color={Hx(G)}>${todayWashed / 100f:N0}</color>  ->  <color={Hx(G)}>${todayClean / 100f:N0} clean</color>",
+        UiKit.Text(bankCard, $"Washed today <color={Hx(Green)}>${todayWashed / 100f:N0}</color>  ->  <color={Hx(Green)}>${todayClean / 100f:N0} clean</color>",
             13f, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
         UiKit.Text(bankCard, "<size=85%><color=" + UiKit.DimHex + ">Everything you steal lands here. Every open venue washes 25 cents every second out of it, and you can skim at most $600 from people a day; the cleaners keep 15% (8% with Money Mule). Raided venues wash nothing, and getting caught seizes 25% of the stash (10% with Ghost Protocol).</color></size>",
             11f, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
@@ -210,7 +210,7 @@ internal static class BreachApp
                 // Colours are chosen by keyword: "seized" lines are red and "clean" lines green.
                 // Anything else, presumably deposits, is amber. "seized" is tested first, so a
                 // line with both words is red.
-                string col = r.Contains("seized") ? UiKit.RedHex : r.Contains("clean") ? Hx(G) : "#FFB43C";
+                string col = r.Contains("seized") ? UiKit.RedHex : r.Contains("clean") ? Hx(Green) : "#FFB43C";
                 UiKit.Text(log, $"<size=90%><color={col}>{r}</color></size>", 12f, UiKit.TextMain,
                     TextAlignmentOptions.TopLeft, FontStyles.Normal);
             }
@@ -338,7 +338,7 @@ internal static class BreachApp
         }
 
         // A soft green glow behind the wordmark
-        Image glow = UiKit.Img(panel, "Bloom", new Color(G.r, G.g, G.b, 0.12f));
+        Image glow = UiKit.Img(panel, "Bloom", new Color(Green.r, Green.g, Green.b, 0.12f));
         // The glow is anchored to the panel's top-left and sized 280 by 90, nudged 30 left and 10
         // up, so it bleeds past the corner behind the title.
         glow.sprite = SoftSprite();
@@ -349,10 +349,10 @@ internal static class BreachApp
         gl.sizeDelta = new Vector2(280f, 90f);
         gl.anchoredPosition = new Vector2(-30f, 10f);
 
-        var title = UiKit.Text(panel, "NIVALIS HACKS", 26f, G, TextAlignmentOptions.Left, FontStyles.Bold);
+        var title = UiKit.Text(panel, "NIVALIS HACKS", 26f, Green, TextAlignmentOptions.Left, FontStyles.Bold);
         title.characterSpacing = 5f;
         var sub = UiKit.Text(panel, $"BLACK-MARKET INTRUSION SUITE  ·  {owned}/{total} INSTALLED", 11f,
-            new Color(G.r, G.g, G.b, 0.55f), TextAlignmentOptions.Left, FontStyles.Normal);
+            new Color(Green.r, Green.g, Green.b, 0.55f), TextAlignmentOptions.Left, FontStyles.Normal);
         sub.characterSpacing = 2f;
 
         var barBg = UiKit.Img(panel, "Bar", new Color(1f, 1f, 1f, 0.06f));
@@ -808,12 +808,12 @@ internal static class BreachApp
         // Null ids and ids missing from the catalog count as not owned.
         bool Owned(string? id) => id != null && byId.TryGetValue(id, out var n) && n.State == "owned";
 
-        Apps.Section(content, "SKILL TREE", G, $"{nodes.Count(n => n.State == "owned")}/{nodes.Count} installed");
+        Apps.Section(content, "SKILL TREE", Green, $"{nodes.Count(n => n.State == "owned")}/{nodes.Count} installed");
 
         // maxY is the deepest rank plus one. For example, a deepest rank of 4 gives a height of
         // 124 + 4 * 88 + 70 = 546, and a frame of 550.
         float maxY = nodes.Max(n => n.Y) + 1f;
-        Image frame = UiKit.Img(content, "TreeFrame", new Color(G.r, G.g, G.b, 0.35f));
+        Image frame = UiKit.Img(content, "TreeFrame", new Color(Green.r, Green.g, Green.b, 0.35f));
         // The extra 70 pixels leave room under the deepest rank for the node's price label.
         float height = Node0 + (maxY - 1f) * RowH + 70f;
         UiKit.Size(frame.gameObject, -1f, height + 4f, -1f);
@@ -845,7 +845,7 @@ internal static class BreachApp
         // offsets, so each node column falls midway between two lines.
         for (int i = -4; i <= 4; i++)
         {
-            Image c = UiKit.Img(board, "Grid", new Color(G.r, G.g, G.b, 0.035f));
+            Image c = UiKit.Img(board, "Grid", new Color(Green.r, Green.g, Green.b, 0.035f));
             c.raycastTarget = false;
             var rt = c.rectTransform;
             rt.anchorMin = new Vector2(0.5f, 0f);
@@ -857,7 +857,7 @@ internal static class BreachApp
         // root.
         for (float y = 80f; y < height; y += 44f)
         {
-            Image r = UiKit.Img(board, "Grid", new Color(G.r, G.g, G.b, 0.025f));
+            Image r = UiKit.Img(board, "Grid", new Color(Green.r, Green.g, Green.b, 0.025f));
             r.raycastTarget = false;
             var rt = r.rectTransform;
             rt.anchorMin = new Vector2(0f, 1f);
@@ -876,7 +876,7 @@ internal static class BreachApp
             // Each trace is 10 to 35 pixels long and placed in x -190 to 169. Its y lies between
             // 20 pixels from the top and about 20 from the bottom.
             float len = 10 + drift.Next(26);
-            Image bar = UiKit.Img(board, "Trace", new Color(G.r, G.g, G.b, 0.07f));
+            Image bar = UiKit.Img(board, "Trace", new Color(Green.r, Green.g, Green.b, 0.07f));
             bar.raycastTarget = false;
             var rt = bar.rectTransform;
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 1f);
@@ -886,7 +886,7 @@ internal static class BreachApp
             // The pad sits at the trace's far end. A vertical bar is centred on its point, so its
             // end is half the length below.
             Dot(board, "Pad", rt.anchoredPosition + (hz ? new Vector2(len, 0) : new Vector2(0, -len / 2)),
-                4f, new Color(G.r, G.g, G.b, 0.12f)).raycastTarget = false;
+                4f, new Color(Green.r, Green.g, Green.b, 0.12f)).raycastTarget = false;
         }
 
         // The four corner brackets on the board
@@ -894,14 +894,14 @@ internal static class BreachApp
         {
             // Each corner gets a 14-by-2 and a 2-by-14 bar meeting at the corner, inset 4 pixels.
             // The pivot matches the anchor, so the inset points inward from each corner.
-            Image h = UiKit.Img(board, "Brk", G);
+            Image h = UiKit.Img(board, "Brk", Green);
             h.raycastTarget = false;
             var a = h.rectTransform;
             a.anchorMin = a.anchorMax = new Vector2(cx, 1 - cz);
             a.pivot = new Vector2(cx, 1 - cz);
             a.sizeDelta = new Vector2(14f, 2f);
             a.anchoredPosition = new Vector2(cx == 0 ? 4 : -4, cz == 0 ? -4 : 4);
-            Image v = UiKit.Img(board, "Brk", G);
+            Image v = UiKit.Img(board, "Brk", Green);
             v.raycastTarget = false;
             var b = v.rectTransform;
             b.anchorMin = b.anchorMax = new Vector2(cx, 1 - cz);
@@ -1018,12 +1018,12 @@ internal static class BreachApp
         // The root chip at the top of the tree: a soft pulsing glow and a slowly
         // spinning notched ring.
         // A pulsing green bloom behind the root, with alpha between 0.15 and 0.35.
-        Image bloom = Dot(board, "RootGlow", root, 80f, new Color(G.r, G.g, G.b, 0.25f), SoftSprite());
+        Image bloom = Dot(board, "RootGlow", root, 80f, new Color(Green.r, Green.g, Green.b, 0.25f), SoftSprite());
         bloom.raycastTarget = false;
-        _anim.Add(new Anim { Img = bloom, Kind = AnimKind.Pulse, C = G, A0 = 0.15f, A1 = 0.35f, Speed = 2f });
+        _anim.Add(new Anim { Img = bloom, Kind = AnimKind.Pulse, C = Green, A0 = 0.15f, A1 = 0.35f, Speed = 2f });
 
         // Outer spinning ring with notches
-        Image ring = Dot(board, "RootSpin", root, 50f, G);
+        Image ring = Dot(board, "RootSpin", root, 50f, Green);
         // The green 50-pixel disc is hollowed by the 45-pixel board disc drawn over it, leaving a
         // 2.5-pixel ring.
         ring.raycastTarget = false;
@@ -1043,14 +1043,14 @@ internal static class BreachApp
         }
         // The ring spins clockwise at 48 degrees per second while its alpha pulses between 0.5 and
         // 1.
-        _anim.Add(new Anim { Img = ring, Kind = AnimKind.Spin, C = G, A0 = 0.5f, A1 = 1f, Speed = 1.2f });
+        _anim.Add(new Anim { Img = ring, Kind = AnimKind.Spin, C = Green, A0 = 0.5f, A1 = 1f, Speed = 1.2f });
         // An inner dark-green face. The root icon, if its file exists, sits on top of it.
         Dot(board, "RootIn", root, 38f, new Color(0.03f, 0.13f, 0.06f, 1f)).raycastTarget = false;
 
         var rootGlyph = Icon("root");
         if (rootGlyph != null)
         {
-            Dot(board, "RootIcon", root, 22f, G, rootGlyph).raycastTarget = false;
+            Dot(board, "RootIcon", root, 22f, Green, rootGlyph).raycastTarget = false;
         }
         // The node just bought, while its celebration lasts
         Vector2 celeTarget = Vector2.zero;
@@ -1267,7 +1267,7 @@ internal static class BreachApp
             // is tinted in its own branch colour.
             bool got = pre.State == "owned";
             Color pc = RingOf(pre.Branch);
-            UiKit.Text(card, $"<color={(got ? Hx(G) : UiKit.MutedHex)}>{(got ? "[x]" : "[ ]")}</color>  <color={Hx(pc)}>{pre.Name}</color>",
+            UiKit.Text(card, $"<color={(got ? Hx(Green) : UiKit.MutedHex)}>{(got ? "[x]" : "[ ]")}</color>  <color={Hx(pc)}>{pre.Name}</color>",
                 12f, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
         }
 
@@ -1363,7 +1363,7 @@ internal static class BreachApp
         // The notice shows the message after the first pipe, or the whole result when there is no
         // pipe.
         Notify.Push("BRCH", ok ? "NIVALIS HACKS" : "PURCHASE FAILED",
-            p.Length > 1 ? p[1] : r, ok ? G : UiKit.Red);
+            p.Length > 1 ? p[1] : r, ok ? Green : UiKit.Red);
         // A redraw after the buy shows the new states. Any celebration started above is drawn by
         // Tree on that rebuild.
         ui.RefreshNow();
@@ -1377,7 +1377,7 @@ internal static class BreachApp
     {
         // Header card with the add-on title, status line and a one-line pitch.
         RectTransform head = Apps.Card(content, null, true);
-        var title = UiKit.Text(head, "NIVALIS HACKS", 24f, G, TextAlignmentOptions.Left, FontStyles.Bold);
+        var title = UiKit.Text(head, "NIVALIS HACKS", 24f, Green, TextAlignmentOptions.Left, FontStyles.Bold);
         title.characterSpacing = 4f;
         var none = UiKit.Text(head, "<color=" + UiKit.DimHex + ">NOT INSTALLED  ·  A FREE ADD-ON MOD FOR YOUR XENO PHONE</color>",
             12f, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
@@ -1389,7 +1389,7 @@ internal static class BreachApp
         void Feature(string title, string body)
         {
             RectTransform card = Apps.Card(content, null, false);
-            UiKit.Text(card, $"<color={Hx(G)}>{title}</color>", 16f, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Bold);
+            UiKit.Text(card, $"<color={Hx(Green)}>{title}</color>", 16f, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Bold);
             UiKit.Text(card, $"<color={UiKit.DimHex}>{body}</color>", 13f, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
         }
 
@@ -1404,7 +1404,7 @@ internal static class BreachApp
         // Closing card telling players where to get the add-on. Installed next to this mod, it
         // turns this page into the shop.
         RectTransform how = Apps.Card(content, null, true);
-        UiKit.Text(how, "<color=" + Hx(G) + ">GET IT</color>", 16f, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Bold);
+        UiKit.Text(how, "<color=" + Hx(Green) + ">GET IT</color>", 16f, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Bold);
         UiKit.Text(how, "Search <b>Nivalis Hacks</b> by <b>Zenrobex</b> on Thunderstore (or your mod manager) or Nexus Mods. Install it next to Nivalis Phone and this app becomes the upgrade shop.",
             14f, UiKit.TextMain, TextAlignmentOptions.TopLeft, FontStyles.Normal);
     }
