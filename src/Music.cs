@@ -302,11 +302,11 @@ while ($true) {
             // Only a new instance, title, play state or video id bumps Version. Position and
             // loading text are picked up without a rebuild, since Animate reads Position() each
             // frame.
-            bool changed = t != Now || t.Title != XTubeApp.NowTitle || t.Playing != XTubeApp.NowPlaying_ || _ytKey != XTubeApp.NowId;
+            bool changed = t != Now || t.Title != XTubeApp.NowTitle || t.Playing != XTubeApp.NowPlaying || _ytKey != XTubeApp.NowId;
             t.Title = XTubeApp.NowTitle;
             t.Artist = XTubeApp.NowLoading ? "LOADING..." : XTubeApp.NowChannel;
             t.Album = null;
-            t.Playing = XTubeApp.NowPlaying_;
+            t.Playing = XTubeApp.NowPlaying;
             t.Pos = XTubeApp.NowPos;
             t.Dur = XTubeApp.NowLength;
             t.At = Time.unscaledTime;  // and Position() adds the time since taken
@@ -320,7 +320,7 @@ while ($true) {
             _ytKey = XTubeApp.NowId;
             // no mixer level is read for YouTube, so a fixed level stands in
             // while it's playing
-            Level = XTubeApp.NowPlaying_ ? 0.5f : 0f;
+            Level = XTubeApp.NowPlaying ? 0.5f : 0f;
             // A single Version bump covers both the track fields and the thumbnail swap.
             if (changed) Version++;
         }
@@ -813,9 +813,9 @@ while ($true) {
                 var pcb = UiKit.Img(yrow, "PC", UiKit.Cell, true);
                 UiKit.Size(pcb.gameObject, 92, 34);
                 UiKit.Stretch(UiKit.Text(pcb.transform, "PC AUDIO", 11, UiKit.TextMain, TextAlignmentOptions.Center, FontStyles.Bold).rectTransform, 0, 0, 0, 0);
-                // Calls XTubeApp.StopAll_ and rebuilds. Once XTubeApp.Active is false, PumpYouTube
+                // Calls XTubeApp.StopAll and rebuilds. Once XTubeApp.Active is false, PumpYouTube
                 // clears Now and the helper's next line fills it again.
-                UiKit.MakeButton(pcb.gameObject, pcb, () => { XTubeApp.StopAll_(); ui.RefreshNow(); });
+                UiKit.MakeButton(pcb.gameObject, pcb, () => { XTubeApp.StopAll(); ui.RefreshNow(); });
             }
             if (XTubeApp.PanelOpen) XTubeApp.BuildPanel(content, ui);
 

@@ -281,7 +281,7 @@ internal static class XTubeApp
     public static void Play(YouTube.Vid v)
     {
         EnsureHost();
-        StopAll();
+        Halt();
         _now = v; _stream = null; _loading = true; _paused = false; _status = null;
         _fbWritten = 0; _fbDone = false;
         int id = ++_playId;
@@ -434,7 +434,7 @@ internal static class XTubeApp
     /// Bumping _fbId cancels the decode thread and turns its queued callbacks into no-ops. The clip
     /// and _raw are left in place.
     /// </summary>
-    private static void StopAll()
+    private static void Halt()
     {
         _fbId++;
         try { if (_src != null) _src.Stop(); } catch { }
@@ -569,7 +569,7 @@ internal static class XTubeApp
 
     private static void Stop()
     {
-        StopAll();
+        Halt();
         _raw.Clear();
         _now = null; _stream = null; _playId++; Version++;   // a resolve still on its way is stale
     }
@@ -679,7 +679,7 @@ internal static class XTubeApp
     public static string NowTitle => _now?.Title;
     public static string NowChannel => _now?.Channel;
     public static bool NowLoading => _loading;
-    public static bool NowPlaying_ => _now != null && !_paused && !_loading;
+    public static bool NowPlaying => _now != null && !_paused && !_loading;
     public static float NowPos => (float)Position;
     public static float NowLength => (float)Length;
 
@@ -707,7 +707,7 @@ internal static class XTubeApp
         if (i > 0) { var p = _results[i - 1]; Play(new YouTube.Vid { Id = p.Id, Title = p.Title, Channel = p.Channel, Length = p.Length }); }
         else Seek(-9999);
     }
-    public static void StopAll_() => Stop();
+    public static void StopAll() => Stop();
     public static void Lofi() => ToggleLofi();
 
     /// <summary>
