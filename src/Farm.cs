@@ -266,7 +266,7 @@ internal static class Farm
             else ic.color = UiKit.PillOff;
             UiKit.Size(ic.gameObject, 30f, 30f);
             var col = UiKit.Rect("Col", row);
-            UiKit.VLayout(col.gameObject, child: 1f);
+            UiKit.VLayout(col.gameObject, spacing: 1f);
             UiKit.Size(col.gameObject, flex: 1f);
             UiKit.Text(col, n.Name, 14f, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Bold);
             // Shows up to three dish names plus a count of the rest, so five dishes give three
@@ -343,7 +343,7 @@ internal static class Farm
                 else ic.color = UiKit.PillOff;
                 UiKit.Size(ic.gameObject, 30f, 30f);
                 var col = UiKit.Rect("Col", row);
-                UiKit.VLayout(col.gameObject, child: 3f);
+                UiKit.VLayout(col.gameObject, spacing: 3f);
                 UiKit.Size(col.gameObject, flex: 1f);
                 string name = !p.Planted ? "Empty planter" : (p.Crop ?? "Crop");
                 string auto = (p.AutoHarvest || p.AutoPlant) ? "  <size=75%><color=" + UiKit.DimHex + ">AUTO</color></size>" : "";

@@ -42,7 +42,7 @@ internal static class MapApp
         {
             var row = Apps.Row(Apps.Card(content, null, true), 8f);
             var col = UiKit.Rect("Col", row);
-            UiKit.VLayout(col.gameObject, child: 1f);
+            UiKit.VLayout(col.gameObject, spacing: 1f);
             UiKit.Size(col.gameObject, -1, -1, 1);
             UiKit.Text(col, "WAYPOINT", 12, UiKit.TextDim, TextAlignmentOptions.Left, FontStyles.Bold).characterSpacing = 2f;
             float meters = Waypoint.Distance(Waypoint.Target);
@@ -161,7 +161,7 @@ internal static class MapApp
                     // Elsewhere: a taxi there, on a double tap.
                     var row = Apps.Row(Apps.Card(content, () => Travel.GoToApartment(apt, nm, ui), false), 8f);
                     var col = UiKit.Rect("Col", row);
-                    UiKit.VLayout(col.gameObject, child: 1f);
+                    UiKit.VLayout(col.gameObject, spacing: 1f);
                     UiKit.Size(col.gameObject, -1, -1, 1);
                     UiKit.Text(col, nm.ToUpper(), 15, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Bold);
                     UiKit.Text(col, string.IsNullOrEmpty(area) ? "Another area" : area,
@@ -195,7 +195,7 @@ internal static class MapApp
         var card = Apps.Card(content, () => { if (active) Waypoint.Clear(); else Waypoint.Set(t, name, type); ui.RefreshNow(); }, active);
         var row = Apps.Row(card, 8f);
         var col = UiKit.Rect("Col", row);
-        UiKit.VLayout(col.gameObject, child: 1f);
+        UiKit.VLayout(col.gameObject, spacing: 1f);
         UiKit.Size(col.gameObject, -1, -1, 1);
         UiKit.Text(col, name, 15, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Bold);
         if (!string.IsNullOrEmpty(sub))

@@ -183,11 +183,11 @@ namespace NivalisPhone
         }
 
         /// <summary>A column with padding left, right, top, bottom and child spacing; it grows to its children's height.</summary>
-        internal static VerticalLayoutGroup VLayout(GameObject go, int left = 0, int right = 0, int top = 0, int bottom = 0, float child = 0f)
+        internal static VerticalLayoutGroup VLayout(GameObject go, int left = 0, int right = 0, int top = 0, int bottom = 0, float spacing = 0f)
         {
             var v = go.AddComponent<VerticalLayoutGroup>();
             v.padding = new RectOffset(left, right, top, bottom);
-            v.spacing = child;
+            v.spacing = spacing;
             v.childControlWidth = v.childControlHeight = true;
             v.childForceExpandWidth = true;
             v.childForceExpandHeight = false;
