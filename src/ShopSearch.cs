@@ -38,7 +38,7 @@ internal static class ShopSearch
     /// to notice that the screen content is stale.
     /// </summary>
     public static int Version;
-    private static string _q = "";
+    private static string _query = "";
     /// <summary>
     /// Trimmed query and time of the last Search run. Together they let a repeated Build reuse the
     /// previous result list for up to 10 seconds.
@@ -121,18 +121,18 @@ internal static class ShopSearch
     {
         // The query is capped at 32 characters, and extra keystrokes are dropped without bumping
         // Version.
-        if (_q.Length < 32)
+        if (_query.Length < 32)
         {
-            _q += s;
+            _query += s;
             Version++;
         }
     }
 
     private static void Back()
     {
-        if (_q.Length > 0)
+        if (_query.Length > 0)
         {
-            _q = _q.Substring(0, _q.Length - 1);
+            _query = _query.Substring(0, _query.Length - 1);
             Version++;
         }
     }
@@ -179,7 +179,7 @@ internal static class ShopSearch
 
     private static void Search()
     {
-        string q = _q.Trim();
+        string q = _query.Trim();
         // The cache is keyed on the trimmed query, so typing a trailing space does not trigger a
         // new search.
         if (q == _cachedQ && Time.unscaledTime - _cachedAt < 10f) return;
@@ -273,17 +273,17 @@ internal static class ShopSearch
         // s.
         string caret = Typing && (int)(Time.unscaledTime * 2f) % 2 == 0 ? "<color=#ffffff>|</color>" : "";
         var label = UiKit.Text(box.transform,
-            _q.Length == 0 && !Typing ? "<color=" + UiKit.DimHex + ">SEARCH ANY ITEM...</color>" : Esc(_q) + caret,
+            _query.Length == 0 && !Typing ? "<color=" + UiKit.DimHex + ">SEARCH ANY ITEM...</color>" : Esc(_query) + caret,
             14, UiKit.TextMain, TextAlignmentOptions.MidlineLeft, FontStyles.Normal).rectTransform;
         label.anchorMin = Vector2.zero;
         label.anchorMax = Vector2.one;
         label.offsetMin = new Vector2(12, 0);
         // The larger right inset leaves room for the 32-wide clear button placed 6 units from the
         // right edge.
-        label.offsetMax = new Vector2(_q.Length > 0 ? -44 : -12, 0);
+        label.offsetMax = new Vector2(_query.Length > 0 ? -44 : -12, 0);
         UiKit.MakeButton(box.gameObject, box, () => StartTyping(!Typing));
 
-        if (_q.Length > 0)
+        if (_query.Length > 0)
         {
             var clear = UiKit.Img(box.transform, "Clear", UiKit.PillOff, raycast: true);
             var cr = clear.rectTransform;
@@ -296,7 +296,7 @@ internal static class ShopSearch
             {
                 // Clearing the query also ends typing, which restores the blocked gameplay
                 // actions.
-                _q = "";
+                _query = "";
                 StartTyping(false);
                 Version++;
             });
@@ -311,14 +311,14 @@ internal static class ShopSearch
 
         // Results are drawn only for a trimmed query of two or more characters, the same threshold
         // Search uses.
-        if (_q.Trim().Length < 2) return;
+        if (_query.Trim().Length < 2) return;
         Search();
 
         Apps.Section(content, "SEARCH", Apps.SecCyan,
             _hits.Count != 0 ? $"{_hits.Count} item{(_hits.Count == 1 ? "" : "s")} · areas you've visited" : "no matches");
         if (_hits.Count == 0)
         {
-            Apps.Note(content, $"<color={UiKit.DimHex}>Nothing called \"{Esc(_q.Trim())}\".</color>");
+            Apps.Note(content, $"<color={UiKit.DimHex}>Nothing called \"{Esc(_query.Trim())}\".</color>");
             return;
         }
 
