@@ -2510,7 +2510,7 @@ namespace NivalisPhone
         /// A crate entry: its food, its tier from 0 (common) to 4 (gold), and the multiplier of the
         /// crate price it returns.
         /// </summary>
-        private class CrateItem { public Food F; public int Tier; public float Mult; }
+        private class CrateItem { public Food Food; public int Tier; public float Mult; }
 
         /// <summary>
         /// All usable ingredients sorted by price, and the produce subset sorted the same way. Both
@@ -2933,7 +2933,7 @@ namespace NivalisPhone
                     // For example, five commons take positions 0, 0.25, 0.5, 0.75 and 1, giving
                     // multipliers 0.2, 0.275, 0.35, 0.425 and 0.5.
                     float pos = n == 1 ? 0.5f : (float)k / (n - 1);
-                    _crate.Add(new CrateItem { F = items[fi], Tier = t, Mult = Mathf.Lerp(TierMult[t].Lo, TierMult[t].Hi, pos) });
+                    _crate.Add(new CrateItem { Food = items[fi], Tier = t, Mult = Mathf.Lerp(TierMult[t].Lo, TierMult[t].Hi, pos) });
                 }
             }
         }
@@ -3025,7 +3025,7 @@ namespace NivalisPhone
             if (_crateWin.Tier >= 3) { Vee(VeeBig); Sfx.Home(); }
             else if (_crateWon > _crateBet) { Vee(VeeWin); Sfx.Home(); }
             else Vee(VeeLose);
-            Plugin.L.LogInfo($"[lux] crate {_crateWin.F.Name} ({TierNames[_crateWin.Tier]}): bet {_crateBet} paid {_crateWon}");
+            Plugin.L.LogInfo($"[lux] crate {_crateWin.Food.Name} ({TierNames[_crateWin.Tier]}): bet {_crateBet} paid {_crateWon}");
             Version++;
         }
 
@@ -3078,8 +3078,8 @@ namespace NivalisPhone
                 glow.sprite = UiKit.Circle();
                 UiKit.Stretch(glow.rectTransform, 8f, 6f, 8f, 18f);
                 // Ingredient art; without an icon the cell shows its tier colour.
-                var ico = UiKit.Img(slot.transform, "Icon", it.F.Icon != null ? Color.white : dim);
-                if (it.F.Icon != null) { ico.sprite = it.F.Icon; ico.preserveAspect = true; }
+                var ico = UiKit.Img(slot.transform, "Icon", it.Food.Icon != null ? Color.white : dim);
+                if (it.Food.Icon != null) { ico.sprite = it.Food.Icon; ico.preserveAspect = true; }
                 UiKit.Stretch(ico.rectTransform, 14f, 10f, 14f, 22f);
             }
             var mark = UiKit.Img(window.transform, "Marker", Lux);
@@ -3108,10 +3108,10 @@ namespace NivalisPhone
                 UiKit.Size(frame.gameObject, 76, 76);
                 var inner = UiKit.Img(frame.transform, "In", new Color(tc.r * 0.2f, tc.g * 0.2f, tc.b * 0.2f, 1f));
                 UiKit.Stretch(inner.rectTransform, 3, 3, 3, 3);
-                var ico = UiKit.Img(inner.transform, "Icon", _crateWin.F.Icon != null ? Color.white : tc);
-                if (_crateWin.F.Icon != null) { ico.sprite = _crateWin.F.Icon; ico.preserveAspect = true; }
+                var ico = UiKit.Img(inner.transform, "Icon", _crateWin.Food.Icon != null ? Color.white : tc);
+                if (_crateWin.Food.Icon != null) { ico.sprite = _crateWin.Food.Icon; ico.preserveAspect = true; }
                 UiKit.Stretch(ico.rectTransform, 8, 8, 8, 8);
-                var info = UiKit.Text(row, "<color=" + UiKit.Hex(tc) + "><b>" + TierNames[_crateWin.Tier] + "</b></color>\n<b>" + _crateWin.F.Name + "</b>\n"
+                var info = UiKit.Text(row, "<color=" + UiKit.Hex(tc) + "><b>" + TierNames[_crateWin.Tier] + "</b></color>\n<b>" + _crateWin.Food.Name + "</b>\n"
                     + (_crateWon > _crateBet ? "<color=" + UiKit.GreenHex + ">+" + Money(_crateWon - _crateBet) + "</color>  <size=80%><color=" + UiKit.DimHex + ">(worth " + Money(_crateWon) + ")</color></size>" : "<color=" + UiKit.DimHex + ">Worth " + Money(_crateWon) + "</color>"),
                     15f, UiKit.TextMain, TextAlignmentOptions.Left, FontStyles.Normal);
                 UiKit.Size(info.gameObject, flex: 1);
@@ -3133,8 +3133,8 @@ namespace NivalisPhone
                 {
                     var frame = UiKit.Img(row, "I", new Color(TierColors[t].r * 0.2f, TierColors[t].g * 0.2f, TierColors[t].b * 0.2f, 1f));
                     UiKit.Size(frame.gameObject, 64, 64);
-                    var ico = UiKit.Img(frame.transform, "Icon", it.F.Icon != null ? Color.white : TierColors[t]);
-                    if (it.F.Icon != null) { ico.sprite = it.F.Icon; ico.preserveAspect = true; }
+                    var ico = UiKit.Img(frame.transform, "Icon", it.Food.Icon != null ? Color.white : TierColors[t]);
+                    if (it.Food.Icon != null) { ico.sprite = it.Food.Icon; ico.preserveAspect = true; }
                     UiKit.Stretch(ico.rectTransform, 10, 4, 10, 18);
                     UiKit.Stretch(UiKit.Text(frame.transform, it.Mult.ToString("0.##") + "x", 10f, TierColors[t], TextAlignmentOptions.Bottom, FontStyles.Bold).rectTransform, 0, 0, 0, 2);
                 }
